@@ -1,0 +1,8 @@
+namespace ElbeNix
+{
+    public enum ConfigType
+    {
+        None,
+        Remote
+    }
+}
