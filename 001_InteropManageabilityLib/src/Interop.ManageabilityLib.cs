@@ -129,6 +129,10 @@ namespace ManageabilityLib
         public virtual extern void GetBRMProperty([In, MarshalAs(UnmanagedType.BStr)] string name, [Out, MarshalAs(UnmanagedType.BStr)] out string value);
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         public virtual extern void ReadScrambledFile([In, MarshalAs(UnmanagedType.BStr)] string filename, [Out] out byte[] contents);
+        public virtual extern event IBrDevicePerUserNotificationEvents_StateChangedEventHandler StateChanged;
+        public virtual extern event IBrDevicePerUserNotificationEvents_DoActionsEventHandler DoActions;
+        public virtual extern event IBrDevicePerUserNotificationEvents_ReconnectedEventHandler Reconnected;
+        public virtual extern event IBrDevicePerUserNotificationEvents_DisconnectedEventHandler Disconnected;
     }
 
     [Guid("5680D62B-F54C-4E57-B500-0925CDCBC8C5")]

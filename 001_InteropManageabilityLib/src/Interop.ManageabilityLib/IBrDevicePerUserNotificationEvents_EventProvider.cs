@@ -196,7 +196,7 @@ namespace ManageabilityLib {
         }
 
         public void Dispose() {
-            this.Finalize();
+            this.Release();
             GC.SuppressFinalize(this);
         }
     }
