@@ -830,7 +830,7 @@ namespace ValneMex
             // Disabled and initializing are expected transient states
             if (lastState.IsDisabled)
             {
-                BrHealthDisabledReason reason = BrManagementAgentAction.ListContains(lastActions, ManagementAgentActionType.ShowDisabled) ? BrHealthDisabledReason.Administration : BrHealthDisabledReason.Unknown;
+                BrHealthDisabledReason reason = BrManagementAgentAction.ListContains(lastActions, ManagementAgentActionType.MgmtActionDisabled) ? BrHealthDisabledReason.Administration : BrHealthDisabledReason.None;
                 return new BrHealthStatus(reason);
             }
 
@@ -841,8 +841,8 @@ namespace ValneMex
                 return new BrHealthStatus(BrHealth.Error);
             }
 
-            bool initFailed = BrManagementAgentAction.ListContains(lastActions, ManagementAgentActionType.ShowInitializeFailed);
-            bool initBlocked = BrManagementAgentAction.ListContains(lastActions, ManagementAgentActionType.ShowInitializeBlocked);
+            bool initFailed = BrManagementAgentAction.ListContains(lastActions, ManagementAgentActionType.MgmtActionInitFailed);
+            bool initBlocked = BrManagementAgentAction.ListContains(lastActions, ManagementAgentActionType.MgmtActionTmplCreateBlocked);
             bool backgroundInitFailed = lastState.LastUserTemplateStatus != null && lastState.LastUserTemplateStatus.Failed;
 
             if (initFailed || backgroundInitFailed)
@@ -974,7 +974,7 @@ namespace ValneMex
                 () =>
                     {
                         const uint flags = (uint)ResetMachineRequestFlags.SkipAtpScan;
-                        mUserDeviceService.RequestReinitMachine((uint)ReinitMachineType.BackupTemplate, reason, flags);
+                        mUserDeviceService.RequestReinitMachine((int)ReinitMachineType.BackupTemplate, reason, flags);
                     });
         }
 
@@ -1042,7 +1042,7 @@ namespace ValneMex
             {
                 using (new SlowCallLogger(mLog, "FindDeviceCapabilities"))
                 {
-                    mUserDeviceService.FindDeviceCapabilities(KryptonDeviceCapabilitiesType.VsVersion, out capabilities);
+                    mUserDeviceService.FindDeviceCapabilities(KryptonDeviceCapabilitiesType.KryptonDeviceCapabilitiesTypeAll, out capabilities);
                 }
                 ofrd = new BrKryptonDeviceCapabilities(capabilities, format);
                 OnDeviceCallSucceeded();

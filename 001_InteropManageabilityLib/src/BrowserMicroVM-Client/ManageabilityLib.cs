@@ -252,6 +252,8 @@ namespace ManageabilityLib
         MgmtActionCancelInitFailed = 12,
         MgmtActionTmplCreateBlocked = 15,
         MgmtActionCancelTmplCreateBlocked = 16,
+        MgmtActionDisabled = 17,
+        MgmtActionNeedDowngrade = 18,
     }
 
     [Guid("226EE840-8406-4863-83BE-B6AD83F5C8CA"), ComConversionLoss(), StructLayout(LayoutKind.Sequential, Pack = 8)]
@@ -380,6 +382,7 @@ namespace ManageabilityLib
         ProtectedMode = 1,
         UnProtectedModeDisabled = 2,
         BlockedMode = 5,
+        DetectOnlyMode = 6,
     }
 
     public enum ProxyState

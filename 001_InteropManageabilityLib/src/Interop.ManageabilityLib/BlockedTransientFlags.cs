@@ -30,5 +30,6 @@ namespace ManageabilityLib {
         AXTestBootFail = 0x02000000,
         AXFastBootBug = 0x04000000,
         AXBcdBootFail = 0x08000000,
+        MachineIdChanged = 0x10000000,
     }
 }

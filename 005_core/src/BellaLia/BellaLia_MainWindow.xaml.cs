@@ -577,7 +577,7 @@ namespace BellaLia
         void UpdateGUIContent(bool logDetails)
         {
             Log.Level logLevel = logDetails ? 
-                                    Log.Level.Info : 
+                                    Log.Level.INFO : 
                                     Log.Level.None;
 
             mThreadLog.LogAt(logLevel, "Update GUI started");

@@ -108,7 +108,7 @@ namespace ValneMex {
         public const string IsProductActivated = "Installer.IsProductActivated";
 
         public static string BMSStatusToSingleUserString(BMSConnectivityStatus s, bool withDetail) {
-            if (s == BMSConnectivityStatus.BMSStatusNone) {
+            if (s == BMSConnectivityStatus.BMSConnectUnknown) {
                 return Properties.Resources.Unknown;
             }
 

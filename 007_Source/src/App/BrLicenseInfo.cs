@@ -19,13 +19,13 @@ namespace ValneMex {
             string skuDesc;
             switch ((LicenseSku)info.mainLicenseSku) {
                 case LicenseSku.vSentryEvalLicense: //eval
-                case LicenseSku.ZenleRenEvalLicense: // eval
+                case LicenseSku.McAfeeEvalLicense: // eval
                 case LicenseSku.EnterpriseEvalLicense: // eval
                     skuDesc = Properties.Resources.LicenseVSentryEval;
                     break;
 
                 case LicenseSku.vSentryLicense:
-                case LicenseSku.ZenleRenLicense:
+                case LicenseSku.McAfeeLicense:
                 case LicenseSku.EnterpriseLicense:
                     skuDesc = Properties.Resources.LicenseVSentry;
                     break;

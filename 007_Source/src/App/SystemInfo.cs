@@ -74,7 +74,7 @@ namespace ValneMex {
         private static IKryptonDeviceCapability GetCapByName(KryptonDeviceCapabilities caps, string capName) {
             string name = null;
             foreach (IKryptonDeviceCapability cap in (object[])caps.caps) {
-                cap.GetName(ref name);
+                cap.GetName(out name);
                 if (name == capName) {
                     return cap;
                 }
@@ -85,7 +85,7 @@ namespace ValneMex {
         private static bool HasCapability(KryptonDeviceCapabilities caps, string capName) {
             string name = null;
             foreach (IKryptonDeviceCapability cap in (object[])caps.caps) {
-                cap.GetName(ref name);
+                cap.GetName(out name);
                 if (name == capName) {
                     return true;
                 }

@@ -66,35 +66,35 @@ namespace ValneMex
         {
             switch (reason)
             {
-                case BlockedPermanentFlags.BLK_NOT_VTX_CAPABLE:
+                case BlockedPermanentFlags.VTxNotCapable:
                     return Resources.ShortLabel_VTxMissing;
-                case BlockedPermanentFlags.BLK_VTX_DISABLED:
+                case BlockedPermanentFlags.VTxDisabled:
                     return Resources.ShortLabel_VTxDisabled;
-                case BlockedPermanentFlags.BLK_EPT_DISABLED:
+                case BlockedPermanentFlags.EPTDisabled:
                     return Resources.ShortLabel_EPTDisabled;
-                case BlockedPermanentFlags.BLK_MEM_NOT_ENOUGH:
+                case BlockedPermanentFlags.NotEnoughMemory:
                     return Resources.ShortLabel_NotEnoughMem;
-                case BlockedPermanentFlags.BLK_PAE_NOT_SUPPORTED:
+                case BlockedPermanentFlags.PAENotSupported:
                     return Resources.ShortLabel_PAEMissing;
-                case BlockedPermanentFlags.BLK_PAE_DISABLED:
+                case BlockedPermanentFlags.PAEDisabled:
                     return Resources.ShortLabel_PAEDisabled;
-                case BlockedPermanentFlags.BLK_CLIENT_HYPERV:
+                case BlockedPermanentFlags.HyperVEnabled:
                     return Resources.ShortLabel_HyperVEnabled;
-                case BlockedPermanentFlags.BLK_AMD_CPU_NOT_SUPPORTED:
+                case BlockedPermanentFlags.UnsupportedAMDCPU:
                     return Resources.GenericLabel_UnsupportedAMDCPU;
-                case BlockedPermanentFlags.BLK_NEED_KB3033929_NOT_EXECUTED:
+                case BlockedPermanentFlags.NoKB3033929:
                     return Resources.GenericLabel_NoKB3033929;
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQUIREMENT:
+                case BlockedPermanentFlags.AXNotSupported:
                     return Resources.GenericLabel_AXMissingRequirement;
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQ_EFI:
+                case BlockedPermanentFlags.AXMissingEFI:
                     return Resources.GenericLabel_AXMissingRequirement_EFI;
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQ_WIN10:
+                case BlockedPermanentFlags.AXMissingWin10:
                     return Resources.GenericLabel_AXMissingRequirement_Win10;
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQ_CPU:
+                case BlockedPermanentFlags.AXMissingSupportedCpu:
                     return Resources.GenericLabel_AXMissingRequirement_SupportedCPU;
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQ_SIGNING:
+                case BlockedPermanentFlags.AXMissingSecureBootSignature:
                     return Resources.GenericLabel_AXMissingRequirement_SecureBootSignature;
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQ_VMCS_SHADOW:
+                case BlockedPermanentFlags.AXMissingVMCSShadow:
                     return Resources.GenericLabel_AXMissingRequirement_VMCSShadow;
             }
             // Log error
@@ -106,35 +106,35 @@ namespace ValneMex
         {
             switch (reason)
             {
-                case BlockedPermanentFlags.BLK_NOT_VTX_CAPABLE:
+                case BlockedPermanentFlags.VTxNotCapable:
                     return Resources.DetailLabel_VTxMissing;
-                case BlockedPermanentFlags.BLK_VTX_DISABLED:
+                case BlockedPermanentFlags.VTxDisabled:
                     return Resources.DetailLabel_VTxDisabled;
-                case BlockedPermanentFlags.BLK_EPT_DISABLED:
+                case BlockedPermanentFlags.EPTDisabled:
                     return Resources.DetailLabel_EPTDisabled;
-                case BlockedPermanentFlags.BLK_MEM_NOT_ENOUGH:
+                case BlockedPermanentFlags.NotEnoughMemory:
                     return Resources.DetailLabel_NotEnoughMem;
-                case BlockedPermanentFlags.BLK_PAE_NOT_SUPPORTED:
+                case BlockedPermanentFlags.PAENotSupported:
                     return Resources.DetailLabel_PAEMissing;
-                case BlockedPermanentFlags.BLK_PAE_DISABLED:
+                case BlockedPermanentFlags.PAEDisabled:
                     return Resources.DetailLabel_PAEDisabled;
-                case BlockedPermanentFlags.BLK_CLIENT_HYPERV:
+                case BlockedPermanentFlags.HyperVEnabled:
                     return Resources.DetailLabel_HyperVEnabled;
-                case BlockedPermanentFlags.BLK_AMD_CPU_NOT_SUPPORTED:
+                case BlockedPermanentFlags.UnsupportedAMDCPU:
                     return Resources.GenericLabel_UnsupportedAMDCPU;
-                case BlockedPermanentFlags.BLK_NEED_KB3033929_NOT_EXECUTED:
+                case BlockedPermanentFlags.NoKB3033929:
                     return Resources.GenericLabel_NoKB3033929;
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQUIREMENT:
+                case BlockedPermanentFlags.AXNotSupported:
                     return GetAXMessage(Resources.GenericLabel_AXMissingRequirement);
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQ_EFI:
+                case BlockedPermanentFlags.AXMissingEFI:
                     return GetAXMessage(Resources.GenericLabel_AXMissingRequirement_EFI);
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQ_WIN10:
+                case BlockedPermanentFlags.AXMissingWin10:
                     return GetAXMessage(Resources.GenericLabel_AXMissingRequirement_Win10);
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQ_CPU:
+                case BlockedPermanentFlags.AXMissingSupportedCpu:
                     return GetAXMessage(Resources.GenericLabel_AXMissingRequirement_SupportedCPU);
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQ_SIGNING:
+                case BlockedPermanentFlags.AXMissingSecureBootSignature:
                     return GetAXMessage(Resources.GenericLabel_AXMissingRequirement_SecureBootSignature);
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQ_VMCS_SHADOW:
+                case BlockedPermanentFlags.AXMissingVMCSShadow:
                     return GetAXMessage(Resources.GenericLabel_AXMissingRequirement_VMCSShadow);
             }
             // Log error
@@ -146,35 +146,35 @@ namespace ValneMex
         {
             switch (reason)
             {
-                case BlockedPermanentFlags.BLK_NOT_VTX_CAPABLE:
+                case BlockedPermanentFlags.VTxNotCapable:
                     return "MessageVTxNotCapable";
-                case BlockedPermanentFlags.BLK_VTX_DISABLED:
+                case BlockedPermanentFlags.VTxDisabled:
                     return "MessageVTxDisabled";
-                case BlockedPermanentFlags.BLK_EPT_DISABLED:
+                case BlockedPermanentFlags.EPTDisabled:
                     return "MessageEPTDisabled";
-                case BlockedPermanentFlags.BLK_MEM_NOT_ENOUGH:
+                case BlockedPermanentFlags.NotEnoughMemory:
                     return "MessageNotEnoughMemory";
-                case BlockedPermanentFlags.BLK_PAE_NOT_SUPPORTED:
+                case BlockedPermanentFlags.PAENotSupported:
                     return "MessagePAENotSupported";
-                case BlockedPermanentFlags.BLK_PAE_DISABLED:
+                case BlockedPermanentFlags.PAEDisabled:
                     return "MessagePAEDisabled";
-                case BlockedPermanentFlags.BLK_CLIENT_HYPERV:
+                case BlockedPermanentFlags.HyperVEnabled:
                     return "MessageHyperVEnabled";
-                case BlockedPermanentFlags.BLK_AMD_CPU_NOT_SUPPORTED:
+                case BlockedPermanentFlags.UnsupportedAMDCPU:
                     return "MessageUnsupportedAMDCPU";
-                case BlockedPermanentFlags.BLK_NEED_KB3033929_NOT_EXECUTED:
+                case BlockedPermanentFlags.NoKB3033929:
                     return "MessageNoKB3033929";
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQUIREMENT:
+                case BlockedPermanentFlags.AXNotSupported:
                     return "MessageAXMissingRequirement";
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQ_EFI:
+                case BlockedPermanentFlags.AXMissingEFI:
                     return "MessageAXMissingEFI";
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQ_WIN10:
+                case BlockedPermanentFlags.AXMissingWin10:
                     return "MessageAXMissingWin10";
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQ_CPU:
+                case BlockedPermanentFlags.AXMissingSupportedCpu:
                     return "MessageAXMissingSupportedCPU";
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQ_SIGNING:
+                case BlockedPermanentFlags.AXMissingSecureBootSignature:
                     return "MessageAXMissingSecureBootSignature";
-                case BlockedPermanentFlags.BLK_AX_MISSING_REQ_VMCS_SHADOW:
+                case BlockedPermanentFlags.AXMissingVMCSShadow:
                     return "MessageAXMissingVMCSShadow";
             }
             // Log error
@@ -186,55 +186,55 @@ namespace ValneMex
         {
             switch (reason)
             {
-                case BlockedTransientFlags.BLK_INTERNAL_ERROR:
+                case BlockedTransientFlags.InternalError:
                     return Resources.ShortLabel_InternalError;
-                case BlockedTransientFlags.BLK_INSUFFICIENT_DISK_SPACE:
+                case BlockedTransientFlags.NotEnoughDisk:
                     return Resources.ShortLabel_NotEnoughDisk;
-                case BlockedTransientFlags.BLK_UNLICENSED:
+                case BlockedTransientFlags.Unlicensed:
                     return Resources.ShortLabel_UnLicensed;
-                case BlockedTransientFlags.BLK_WINDOWS_REBOOT_PENDING:
+                case BlockedTransientFlags.WindowsUpdateRebootPending:
                     return Resources.ShortLabel_WinUpdateReboot;
-                case BlockedTransientFlags.BLK_WINDOWS_UPDATE_IN_PROGRESS:
+                case BlockedTransientFlags.WindowsUpdateInProgress:
                     return Resources.ShortLabel_WinUpdateInProgress;
-                case BlockedTransientFlags.BLK_WIN_MISSING_VSS_CAPABILITY:
+                case BlockedTransientFlags.VSSServiceDisabled:
                     return Resources.ShortLabel_VSSDisabled;
-                case BlockedTransientFlags.BLK_ACTIVE_IN_ANOTHER_SESSION:
+                case BlockedTransientFlags.ActiveinAnotherSession:
                     return Resources.GenericLabel_ActiveinAnotherSession;
-                case BlockedTransientFlags.BLK_MEM_NOT_ENOUGH_FREE:
+                case BlockedTransientFlags.NotEnoughFreeMemory:
                     return Resources.ShortLabel_NotEnoughFreeMemory;
-                case BlockedTransientFlags.BLK_LOAD_ERROR:
+                case BlockedTransientFlags.MicroVMLoadError:
                     return Resources.ShortLabel_MicroVMLoadError;
-                case BlockedTransientFlags.BLK_VSENTRY_UPGRADE_PENDING:
+                case BlockedTransientFlags.vSentryRebootPending:
                     return Resources.GenericLabel_vSentryRebootPending;
-                case BlockedTransientFlags.BLK_DRIVER_MISSING_VBA:
+                case BlockedTransientFlags.VBAMissing:
                     return Resources.ShortLabel_VBAMissing;
-                case BlockedTransientFlags.BLK_WINDOWS_MISSING_MICROSOFT_UPDATES:
+                case BlockedTransientFlags.WindowsUpdatesMissing:
                     return Resources.GenericLabel_WindowsUpdatesMissing;
-                case BlockedTransientFlags.BLK_WINDOWS_MISSING_LANGUAGE_PACK:
+                case BlockedTransientFlags.WindowsLangPackMissing:
                     return Resources.GenericLabel_LangPackMissing;
-                case BlockedTransientFlags.BLK_WIN_Service_RequiredBy_VSS:
+                case BlockedTransientFlags.ShadowCopyProviderDisabled:
                     return Resources.ShortLabel_ShadowCopyProviderDisabled;
-                case BlockedTransientFlags.BLK_WINDOWS_USER_LANGUAGE:
+                case BlockedTransientFlags.UnsupportedUserLanguage:
                     return Resources.GenericLabel_UnsupportedUserLanguage;
-                case BlockedTransientFlags.BLK_GLADINET_INSTALLED:
+                case BlockedTransientFlags.GladinetAlreadyInstalled:
                     return Resources.GenericLabel_GladinetInstalled;
-                case BlockedTransientFlags.BLK_MISSING_OFFICE_UI_LANGUAGEPACK_REQUIREMENT:
+                case BlockedTransientFlags.OfficeUiLangPackMissing:
                     return Resources.GenericLabel_OfficeUiLangPackMissing;
-                case BlockedTransientFlags.BLK_OFFICE_NOT_ACTIVATED:
+                case BlockedTransientFlags.OfficeNotActivated:
                     return Resources.GenericLabel_OfficeNotActivated;
-                case BlockedTransientFlags.BLK_INCOMPATIBLE_WIN_OS:
+                case BlockedTransientFlags.WindowsOsIncompatible:
                     return Resources.GenericLabel_WindowsOsIncompatible;
-                case BlockedTransientFlags.BLK_AX_INSTALL_ERROR:
+                case BlockedTransientFlags.AXInstallError:
                     return Resources.GenericLabel_AXInstallError;
-                case BlockedTransientFlags.BLK_AX_BLOCKING_UXEN:
+                case BlockedTransientFlags.AXBlockingUxen:
                     return Resources.GenericLabel_AXBlockingUxen;
-                case BlockedTransientFlags.BLK_AX_SUSPEND_BITLOCKER:
+                case BlockedTransientFlags.AXSuspendBitLocker:
                     return Resources.GenericLabel_AXSuspendBitLocker;
-                case BlockedTransientFlags.BLK_AX_INSTALL_ERR_TEST_BOOT_FAIL:
+                case BlockedTransientFlags.AXTestBootFail:
                     return Resources.GenericLabel_AXInstallError_TestBootFail;
-                case BlockedTransientFlags.BLK_AX_INSTALL_ERR_FAST_BOOT_BUG:
+                case BlockedTransientFlags.AXFastBootBug:
                     return Resources.GenericLabel_AXInstallError_FastBootBug;
-                case BlockedTransientFlags.BLK_AX_INSTALL_ERR_BCD_BOOT_FAIL:
+                case BlockedTransientFlags.AXBcdBootFail:
                     return Resources.GenericLabel_AXInstallError_BcdBootFail;
             }
             // Log error
@@ -246,55 +246,55 @@ namespace ValneMex
         {
             switch (reason)
             {
-                case BlockedTransientFlags.BLK_INTERNAL_ERROR:
+                case BlockedTransientFlags.InternalError:
                     return Resources.DetailLabel_InternalError;
-                case BlockedTransientFlags.BLK_INSUFFICIENT_DISK_SPACE:
+                case BlockedTransientFlags.NotEnoughDisk:
                     return Resources.DetailLabel_NotEnoughDisk;
-                case BlockedTransientFlags.BLK_UNLICENSED:
+                case BlockedTransientFlags.Unlicensed:
                     return Resources.DetailLabel_UnLicensed;
-                case BlockedTransientFlags.BLK_WINDOWS_REBOOT_PENDING:
+                case BlockedTransientFlags.WindowsUpdateRebootPending:
                     return Resources.DetailLabel_WinUpdateReboot;
-                case BlockedTransientFlags.BLK_WINDOWS_UPDATE_IN_PROGRESS:
+                case BlockedTransientFlags.WindowsUpdateInProgress:
                     return Resources.DetailLabel_WinUpdateInProgress;
-                case BlockedTransientFlags.BLK_WIN_MISSING_VSS_CAPABILITY:
+                case BlockedTransientFlags.VSSServiceDisabled:
                     return Resources.DetailLabel_VSSDisabled;
-                case BlockedTransientFlags.BLK_ACTIVE_IN_ANOTHER_SESSION:
+                case BlockedTransientFlags.ActiveinAnotherSession:
                     return Resources.GenericLabel_ActiveinAnotherSession;
-                case BlockedTransientFlags.BLK_MEM_NOT_ENOUGH_FREE:
+                case BlockedTransientFlags.NotEnoughFreeMemory:
                     return Resources.DetailLabel_NotEnoughFreeMemory;
-                case BlockedTransientFlags.BLK_LOAD_ERROR:
+                case BlockedTransientFlags.MicroVMLoadError:
                     return Resources.DetailLabel_MicroVMLoadError;
-                case BlockedTransientFlags.BLK_VSENTRY_UPGRADE_PENDING:
+                case BlockedTransientFlags.vSentryRebootPending:
                     return Resources.GenericLabel_vSentryRebootPending;
-                case BlockedTransientFlags.BLK_DRIVER_MISSING_VBA:
+                case BlockedTransientFlags.VBAMissing:
                     return Resources.DetailLabel_VBAMissing;
-                case BlockedTransientFlags.BLK_WINDOWS_MISSING_MICROSOFT_UPDATES:
+                case BlockedTransientFlags.WindowsUpdatesMissing:
                     return Resources.GenericLabel_WindowsUpdatesMissing;
-                case BlockedTransientFlags.BLK_WINDOWS_MISSING_LANGUAGE_PACK:
+                case BlockedTransientFlags.WindowsLangPackMissing:
                     return Resources.GenericLabel_LangPackMissing;
-                case BlockedTransientFlags.BLK_WIN_Service_RequiredBy_VSS:
+                case BlockedTransientFlags.ShadowCopyProviderDisabled:
                     return Resources.DetailLabel_ShadowCopyProviderDisabled;
-                case BlockedTransientFlags.BLK_WINDOWS_USER_LANGUAGE:
+                case BlockedTransientFlags.UnsupportedUserLanguage:
                     return Resources.GenericLabel_UnsupportedUserLanguage;
-                case BlockedTransientFlags.BLK_GLADINET_INSTALLED:
+                case BlockedTransientFlags.GladinetAlreadyInstalled:
                     return Resources.GenericLabel_GladinetInstalled;
-                case BlockedTransientFlags.BLK_MISSING_OFFICE_UI_LANGUAGEPACK_REQUIREMENT:
+                case BlockedTransientFlags.OfficeUiLangPackMissing:
                     return Resources.GenericLabel_OfficeUiLangPackMissing;
-                case BlockedTransientFlags.BLK_OFFICE_NOT_ACTIVATED:
+                case BlockedTransientFlags.OfficeNotActivated:
                     return Resources.GenericLabel_OfficeNotActivated;
-                case BlockedTransientFlags.BLK_INCOMPATIBLE_WIN_OS:
+                case BlockedTransientFlags.WindowsOsIncompatible:
                     return Resources.GenericLabel_WindowsOsIncompatible;
-                case BlockedTransientFlags.BLK_AX_INSTALL_ERROR:
+                case BlockedTransientFlags.AXInstallError:
                     return GetAXMessage(Resources.GenericLabel_AXInstallError);
-                case BlockedTransientFlags.BLK_AX_BLOCKING_UXEN:
+                case BlockedTransientFlags.AXBlockingUxen:
                     return GetAXMessage(Resources.GenericLabel_AXBlockingUxen);
-                case BlockedTransientFlags.BLK_AX_SUSPEND_BITLOCKER:
+                case BlockedTransientFlags.AXSuspendBitLocker:
                     return GetAXMessage(Resources.GenericLabel_AXSuspendBitLocker);
-                case BlockedTransientFlags.BLK_AX_INSTALL_ERR_TEST_BOOT_FAIL:
+                case BlockedTransientFlags.AXTestBootFail:
                     return GetAXMessage(Resources.GenericLabel_AXInstallError_TestBootFail);
-                case BlockedTransientFlags.BLK_AX_INSTALL_ERR_FAST_BOOT_BUG:
+                case BlockedTransientFlags.AXFastBootBug:
                     return GetAXMessage(Resources.GenericLabel_AXInstallError_FastBootBug);
-                case BlockedTransientFlags.BLK_AX_INSTALL_ERR_BCD_BOOT_FAIL:
+                case BlockedTransientFlags.AXBcdBootFail:
                     return GetAXMessage(Resources.GenericLabel_AXInstallError_BcdBootFail);
             }
             // Log error
@@ -306,55 +306,55 @@ namespace ValneMex
         {
             switch (reason)
             {
-                case BlockedTransientFlags.BLK_INTERNAL_ERROR:
+                case BlockedTransientFlags.InternalError:
                     return "MessageInternalError";
-                case BlockedTransientFlags.BLK_INSUFFICIENT_DISK_SPACE:
+                case BlockedTransientFlags.NotEnoughDisk:
                     return "MessageNotEnoughDisk";
-                case BlockedTransientFlags.BLK_UNLICENSED:
+                case BlockedTransientFlags.Unlicensed:
                     return "MessageUnlicensed";
-                case BlockedTransientFlags.BLK_WINDOWS_REBOOT_PENDING:
+                case BlockedTransientFlags.WindowsUpdateRebootPending:
                     return "MessageWindowsUpdateRebootPending";
-                case BlockedTransientFlags.BLK_WINDOWS_UPDATE_IN_PROGRESS:
+                case BlockedTransientFlags.WindowsUpdateInProgress:
                     return "MessageWindowsUpdateInProgress";
-                case BlockedTransientFlags.BLK_WIN_MISSING_VSS_CAPABILITY:
+                case BlockedTransientFlags.VSSServiceDisabled:
                     return "MessageVSSServiceDisabled";
-                case BlockedTransientFlags.BLK_ACTIVE_IN_ANOTHER_SESSION:
+                case BlockedTransientFlags.ActiveinAnotherSession:
                     return "MessageActiveinAnotherSession";
-                case BlockedTransientFlags.BLK_MEM_NOT_ENOUGH_FREE:
+                case BlockedTransientFlags.NotEnoughFreeMemory:
                     return "MessageNotEnoughFreeMemory";
-                case BlockedTransientFlags.BLK_LOAD_ERROR:
+                case BlockedTransientFlags.MicroVMLoadError:
                     return "MessageMicroVMLoadError";
-                case BlockedTransientFlags.BLK_VSENTRY_UPGRADE_PENDING:
+                case BlockedTransientFlags.vSentryRebootPending:
                     return "MessagevSentryRebootPending";
-                case BlockedTransientFlags.BLK_DRIVER_MISSING_VBA:
+                case BlockedTransientFlags.VBAMissing:
                     return "MessageVBAMissing";
-                case BlockedTransientFlags.BLK_WINDOWS_MISSING_MICROSOFT_UPDATES:
+                case BlockedTransientFlags.WindowsUpdatesMissing:
                     return "MessageWindowsUpdatesMissing";
-                case BlockedTransientFlags.BLK_WINDOWS_MISSING_LANGUAGE_PACK:
+                case BlockedTransientFlags.WindowsLangPackMissing:
                     return "MessageWindowsLangPackMissing";
-                case BlockedTransientFlags.BLK_WIN_Service_RequiredBy_VSS:
+                case BlockedTransientFlags.ShadowCopyProviderDisabled:
                     return "MessageShadowCopyProviderDisabled";
-                case BlockedTransientFlags.BLK_WINDOWS_USER_LANGUAGE:
+                case BlockedTransientFlags.UnsupportedUserLanguage:
                     return "MessageUnsupportedUserLanguage";
-                case BlockedTransientFlags.BLK_GLADINET_INSTALLED:
+                case BlockedTransientFlags.GladinetAlreadyInstalled:
                     return "MessageGladinetAlreadyInstalled";
-                case BlockedTransientFlags.BLK_MISSING_OFFICE_UI_LANGUAGEPACK_REQUIREMENT:
+                case BlockedTransientFlags.OfficeUiLangPackMissing:
                     return "MessageOfficeUiLangPackMissing";
-                case BlockedTransientFlags.BLK_OFFICE_NOT_ACTIVATED:
+                case BlockedTransientFlags.OfficeNotActivated:
                     return "MessageOfficeNotActivated";
-                case BlockedTransientFlags.BLK_INCOMPATIBLE_WIN_OS:
+                case BlockedTransientFlags.WindowsOsIncompatible:
                     return "MessageWindowsOsIncompatible";
-                case BlockedTransientFlags.BLK_AX_INSTALL_ERROR:
+                case BlockedTransientFlags.AXInstallError:
                     return "MessageAXInstallError";
-                case BlockedTransientFlags.BLK_AX_BLOCKING_UXEN:
+                case BlockedTransientFlags.AXBlockingUxen:
                     return "MessageAXBlockingUxen";
-                case BlockedTransientFlags.BLK_AX_SUSPEND_BITLOCKER:
+                case BlockedTransientFlags.AXSuspendBitLocker:
                     return "MessageAXSuspendBitLocker";
-                case BlockedTransientFlags.BLK_AX_INSTALL_ERR_TEST_BOOT_FAIL:
+                case BlockedTransientFlags.AXTestBootFail:
                     return "MessageAXTestBootFail";
-                case BlockedTransientFlags.BLK_AX_INSTALL_ERR_FAST_BOOT_BUG:
+                case BlockedTransientFlags.AXFastBootBug:
                     return "MessageAXFastBootBug";
-                case BlockedTransientFlags.BLK_AX_INSTALL_ERR_BCD_BOOT_FAIL:
+                case BlockedTransientFlags.AXBcdBootFail:
                     return "MessageAXBcdBootFail";
             }
             // Log error
@@ -365,8 +365,8 @@ namespace ValneMex
         public static bool NeedsRebootFor(int permanent, int transient)
         {
             return (permanent != 0) ||
-                    MaskContains(transient, (int)BlockedTransientFlags.BLK_WINDOWS_REBOOT_PENDING) ||
-                    MaskContains(transient, (int)BlockedTransientFlags.BLK_VSENTRY_UPGRADE_PENDING);
+                    MaskContains(transient, (int)BlockedTransientFlags.WindowsUpdateRebootPending) ||
+                    MaskContains(transient, (int)BlockedTransientFlags.vSentryRebootPending);
         }
     }
 }

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
-using Bralara.TNBL;
 using Bralara;
 using ManageabilityLib;
-using Bralara.Win32;
 using System.Diagnostics;
 using System.Threading;
 

@@ -1,7 +1,6 @@
 using System;
 using Bralara;
 using ManageabilityLib;
-using Bralara.TNBL;
 
 namespace ValneMex
 {

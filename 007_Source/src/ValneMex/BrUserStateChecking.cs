@@ -1,6 +1,5 @@
 using System;
 using Bralara;
-using Bralara.TNBL;
 using ManageabilityLib;
 
 namespace ValneMex

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Windows.Controls;
 using Bralara;
 using System.Threading;
-using Bralara.Win32;
-using Bralara.TNBL;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Interop;

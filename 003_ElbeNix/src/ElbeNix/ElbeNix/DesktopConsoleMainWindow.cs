@@ -232,7 +232,7 @@ namespace ElbeNix
       MainTab_SelectionChanged(null, null);
 
       // Initial default state
-      ShowDefaultState(new BrUserStateUnknown(), new BrHealthStatus(BrHealth.kHealthNotRunning));
+      ShowDefaultState(new BrUserStateUnknown(), new BrHealthStatus(BrHealth.Maintenance));
 
       mController.StartFetchingState();
 
@@ -291,7 +291,7 @@ namespace ElbeNix
 
     private void LoadUacIcons()
     {
-      var bitmapSource = Utils.LoadIconBitmapSource(Utils.IconType.kUAC, Utils.IconSize.k16x16);
+      var bitmapSource = Utils.LoadIconBitmapSource(Utils.IconType.UacShield, Utils.IconSize.SmallIcon);
       ActivateButtonIcon.Source = bitmapSource;
       DisableButtonIcon.Source = bitmapSource;
       LicenseEditIcon.Source = bitmapSource;
@@ -743,7 +743,7 @@ namespace ElbeNix
     {
       switch (state.ProtectionModeCombined)
       {
-        case ProtectionMode.kProtectEnabled:
+        case ProtectionMode.ProtectedMode:
           ProtectionStatus.Content = ValneMex.Properties.Resources.ProtectionProtected;
           ProtectionBullet.Fill = ProtectionBrushProtected;
           break;
@@ -751,7 +751,7 @@ namespace ElbeNix
           ProtectionStatus.Content = ValneMex.Properties.Resources.ProtectionProtected;
           ProtectionBullet.Fill = ProtectionBrushProtected;
           break;
-        case ProtectionMode.kProtectDisabled:
+        case ProtectionMode.UnProtectedModeDisabled:
           ProtectionStatus.Content = ValneMex.Properties.Resources.ProtectionNotProtected;
           ProtectionBullet.Fill = ProtectionBrushDisabled;
           break;
@@ -768,13 +768,13 @@ namespace ElbeNix
       BrUserStateBackgroundTemplating brUserStateProceedingWithoutTemplate = state as BrUserStateBackgroundTemplating;
 
       var bhs = health.Health;
-      HealthAttentionIcon.Visibility = Helpers.BoolToVisiblityHidden(bhs == BrHealth.kHealthAttention);
-      HealthDisabledIcon.Visibility = Helpers.BoolToVisiblityHidden(bhs == BrHealth.kHealthDisabled);
-      HealthErrorIcon.Visibility = Helpers.BoolToVisiblityHidden(bhs == BrHealth.kHealthError);
-      HealthNotRunningIcon.Visibility = Helpers.BoolToVisiblityHidden(bhs == BrHealth.kHealthNotRunning);
-      HealthReinitializingIcon.Visibility = Helpers.BoolToVisiblityHidden(bhs == BrHealth.kHealthReinitializing);
-      HealthRunningIcon.Visibility = Helpers.BoolToVisiblityHidden(bhs == BrHealth.kHealthHealthy);
-      HealthUnknownIcon.Visibility = Helpers.BoolToVisiblityHidden(bhs == BrHealth.kHealthUnknown);
+      HealthAttentionIcon.Visibility = Helpers.BoolToVisiblityHidden(bhs == BrHealth.Warnings);
+      HealthDisabledIcon.Visibility = Helpers.BoolToVisiblityHidden(bhs == BrHealth.Disabled);
+      HealthErrorIcon.Visibility = Helpers.BoolToVisiblityHidden(bhs == BrHealth.Error);
+      HealthNotRunningIcon.Visibility = Helpers.BoolToVisiblityHidden(bhs == BrHealth.Maintenance);
+      HealthReinitializingIcon.Visibility = Helpers.BoolToVisiblityHidden(bhs == BrHealth.MaintenanceRunning);
+      HealthRunningIcon.Visibility = Helpers.BoolToVisiblityHidden(bhs == BrHealth.Functional);
+      HealthUnknownIcon.Visibility = Helpers.BoolToVisiblityHidden(bhs == BrHealth.Unknown);
 
       HealthStatus.Text = health.ShortDisplayString;
       string timerString = "";
@@ -805,11 +805,11 @@ namespace ElbeNix
         detailString = Properties.Resources.LicenseRequired;
         helpTopic = "MessageLicenseRequired";
       }
-      else if (health.Health == BrHealth.kHealthAttention)
+      else if (health.Health == BrHealth.Warnings)
       {
         switch (health.WarningReason)
         {
-          case BrHealthWarningReason.kLastTemplateFailed:
+          case BrHealthWarningReason.InitFailed:
             if (state.LastTemplateCancelled())
             {
               detailString = ValneMex.Properties.Resources.LastInitCancelled;
@@ -826,15 +826,15 @@ namespace ElbeNix
               helpTopic = "MessageLastInitFailed";
             }
             break;
-          case BrHealthWarningReason.kLastTemplateBlocked:
+          case BrHealthWarningReason.InitBlocked:
             detailString = ValneMex.Properties.Resources.LastInitBlocked;
             helpTopic = "MessageLastInitBlocked";
             break;
-          case BrHealthWarningReason.kLastApplyFailed:
+          case BrHealthWarningReason.PolicyApplyFailed:
             detailString = ValneMex.Properties.Resources.PolicyLastApplyFailed;
             helpTopic = "MessagePolicyApplyFailed";
             break;
-          case BrHealthWarningReason.kNeedsReboot:
+          case BrHealthWarningReason.UpgradeAwaitingReboot:
             // Use the same message as we do if failed to update vSentry after upgrade
             detailString = ValneMex.Properties.Resources.UpgradeAwaitingReboot;
             helpTopic = "MessageUpgradeAwaitingReboot";
@@ -853,9 +853,9 @@ namespace ElbeNix
       BrUserStateTemplating brUserStateTemplating = state as BrUserStateTemplating;
       bool isActiveTemplating = brUserStateTemplating != null && !brUserStateTemplating.IsPaused;
 
-      InitializationErrorIcon.Visibility = Helpers.BoolToVisiblityHidden(state.CurrentUserTemplateState == UserTemplateState.TEMPLATESTATE_FAILED);
-      InitializationRunningIcon.Visibility = Helpers.BoolToVisiblityHidden(state.CurrentUserTemplateState == UserTemplateState.TEMPLATESTATE_SUCCESS);
-      InitializationUnknownIcon.Visibility = Helpers.BoolToVisiblityHidden(state.CurrentUserTemplateState == UserTemplateState.TEMPLATESTATE_NOT_TRIED);
+      InitializationErrorIcon.Visibility = Helpers.BoolToVisiblityHidden(state.CurrentUserTemplateState == UserTemplateState.NoTemplate);
+      InitializationRunningIcon.Visibility = Helpers.BoolToVisiblityHidden(state.CurrentUserTemplateState == UserTemplateState.UsableTemplate);
+      InitializationUnknownIcon.Visibility = Helpers.BoolToVisiblityHidden(state.CurrentUserTemplateState == UserTemplateState.Unknown);
       
       string statusString = state.InitializedString;
       if (isActiveTemplating)
@@ -907,10 +907,10 @@ namespace ElbeNix
     {
       text.Text = state.IsDisabled ? ValneMex.Properties.Resources.Enable : ValneMex.Properties.Resources.Disable;
       EnableDisableMode mode = (EnableDisableMode)CppLibs.GetPropertyInteger("vSentry.AllowDisableFromConsole");
-      button.Visibility = Helpers.BoolToVisiblity(mode != EnableDisableMode.kDisabled);
+      button.Visibility = Helpers.BoolToVisiblity(mode != EnableDisableMode.None);
       button.IsEnabled = !mEnableClickPending && !mSnoozer.Snoozing(button) && controls.DisableButtonIsEnabled;
 
-      bool showUac = controls.DisableButtonIsEnabled && (mode == EnableDisableMode.kElevateRequired) && !Utils.IsAdmin();
+      bool showUac = controls.DisableButtonIsEnabled && (mode == EnableDisableMode.Admins) && !Utils.IsAdmin();
       image.Visibility = Helpers.BoolToVisiblity(showUac);
     }
 
@@ -1097,41 +1097,41 @@ namespace ElbeNix
     {
       switch (state.DeviceState)
       {
-        case UserStateType.STATE_NONE:
+        case UserStateType.UserStateUnknown:
         case UserStateType.STATE_DEVICESERVICE_NOT_INSTALLED:
         case UserStateType.STATE_DEVICESERVICE_INSTALLED_NOT_RUNNING:
         case UserStateType.STATE_NOT_REGISTERED:
-        case UserStateType.STATE_UNKNOWN:
+        case UserStateType.UserStateUnknown:
           ShowDefaultState(state, health);
           break;
-        case UserStateType.STATE_BLOCKED_PERMANENT:
+        case UserStateType.UserStateBlockedPermanent:
           ShowUserStateBlockedPermanent((BrUserStateBlockedPermanent)state, health);
           break;
-        case UserStateType.STATE_BLOCKED_TRANSIENT:
+        case UserStateType.UserStateBlockedTransient:
           ShowUserStateBlockedTransient((BrUserStateBlockedTransient)state, health);
           break;
-        case UserStateType.STATE_NO_TEMPLATE:
+        case UserStateType.UserStateNoTemplate:
           ShowNoTemplate(state, health);
           break;
-        case UserStateType.STATE_VMS_RUNNING:
+        case UserStateType.UserStateRunning:
         case UserStateType.STATE_TEMPLATED_NOT_RUNNING:
         case UserStateType.STATE_OPERATING_SYSTEM_UPGRADED:
           ShowValidTemplateState(state, health);
           break;
-        case UserStateType.STATE_STOPPED:
+        case UserStateType.UserStateStopped:
           ShowUserStateStopped((BrUserStateStopped)state, health);
           break;
-        case UserStateType.STATE_TEMPLATING:
-        case UserStateType.STATE_UPGRADING:
+        case UserStateType.UserStateForegroundTemplating:
+        case UserStateType.UserStateBackgroundTemplating:
           BrUserStateTemplating brUserStateTemplating = (BrUserStateTemplating)state;
           if (brUserStateTemplating.IsPaused)
           {
             UserTemplateState tempState = state.CurrentUserTemplateState;
-            if (tempState == UserTemplateState.TEMPLATESTATE_FAILED)
+            if (tempState == UserTemplateState.NoTemplate)
             {
               ShowNoTemplate(state, health);
             }
-            else if (tempState == UserTemplateState.TEMPLATESTATE_SUCCESS)
+            else if (tempState == UserTemplateState.UsableTemplate)
             {
               ShowValidTemplateState(state, health);
             }
@@ -1179,8 +1179,8 @@ namespace ElbeNix
       {
         bmsServer = bmsServer.Trim();
         bool isSet = String.IsNullOrEmpty(bmsServer);
-        bool isConnected = (((int)status) & (int)ValneMex.BMSConnectivityStatus.kConnected) != 0;
-        bool isUnknown = status == ValneMex.BMSConnectivityStatus.kUnknown;
+        bool isConnected = (((int)status) & (int)ValneMex.BMSConnectivityStatus.BMSConnectSuccess) != 0;
+        bool isUnknown = status == ValneMex.BMSConnectivityStatus.BMSConnectUnknown;
         if (isSet)
         {
           ManagementStatus = Properties.Resources.ManagementStatusOffline;
@@ -1443,7 +1443,7 @@ namespace ElbeNix
 
     private void RestartButton_Click(object sender, RoutedEventArgs e)
     {
-      if (mCurrentUserState.DeviceState == UserStateType.STATE_STOPPED)
+      if (mCurrentUserState.DeviceState == UserStateType.UserStateStopped)
       {
         mLog.Debug("Start button click");
         mController.StartRequest();

@@ -216,7 +216,7 @@ namespace BellaLia
 
             switch (Type)
             {
-                case ManageabilityLib.AppType.APP_TYPE_PDF:
+                case ManageabilityLib.AppType.AppTypeUntrustedDoc:
                     Location = Path.GetFileName(simplifiedName);
                     LocationLabel = Properties.Resources.LabelFileName;
                     if (String.IsNullOrEmpty(simplifiedName))
@@ -232,7 +232,7 @@ namespace BellaLia
                     AppIcon = AppType.GetApplicationIcon(info.AppExePath);
                     return;
 
-                case ManageabilityLib.AppType.APP_TYPE_IMAGE:
+                case ManageabilityLib.AppType.AppTypeUntrustedPreview:
                     {
                         Location = Path.GetFileName(simplifiedName);
                         LocationLabel = Properties.Resources.LabelFileName;
@@ -242,14 +242,14 @@ namespace BellaLia
                     }
                     return;
 
-                case ManageabilityLib.AppType.APP_TYPE_UNTRUSTED_EXECUTABLE:
+                case ManageabilityLib.AppType.AppTypeUntrustedExecutable:
                     Location = Path.GetFileName(simplifiedName);
                     LocationLabel = Properties.Resources.LabelFileName;
                     AppIcon = null;
                     Application = Properties.Resources.ApplicationUntrustedExecutable;
                     return;
 
-                case ManageabilityLib.AppType.APP_TYPE_FIREFOX:
+                case ManageabilityLib.AppType.AppTypeBrowserFirefox:
                     Location = (simplifiedName != null ? simplifiedName : String.Empty);
                     LocationLabel = (uriIsFile ? Properties.Resources.LabelFileName : Properties.Resources.LabelURL);
                     AppIcon = AppType.GetIconFromIconPath((string)Bralara.Utils.GetHKCRValue(@"FirefoxHTML\DefaultIcon", ""));
@@ -257,8 +257,8 @@ namespace BellaLia
                     TabCountLabel = uriIsFile ? null : Properties.Resources.LabelTabCount;
                     return;
 
-                case ManageabilityLib.AppType.APP_TYPE_CHROME:
-                case ManageabilityLib.AppType.APP_TYPE_SECURE_BROWSER:
+                case ManageabilityLib.AppType.AppTypeBrowserChrome:
+                case ManageabilityLib.AppType.AppTypeBLP:
                     Location = (simplifiedName != null ? simplifiedName : String.Empty);
                     LocationLabel = (uriIsFile ? Properties.Resources.LabelFileName : Properties.Resources.LabelURL);
                     if (CppLibs.GetPropertyBoolean("Browser.ChromeShouldExtractIcon")) {
@@ -272,7 +272,7 @@ namespace BellaLia
                     TabCountLabel = uriIsFile ? null : Properties.Resources.LabelTabCount;
                     return;
 
-                case ManageabilityLib.AppType.APP_TYPE_IE:
+                case ManageabilityLib.AppType.AppTypeBrowserIE:
                     Location = (simplifiedName != null ? simplifiedName : String.Empty);
                     LocationLabel = (uriIsFile ? Properties.Resources.LabelFileName : Properties.Resources.LabelURL);
                     AppIcon = AppType.GetIconFromIconPath((string)Bralara.Utils.GetHKCRValue(@"IE.AssocFile.HTM\DefaultIcon", ""));
@@ -280,7 +280,7 @@ namespace BellaLia
                     TabCountLabel = uriIsFile ? null : Properties.Resources.LabelTabCount;
                     return;
 
-                case ManageabilityLib.AppType.APP_TYPE_DOWNLOAD:
+                case ManageabilityLib.AppType.AppTypeDownload:
                     Location = (simplifiedName != null ? simplifiedName : String.Empty);
                     LocationLabel = Properties.Resources.LabelURL;
                     AppIcon = null;

@@ -128,7 +128,7 @@ namespace BellaLia
             
             string extIconPath = Convert.ToString(pszOut.ToString());
             int iconIndex = 0;
-            using (Bitmap bitmap = Bralara.Utils.GetIconBitmapFromFile(GetFilePathFromIconPath(extIconPath, out iconIndex), iconIndex, Bralara.Utils.IconSize.SMALL_ICONSIZE))
+            using (Bitmap bitmap = Bralara.Utils.GetIconBitmapFromFile(GetFilePathFromIconPath(extIconPath, out iconIndex), iconIndex, Bralara.Utils.IconSize.SmallIcon))
             {
                 return MakeTransparentBitmapSource(bitmap);
             }

@@ -31,28 +31,28 @@ namespace BellaLia
 
                 switch (detail.BasicState)
                 {
-                    case ManageabilityLib.VMBasicState.RGB_MGMT_VM_STATE_INIT:
+                    case ManageabilityLib.VMBasicState.VMBasicStateInit:
                         ++mVmsInit;
                         break;
-                    case ManageabilityLib.VMBasicState.RGB_MGMT_VM_STATE_RUNNING:
+                    case ManageabilityLib.VMBasicState.VMBasicStateRunning:
                         ++mVmsRunning;
                         break;
-                    case ManageabilityLib.VMBasicState.RGB_MGMT_VM_STATE_THROTTLING:
+                    case ManageabilityLib.VMBasicState.VMBasicStateRunningCPUThrottling:
                         ++mVmsCPUThrottling;
                         break;
-                    case ManageabilityLib.VMBasicState.RGB_MGMT_VM_STATE_BELOW_NORMAL:
+                    case ManageabilityLib.VMBasicState.VMBasicStateRunningLowPriority:
                         ++mVmsLowPriority;
                         break;
-                    case ManageabilityLib.VMBasicState.RGB_MGMT_VM_STATE_PAUSED:
+                    case ManageabilityLib.VMBasicState.VMBasicStatePaused:
                         ++mVmsPaused;
                         break;
-                    case ManageabilityLib.VMBasicState.RGB_MGMT_VM_STATE_SUSPENDED:
+                    case ManageabilityLib.VMBasicState.VMBasicStateSuspended:
                         ++mVmsSuspended;
                         break;
-                    case ManageabilityLib.VMBasicState.RGB_MGMT_VM_STATE_ABORTED:
+                    case ManageabilityLib.VMBasicState.VMBasicStateAborted:
                         ++mVmsAborted;
                         break;
-                    case ManageabilityLib.VMBasicState.RGB_MGMT_VM_STATE_DESTROYED:
+                    case ManageabilityLib.VMBasicState.VMBasicStateDestroyed:
                         ++mVmsDestroyed;
                         break;
                     default:
@@ -63,16 +63,16 @@ namespace BellaLia
                 {
                     switch (detail.ActiveType)
                     {
-                        case ManageabilityLib.AppType.APP_TYPE_IE:
-                        case ManageabilityLib.AppType.APP_TYPE_FIREFOX:
-                        case ManageabilityLib.AppType.APP_TYPE_CHROME:
-                        case ManageabilityLib.AppType.APP_TYPE_SECURE_BROWSER:
+                        case ManageabilityLib.AppType.AppTypeBrowserIE:
+                        case ManageabilityLib.AppType.AppTypeBrowserFirefox:
+                        case ManageabilityLib.AppType.AppTypeBrowserChrome:
+                        case ManageabilityLib.AppType.AppTypeBLP:
                             ++mVmsKindBrowser;
                             break;
-                        case ManageabilityLib.AppType.APP_TYPE_PDF:
+                        case ManageabilityLib.AppType.AppTypeUntrustedDoc:
                             ++mVmsKindDocument;
                             break;
-                        case ManageabilityLib.AppType.APP_TYPE_IMAGE:
+                        case ManageabilityLib.AppType.AppTypeUntrustedPreview:
                             ++mVmsKindPreview;
                             break;
                         default:

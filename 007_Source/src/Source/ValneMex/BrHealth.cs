@@ -54,7 +54,12 @@ namespace ValneMex
         /// <summary>
         /// Unlicensed.
         /// </summary>
-        Unlicensed = 1
+        Unlicensed = 1,
+
+        /// <summary>
+        /// Disabled by the administrator.
+        /// </summary>
+        Administration = 2
     };
 
     /// <summary>

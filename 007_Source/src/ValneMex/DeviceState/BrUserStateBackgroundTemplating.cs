@@ -38,7 +38,7 @@ namespace ValneMex
         }
 
         public BrUserStateBackgroundTemplating(UserState state)
-            : base(state, BrUserStateTemplating.TrayStateType.SystemConfiguring)
+            : base(state, TrayStateType.SystemConfiguring)
         {
             UserStateBackgroundTemplatingQualifier qualifier;
 
@@ -61,13 +61,13 @@ namespace ValneMex
 
         public BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState progressState, int percent, int secsLeft)
         {
-            SetType(ManageabilityLib.UserStateType.BackgroundTemplating, BrUserStateTemplating.TrayStateType.SystemConfiguring, true);
+            SetType(ManageabilityLib.UserStateType.UserStateBackgroundTemplating, TrayStateType.SystemConfiguring, true);
 
             ProgressState = progressState;
             Progress = new BrStateProgress(percent, secsLeft);
-            CurrentUserTemplateState = BrUserState.UserTemplateState.UsableTemplate;
-            DocsProtected = ProtectionMode.EnforcementOn;
-            BrowsingProtected = ProtectionMode.EnforcementOn;
+            CurrentUserTemplateState = UserTemplateState.UsableTemplate;
+            DocsProtected = ProtectionMode.ProtectedMode;
+            BrowsingProtected = ProtectionMode.ProtectedMode;
             StartDateTime = DateTime.Now;
             UpdateDescriptions();
         }

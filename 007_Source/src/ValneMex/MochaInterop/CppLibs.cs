@@ -65,7 +65,7 @@ namespace ValneMex
             {
                 EnsureDS();
 
-				mLocalDS.GetLicenseInformation( ref licenseX );
+				mLocalDS.GetLicenseInformation( out licenseX );
 				licenseInfo = new BrLicenseInfo( licenseX );
             }
             catch ( System.Runtime.InteropServices.COMException ce )
@@ -207,7 +207,7 @@ namespace ValneMex
             EnsureDS();
 
             string prop = "";
-            mLocalDS.GetBRMProperty( name, ref prop );
+            mLocalDS.GetBRMProperty( name, out prop );
 
             return prop != null ? prop : "";
         }

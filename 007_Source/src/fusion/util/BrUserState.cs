@@ -83,7 +83,7 @@ namespace ValneMex
                 var list = new System.Collections.Generic.List<ManageabilityLib.ProtectionMode>();
                 list.Add(BrowsingProtected);
                 list.Add(DocsProtected);
-                var highestprio = ManageabilityLib.ProtectionMode.ProtectionModeEnabled;
+                var highestprio = ManageabilityLib.ProtectionMode.ProtectedMode;
                 foreach (var mode in list)
                 {
                     if (ProtectionModeDisplayPriority(mode) > ProtectionModeDisplayPriority(highestprio))
@@ -99,11 +99,11 @@ namespace ValneMex
         {
             switch (mode)
             {
-                case ManageabilityLib.ProtectionMode.ProtectionModeDisabled:
+                case ManageabilityLib.ProtectionMode.UnProtectedModeDisabled:
                     return 70;
-                case ManageabilityLib.ProtectionMode.ProtectionModeDetectOnly:
+                case ManageabilityLib.ProtectionMode.DetectOnlyMode:
                     return 40;
-                case ManageabilityLib.ProtectionMode.ProtectionModeEnabled:
+                case ManageabilityLib.ProtectionMode.ProtectedMode:
                     return 10;
             }
             return 0;
@@ -111,8 +111,8 @@ namespace ValneMex
 
         private bool ProtectionModeIsSafe(ManageabilityLib.ProtectionMode mode)
         {
-            return( (mode == ManageabilityLib.ProtectionMode.ProtectionModeEnabled) ||
-                (mode == ManageabilityLib.ProtectionMode.ProtectionModeDetectOnly) );
+            return( (mode == ManageabilityLib.ProtectionMode.ProtectedMode) ||
+                (mode == ManageabilityLib.ProtectionMode.DetectOnlyMode) );
         }
         public bool LogStateChange(BrUserState other)
         {
@@ -134,9 +134,9 @@ namespace ValneMex
 
         protected BrUserState()
         {
-            SetType(ManageabilityLib.UserStateType.UnknownState, TrayStateType.SystemConfiguring, false);
-            BrowsingProtected = ManageabilityLib.ProtectionMode.ProtectionModeDisabled;
-            DocsProtected = ManageabilityLib.ProtectionMode.ProtectionModeDisabled;
+            SetType(ManageabilityLib.UserStateType.UserStateUnknown, TrayStateType.SystemConfiguring, false);
+            BrowsingProtected = ManageabilityLib.ProtectionMode.UnProtectedModeDisabled;
+            DocsProtected = ManageabilityLib.ProtectionMode.UnProtectedModeDisabled;
             AllSafe = false;
             AllProtected = false;
             NeedsReboot = false;
@@ -152,8 +152,8 @@ namespace ValneMex
             BrowsingProtected = state.ProtectedState.ieBrowsing;
             DocsProtected = state.ProtectedState.documents;
             AllSafe = (ProtectionModeIsSafe(BrowsingProtected) && ProtectionModeIsSafe(DocsProtected));
-            AllProtected = (BrowsingProtected == ManageabilityLib.ProtectionMode.ProtectionModeEnabled &&
-                DocsProtected == ManageabilityLib.ProtectionMode.ProtectionModeEnabled);
+            AllProtected = (BrowsingProtected == ManageabilityLib.ProtectionMode.ProtectedMode &&
+                DocsProtected == ManageabilityLib.ProtectionMode.ProtectedMode);
             NeedsReboot = false;
             SetBMSConnectivity(null, null);
             CurrentUserTemplateState = UserTemplateState.Unknown;
@@ -296,46 +296,46 @@ namespace ValneMex
         {
             switch (state.state)
             {
-                case ManageabilityLib.UserStateType.BlockedPermanentState:
+                case ManageabilityLib.UserStateType.UserStateBlockedPermanent:
                     return new BrUserStateBlockedPermanent(state);
 
-                case ManageabilityLib.UserStateType.BlockedTransientState:
+                case ManageabilityLib.UserStateType.UserStateBlockedTransient:
                     return new BrUserStateBlockedTransient(state);
 
-                case ManageabilityLib.UserStateType.CheckingMachineStatusState:
+                case ManageabilityLib.UserStateType.UserStateCheckingMachineStatus:
                     return new BrUserStateCheckingMachineStatus(state);
 
-                case ManageabilityLib.UserStateType.CheckingRequirementState:
+                case ManageabilityLib.UserStateType.UserStateCheckingRequirement:
                     return new BrUserStateCheckingRequirement(state);
 
-                case ManageabilityLib.UserStateType.CheckingTemplateState:
+                case ManageabilityLib.UserStateType.UserStateCheckingTemplate:
                     return new BrUserStateCheckingTemplate(state);
 
-                case ManageabilityLib.UserStateType.PendingAutoUpdateState:
+                case ManageabilityLib.UserStateType.UserStatePendingAutoUpdates:
                     return new BrUserStatePendingAutoUpdates(state);
 
-                case ManageabilityLib.UserStateType.BackgroundTemplatingState:
+                case ManageabilityLib.UserStateType.UserStateBackgroundTemplating:
                     return new BrUserStateBackgroundTemplating(state);
 
-                case ManageabilityLib.UserStateType.DisabledState:
+                case ManageabilityLib.UserStateType.UserStateDisabled:
                     return new BrUserStateDisabled(state);
 
-                case ManageabilityLib.UserStateType.ForegroundTemplatingState:
+                case ManageabilityLib.UserStateType.UserStateForegroundTemplating:
                     return new BrUserStateForegroundTemplating(state);
 
-                case ManageabilityLib.UserStateType.NoTemplateState:
+                case ManageabilityLib.UserStateType.UserStateNoTemplate:
                     return new BrUserStateNoTemplate(state);
 
-                case ManageabilityLib.UserStateType.RunningState:
+                case ManageabilityLib.UserStateType.UserStateRunning:
                     return new BrUserStateRunning(state);
 
-                case ManageabilityLib.UserStateType.RunningSuspendedState:
+                case ManageabilityLib.UserStateType.UserStateRunningSuspended:
                     return new BrUserStateRunningSuspended(state);
 
-                case ManageabilityLib.UserStateType.StoppedState:
+                case ManageabilityLib.UserStateType.UserStateStopped:
                     return new BrUserStateStopped(state);
 
-                case ManageabilityLib.UserStateType.UnknownState:
+                case ManageabilityLib.UserStateType.UserStateUnknown:
                     return new BrUserStateUnknown(state);
             }
             return null;

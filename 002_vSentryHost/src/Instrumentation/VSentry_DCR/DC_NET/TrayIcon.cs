@@ -182,7 +182,7 @@ namespace QuaraTec
             mIconUnprotected = LoadTrayIcon(asm, prefix + "TrayUnprotected.ico");
             mIconError = LoadTrayIcon(asm, prefix + "TrayError.ico");
 
-            mAdminShield = Utils.LoadIconBitmap(Utils.IconType.DesktopConsole, Utils.IconSize.Small);
+            mAdminShield = Utils.LoadIconBitmap(Utils.IconType.UacShield, Utils.IconSize.SmallIcon);
         }
 
         private void PromptForRestart()
@@ -347,7 +347,7 @@ namespace QuaraTec
             // Toggle visibility by role
             mStatusMenuItem.Available = isActivated;
             mRestartMenuItem.Available = allowRestart && isActivated;
-            mDisableMenuItem.Available = (mode != EnableDisableMode.NotAllowed) && isActivated;
+            mDisableMenuItem.Available = (mode != EnableDisableMode.None) && isActivated;
             mStatusSeparator.Available = ((mStatusMenuItem.Available &&
                 (mRestartMenuItem.Available || mDisableMenuItem.Available)));
             mOpenDCMenuItem.Available = allowDesktopConsole;
@@ -364,7 +364,7 @@ namespace QuaraTec
             {
                 switch (action.Action)
                 {
-                    case ManageabilityLib.ManagementAgentActionType._EmulateDevice:
+                    case ManageabilityLib.ManagementAgentActionType.MgmtActionInitFailed:
                         if ((mLastUserState == null) || !mLastUserState.CurrentUserInitialized)
                         {
                             trayAction = new TrayAction(action)
@@ -376,7 +376,7 @@ namespace QuaraTec
                             };
                         }
                         break;
-                    case ManageabilityLib.ManagementAgentActionType._LicenseExpired:
+                    case ManageabilityLib.ManagementAgentActionType.MgmtActionLicenseExpired:
                         if (action.LicenseExpiredImmediately)
                         {
                             trayAction = new TrayAction(action)
@@ -398,7 +398,7 @@ namespace QuaraTec
                             };
                         }
                         break;
-                    case ManageabilityLib.ManagementAgentActionType._RemindUserExpiringLicense:
+                    case ManageabilityLib.ManagementAgentActionType.MgmtActionLicenseExpiring:
                         trayAction = new TrayAction(action)
                         {
                             Confirm = mController.MgmtActionLicenseExpiring,
@@ -418,7 +418,7 @@ namespace QuaraTec
                             trayAction.Text = String.Format(QuaraTec.Properties.Resources.DialogLicenseExpiringDesc_Fmt, action.LicenseExpiringDaysLeft);
                         }
                         break;
-                    case ManageabilityLib.ManagementAgentActionType._ESecTransientBlocked:
+                    case ManageabilityLib.ManagementAgentActionType.MgmtActionTmplCreateBlocked:
                         {
                             string defHeader = QuaraTec.Properties.Resources.DialogInitBlockedHeader;
                             string descFmt = QuaraTec.Properties.Resources.DialogInitBlockedDesc_Fmt;
@@ -515,14 +515,14 @@ namespace QuaraTec
             BrManagementAgentAction.Importance importance = action.GetImportance();
             switch (GetUILevel())
             {
-                case UILevel.Invisible:
+                case UILevel.NoDialogs:
                     return false;
-                case UILevel.OnlyCritical:
+                case UILevel.CriticalDialogs:
                     return importance == BrManagementAgentAction.Importance.Critical;
-                case UILevel.EssentialNotifications:
+                case UILevel.MajorDialogs:
                     return ((importance == BrManagementAgentAction.Importance.Critical)
-                        || (importance == BrManagementAgentAction.Importance.Essential));
-                case UILevel.NotificationAvailable:
+                        || (importance == BrManagementAgentAction.Importance.Major));
+                case UILevel.MinorDialogs:
                 default:
                     return true;
             }
@@ -532,11 +532,11 @@ namespace QuaraTec
         {
             switch (GetUILevel())
             {
-                case UILevel.Invisible:
+                case UILevel.NoDialogs:
                     return false;
-                case UILevel.OnlyCritical:
-                case UILevel.NotificationAvailable:
-                case UILevel.EssentialNotifications:
+                case UILevel.CriticalDialogs:
+                case UILevel.MinorDialogs:
+                case UILevel.MajorDialogs:
                 default:
                     return true;
             }
@@ -562,7 +562,7 @@ namespace QuaraTec
 
                     switch (state.TrayUIState)
                     {
-                        case TrayStateType.Unprotected:
+                        case TrayStateType.ActionRequired:
                             if (AllowDesktopConsole())
                             {
                                 string longText = String.Format("{0}{1} {2}",
@@ -579,11 +579,11 @@ namespace QuaraTec
                                 }
                             }
                             break;
-                        case TrayStateType.Error:
+                        case TrayStateType.Running:
                             trayText = health.DetailDisplayString;
                             CheckForRestart(lastState, state);
                             break;
-                        case TrayStateType.Protected:
+                        case TrayStateType.SystemConfiguring:
                         default:
                             break;
                     }
@@ -721,7 +721,7 @@ namespace QuaraTec
                 return;
             }
 
-            if (GetUILevel() <= UILevel.Invisible)
+            if (GetUILevel() <= UILevel.NoDialogs)
             {
                 return;
             }
@@ -760,8 +760,8 @@ namespace QuaraTec
             ShowOnIntranetMode mode = (ShowOnIntranetMode)CppLibs.GetPropertyInteger("UserInteraction.ShowOnIntranet");
             bool developerKeyLicensed = CppLibs.GetLicenseInformation().DeveloperKeyLicensed;
 
-            bool allowIndicator = (mode == ShowOnIntranetMode.PopupAndDevShield)
-                || (mode == ShowOnIntranetMode.PopupAndSiteBlock && developerKeyLicensed);
+            bool allowIndicator = (mode == ShowOnIntranetMode.Enabled)
+                || (mode == ShowOnIntranetMode.Developer && developerKeyLicensed);
 
             if (!mReceivedIntranetInfo)
             {
@@ -808,7 +808,7 @@ namespace QuaraTec
         {
             mThreads.InvokeOnUIThread(() =>
             {
-                if (GetUILevel() <= UILevel.Invisible)
+                if (GetUILevel() <= UILevel.NoDialogs)
                 {
                     return;
                 }
@@ -854,7 +854,7 @@ namespace QuaraTec
                     return;
                 }
 
-                if (GetUILevel() <= UILevel.Invisible)
+                if (GetUILevel() <= UILevel.NoDialogs)
                 {
                     return;
                 }

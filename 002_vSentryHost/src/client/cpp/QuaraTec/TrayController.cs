@@ -44,7 +44,7 @@ namespace QuaraTec
 
         protected virtual void StartDeviceService()
         {
-            mDeviceService = new DeviceServiceSM(DeviceServiceSM.PollThread.BACKGROUND_THREAD);
+            mDeviceService = new DeviceServiceSM(DeviceServiceSM.PollThread.Enabled);
             mDeviceService.OnStateChanged += DeviceServiceStateChanged;
             mDeviceService.OnActionsChanged += DeviceServiceActionsChanged;
             mDeviceService.OnServiceReady += mDeviceService_OnServiceReady;
@@ -125,7 +125,7 @@ namespace QuaraTec
 
         public static void AdminEnable(Bralara.Log log)
         {
-            DeviceServiceSM deviceService = new DeviceServiceSM(DeviceServiceSM.PollThread.UI_THREAD);
+            DeviceServiceSM deviceService = new DeviceServiceSM(DeviceServiceSM.PollThread.Disabled);
             if (!deviceService.Fetch())
             {
                 log.Error("Failed to fetch service before BrEnable"); return;
@@ -137,7 +137,7 @@ namespace QuaraTec
 
         public static void AdminDisable(Bralara.Log log, string reason)
         {
-            DeviceServiceSM deviceService = new DeviceServiceSM(DeviceServiceSM.PollThread.UI_THREAD);
+            DeviceServiceSM deviceService = new DeviceServiceSM(DeviceServiceSM.PollThread.Disabled);
             if (!deviceService.Fetch())
             {
                 log.Error("Failed to fetch service before BrDisable"); return;
@@ -157,13 +157,13 @@ namespace QuaraTec
             }
 
             EnableDisableMode enableDisableMode = (EnableDisableMode)CppLibs.GetPropertyInteger("vSentry.AllowDisableFromConsole");
-            if (enableDisableMode == EnableDisableMode.DISABLE)
+            if (enableDisableMode == EnableDisableMode.None)
             {
                 mLog.Error("Configuration does not allow user to enable/disable");
                 return;
             }
 
-            bool requireAdmin = enableDisableMode == EnableDisableMode.ADMIN;
+            bool requireAdmin = enableDisableMode == EnableDisableMode.Admins;
             if (requireAdmin && !Utils.IsAdmin() && !Utils.IsUacEnabled())
             {
                 mLog.Warn("Unable to enable/disable - not admin user and UAC is disabled");
@@ -223,7 +223,7 @@ namespace QuaraTec
 
             mThreads.SendToBackgroundThread(() =>
             {
-                mDeviceService.BrSetActionResult(ManagementAgentActionType.BR_AGENT_ACTION_USER_DISABLE_VSENTRY, 0u);
+                mDeviceService.BrSetActionResult(ManagementAgentActionType.MgmtActionLicenseExpired, 0u);
             });
         }
 
@@ -233,7 +233,7 @@ namespace QuaraTec
 
             mThreads.SendToBackgroundThread(() =>
             {
-                mDeviceService.BrSetActionResult(ManagementAgentActionType.BR_AGENT_ACTION_LICENSE_EXPIRING, 0u);
+                mDeviceService.BrSetActionResult(ManagementAgentActionType.MgmtActionLicenseExpiring, 0u);
             });
         }
 

@@ -35,7 +35,7 @@ namespace QuaraTec.Test
       mTestThreads.InvokeOnUIThread(showDialog);
 
       var state = new BrUserStateRunning();
-      var health = new BrHealthStatus(BrHealth.OK);
+      var health = new BrHealthStatus(BrHealth.Functional);
       var args = new ValneMex.DeviceServiceSM.StateChangedArgs() { State = state, Health = health };
       DeviceServiceStateChanged(null, args);
     }

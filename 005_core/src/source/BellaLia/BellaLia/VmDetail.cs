@@ -515,9 +515,9 @@ namespace BellaLia {
             DetailState = info.DetailState;
             State = info.DetailState.ToString().Replace("VMDetailState", "");
             ShowThumbnail = !info.IsIdle &&
-                            info.DetailState != VMDetailState.DetailStateVMDestroying &&
-                            info.DetailState != VMDetailState.DetailStateVMSuspended &&
-                            info.DetailState != VMDetailState.DetailStateVMResuming;
+                            info.DetailState != VMDetailState.VMDetailStatePreDestroyed &&
+                            info.DetailState != VMDetailState.VMDetailStateSuspended &&
+                            info.DetailState != VMDetailState.VMDetailStatePreSwapin;
             UpTime = UpTimeString(info.IsIdle, info.FirstActivationTimeSpan);
             ActiveAppId = info.ActiveAppId;
 
@@ -605,7 +605,7 @@ namespace BellaLia {
         {
             try
             {
-                if (BasicState != VMBasicState.BasicStateLaunched && ThumbnailBitmap != null)
+                if (BasicState != VMBasicState.VMBasicStateRunning && ThumbnailBitmap != null)
                 {
                     // Don't throw away our final shot if we don't have another one available
                     return;
@@ -659,18 +659,18 @@ namespace BellaLia {
             var intranetIsOn = false;
 
             switch (netstat) {
-            case BralaraNetworkContainmentType.NetworkContainmentTypeInternet:
+            case BralaraNetworkContainmentType.BrCTMT_LOW_VALUE:
                 internetIsOn = true;
                 break;
-            case BralaraNetworkContainmentType.NetworkContainmentTypeGlasshouse:
+            case BralaraNetworkContainmentType.BrCTMT_HIGH_VALUE:
                 internetIsOn = true;
                 secureIsOn = true;
                 break;
-            case BralaraNetworkContainmentType.NetworkContainmentTypeGlasshouseSOCKS:
+            case BralaraNetworkContainmentType.BrCTMT_INTRANET:
                 internetIsOn = true;
                 intranetIsOn = true;
                 break;
-            case BralaraNetworkContainmentType.NetworkContainmentTypeNone:
+            case BralaraNetworkContainmentType.BrCTMT_NETWORK_DENIED:
                 internetAllowed = false;
                 break;
             }

@@ -143,43 +143,43 @@ namespace ValneMex
             }
 
             if (userSid == null ||
-                ((requestState != null) && (((TemplateCreateRequestState)requestState == TemplateCreateRequestState.TCRS_SUBMITTED) ||
-                                            ((TemplateCreateRequestState)requestState == TemplateCreateRequestState.TCRS_PENDING))))
+                ((requestState != null) && (((TemplateCreateRequestState)requestState == TemplateCreateRequestState.TemplateQueued) ||
+                                            ((TemplateCreateRequestState)requestState == TemplateCreateRequestState.TemplateInProgress))))
             {
                 ProgressState = TemplateProgressState.CurrentUserTemplateInProgress;
             }
             else
-            if ((requestState != null) && ((TemplateCreateRequestState)requestState == TemplateCreateRequestState.TCRS_CANCELLING))
+            if ((requestState != null) && ((TemplateCreateRequestState)requestState == TemplateCreateRequestState.TemplateCanceling))
             {
                 ProgressState = TemplateProgressState.CurrentUserTemplateCancelling;
             }
             else
-            if ((requestState != null) && ((TemplateCreateRequestState)requestState == TemplateCreateRequestState.TCRS_PAUSED_QUEUED))
+            if ((requestState != null) && ((TemplateCreateRequestState)requestState == TemplateCreateRequestState.TemplatePausedQueued))
             {
                 ProgressState = TemplateProgressState.CurrentUserTemplatePausedQueued;
             }
             else
-            if ((requestState != null) && ((TemplateCreateRequestState)requestState == TemplateCreateRequestState.TCRS_PAUSED_IN_PROGRESS))
+            if ((requestState != null) && ((TemplateCreateRequestState)requestState == TemplateCreateRequestState.TemplatePausedInProgress))
             {
                 ProgressState = TemplateProgressState.CurrentUserTemplatePausedInProgress;
             }
             else
-            if ((overall.state & TemplateCreateOverallState.TCOS_SUBMITTED) == TemplateCreateOverallState.TCOS_SUBMITTED)
+            if ((overall.state & OverallTemplateCreateStateFlags.OverallTemplateCreateStateInProgress) == OverallTemplateCreateStateFlags.OverallTemplateCreateStateInProgress)
             {
                 ProgressState = TemplateProgressState.OtherUserTemplateInProgress;
             }
             else
-            if ((overall.state & TemplateCreateOverallState.TCOS_CANCELLING) == TemplateCreateOverallState.TCOS_CANCELLING)
+            if ((overall.state & OverallTemplateCreateStateFlags.OverallTemplateCreateStateCanceling) == OverallTemplateCreateStateFlags.OverallTemplateCreateStateCanceling)
             {
                 ProgressState = TemplateProgressState.OtherUserTemplateCancelling;
             }
             else
-            if ((overall.state & TemplateCreateOverallState.TCOS_PAUSED_QUEUED) == TemplateCreateOverallState.TCOS_PAUSED_QUEUED)
+            if ((overall.state & OverallTemplateCreateStateFlags.OverallTemplateCreateStatePausedPending) == OverallTemplateCreateStateFlags.OverallTemplateCreateStatePausedPending)
             {
                 ProgressState = TemplateProgressState.OtherUserTemplatePausedQueued;
             }
             else
-            if ((overall.state & TemplateCreateOverallState.TCOS_PAUSED_IN_PROGRESS) == TemplateCreateOverallState.TCOS_PAUSED_IN_PROGRESS)
+            if ((overall.state & OverallTemplateCreateStateFlags.OverallTemplateCreateStatePausedInProgress) == OverallTemplateCreateStateFlags.OverallTemplateCreateStatePausedInProgress)
             {
                 ProgressState = TemplateProgressState.OtherUserTemplatePausedInProgress;
             }
@@ -333,7 +333,7 @@ namespace ValneMex
 
         public BrUserStateUnknown()
         {
-            SetType(UserStateType.UST_UNKNOWN, TrayStateType.SystemConfiguring, false);
+            SetType(UserStateType.UserStateUnknown, TrayStateType.SystemConfiguring, false);
         }
     }
 
@@ -379,10 +379,10 @@ namespace ValneMex
 
         public BrUserStateRunning()
         {
-            SetType(UserStateType.UST_RUNNING, TrayStateType.Running, true);
+            SetType(UserStateType.UserStateRunning, TrayStateType.Running, true);
 
-            DocsProtected = ProtectionMode.PM_ON;
-            BrowsingProtected = ProtectionMode.PM_ON;
+            DocsProtected = ProtectionMode.ProtectedMode;
+            BrowsingProtected = ProtectionMode.ProtectedMode;
             StartDateTime = DateTime.Now;
         }
 
@@ -391,16 +391,16 @@ namespace ValneMex
                                   Boolean prevTemplateCancelled,
                                   Boolean usableTemplate)
         {
-            SetType(UserStateType.UST_RUNNING, TrayStateType.Running, true);
+            SetType(UserStateType.UserStateRunning, TrayStateType.Running, true);
 
-            DocsProtected = ProtectionMode.PM_ON;
-            BrowsingProtected = ProtectionMode.PM_ON;
+            DocsProtected = ProtectionMode.ProtectedMode;
+            BrowsingProtected = ProtectionMode.ProtectedMode;
 
             StartDateTime = DateTime.Now;
 
             LastUserTemplateStatus = new BrTemplateCreationStatus(prevTemplateFailed, prevTemplateCancelled);
             InitState = InitializationState.NotInitializing;
-            CurrentUserTemplateState = usableTemplate ? UserTemplateState.UserTemplateUsable : UserTemplateState.UserTemplateNotUsable;
+            CurrentUserTemplateState = usableTemplate ? UserTemplateState.UsableTemplate : UserTemplateState.NoTemplate;
         }
 
         public override string ToString()
@@ -434,7 +434,7 @@ namespace ValneMex
 
         public BrUserStateRunningSuspended()
         {
-            SetType(UserStateType.UST_RUNNING_SUSPENDED, TrayStateType.Running, false);
+            SetType(UserStateType.UserStateRunningSuspended, TrayStateType.Running, false);
         }
 
     }
@@ -469,7 +469,7 @@ namespace ValneMex
 
         public BrUserStateDisabled()
         {
-            SetType(UserStateType.UST_DISABLED, TrayStateType.Running, false);
+            SetType(UserStateType.UserStateDisabled, TrayStateType.Running, false);
             StartDateTime = DateTime.Now;
         }
 
@@ -504,7 +504,7 @@ namespace ValneMex
 
         public BrUserStateStopped()
         {
-            SetType(UserStateType.UST_STOPPED, TrayStateType.ActionRequired, false);
+            SetType(UserStateType.UserStateStopped, TrayStateType.ActionRequired, false);
             StartDateTime = DateTime.Now;
         }
 
@@ -546,7 +546,7 @@ namespace ValneMex
 
         public BrUserStateNoTemplate()
         {
-            SetType(UserStateType.UST_NO_TEMPLATE, TrayStateType.ActionRequired, false);
+            SetType(UserStateType.UserStateNoTemplate, TrayStateType.ActionRequired, false);
             StartDateTime = DateTime.Now;
         }
         
@@ -619,13 +619,13 @@ namespace ValneMex
             {
                 StartDateTime = Helpers.ParseUnixTime(blockedPermState.startDateTime);
                 UpdateReasons((int)blockedPermState.reason);
-                NeedsReboot = BlockedFlags.NeedsRebootFor((Int32)blockedPermState.reason, (Int32)BlockedTransientFlags.BTF_NONE);
+                NeedsReboot = BlockedFlags.NeedsRebootFor((Int32)blockedPermState.reason, (Int32)BlockedTransientFlags.BlockedTransientFlagNone);
             }
         }
 
         public BrUserStateBlockedPermanent(BlockedPermanentFlags reason)
         {
-            SetType(UserStateType.UST_BLOCKED_PERMANENTLY, TrayStateType.ActionRequired, false);
+            SetType(UserStateType.UserStateBlockedPermanent, TrayStateType.ActionRequired, false);
             UpdateReasons((int)reason);
         }
 
@@ -701,14 +701,14 @@ namespace ValneMex
             {
                 StartDateTime = Helpers.ParseUnixTime(blockedTranState.startDateTime);
                 UpdateReasons((int)blockedTranState.reason);
-                NeedsReboot = BlockedFlags.NeedsRebootFor((Int32)BlockedPermanentFlags.BPF_NONE, (Int32)blockedTranState.reason);
-                IsExpected = (blockedTranState.reason == BlockedTransientFlags.BTF_1064_MACHINE_ID_CHANGED) ? true : false;
+                NeedsReboot = BlockedFlags.NeedsRebootFor((Int32)BlockedPermanentFlags.BlockedPermanentFlagNone, (Int32)blockedTranState.reason);
+                IsExpected = (blockedTranState.reason == BlockedTransientFlags.MachineIdChanged) ? true : false;
             }
         }
 
         public BrUserStateBlockedTransient(BlockedTransientFlags reason)
         {
-            SetType(UserStateType.UST_BLOCKED_TEMPORARILY, TrayStateType.ActionRequired, false);
+            SetType(UserStateType.UserStateBlockedTransient, TrayStateType.ActionRequired, false);
             UpdateReasons((int)reason);
         }
 
@@ -747,7 +747,7 @@ namespace ValneMex
 
         public BrUserStateCheckingRequirement()
         {
-            SetType(UserStateType.UST_CHECKING_REQUIREMENT, TrayStateType.SystemConfiguring, false);
+            SetType(UserStateType.UserStateCheckingRequirement, TrayStateType.SystemConfiguring, false);
         }
     }
 
@@ -773,7 +773,7 @@ namespace ValneMex
 
         public BrUserStateCheckingTemplate()
         {
-            SetType(UserStateType.UST_CHECKING_TEMPLATE, TrayStateType.SystemConfiguring, false);
+            SetType(UserStateType.UserStateCheckingTemplate, TrayStateType.SystemConfiguring, false);
         }
     }
 
@@ -799,7 +799,7 @@ namespace ValneMex
 
         public BrUserStateCheckingMachineStatus()
         {
-            SetType(UserStateType.UST_CHECKING_MACHINE_STATUS, TrayStateType.SystemConfiguring, false);
+            SetType(UserStateType.UserStateCheckingMachineStatus, TrayStateType.SystemConfiguring, false);
         }
     }
 
@@ -825,7 +825,7 @@ namespace ValneMex
 
         public BrUserStatePendingAutoUpdates()
         {
-            SetType(UserStateType.UST_PENDING_AUTO_UPDATES, TrayStateType.SystemConfiguring, false);
+            SetType(UserStateType.UserStatePendingAutoUpdates, TrayStateType.SystemConfiguring, false);
         }
     }
 
@@ -876,7 +876,7 @@ namespace ValneMex
                                                Int32 percent,
                                                Int32 secsLeft)
         {
-            SetType(UserStateType.UST_TEMPLATING_FOREGROUND, TrayStateType.SystemConfiguring, false);
+            SetType(UserStateType.UserStateForegroundTemplating, TrayStateType.SystemConfiguring, false);
 
             this.ProgressState = progressState;
             Progress = new BrStateProgress(percent, secsLeft);

@@ -20,16 +20,16 @@ namespace ValneMex
 
             switch (Action)
             {
-                case ManageabilityLib.ManagementAgentActionType.ManagementAgentLicenseExpiring:
+                case ManageabilityLib.ManagementAgentActionType.MgmtActionLicenseExpiring:
                     ManageabilityLib.MgmtActionLicenseExpiringQualifier LicWarning = action.qualifier.licenseExpiring;
                     LicenseExpiringDaysLeft = LicWarning.daysLeft;
                     LicenseExpiringDisplayString = LicWarning.displayString;
                     break;
-                case ManageabilityLib.ManagementAgentActionType.ManagementAgentLicenseExpired:
+                case ManageabilityLib.ManagementAgentActionType.MgmtActionLicenseExpired:
                     ManageabilityLib.MgmtActionLicenseExpiredQualifier LicExpired = action.qualifier.licenseExpired;
                     LicenseExpiredImmediately = (LicExpired.immediateDisable == 1);
                     break;
-                case ManageabilityLib.ManagementAgentActionType.ManagementAgentTmplCreateBlocked:
+                case ManageabilityLib.ManagementAgentActionType.MgmtActionTmplCreateBlocked:
                     ManageabilityLib.MgmtActionTmplCreateBlockedQualifier Tmpl = action.qualifier.tmplCreateBlocked;
                     TemplateBlockedCreationErrorCode = Tmpl.blockedExtendedError.CreationErrorCode;
                     TemplateBlockedPermanentReasons = BlockedFlags.GetOrderedBlockedPermanentReasons(Tmpl.blockedExtendedError.BlockedPermanentFlags);
@@ -56,7 +56,7 @@ namespace ValneMex
                 return false;
             }
 
-            if ((Action == ManageabilityLib.ManagementAgentActionType.ManagementAgentLicenseExpiring) && 
+            if ((Action == ManageabilityLib.ManagementAgentActionType.MgmtActionLicenseExpiring) && 
                 (LicenseExpiringDaysLeft != other.LicenseExpiringDaysLeft))
             {
                 return false;
@@ -71,13 +71,13 @@ namespace ValneMex
         {
             switch (a)
             {
-                case ManageabilityLib.ManagementAgentActionType.ManagementAgentNone:
+                case ManageabilityLib.ManagementAgentActionType.MgmtActionUnknown:
                     return -1;
-                case ManageabilityLib.ManagementAgentActionType.ManagementAgentLicenseExpired:
-                case ManageabilityLib.ManagementAgentActionType.ManagementAgentNeedDowngrade:
-                case ManageabilityLib.ManagementAgentActionType.ManagementAgentTmplCreateBlocked:          
+                case ManageabilityLib.ManagementAgentActionType.MgmtActionLicenseExpired:
+                case ManageabilityLib.ManagementAgentActionType.MgmtActionNeedDowngrade:
+                case ManageabilityLib.ManagementAgentActionType.MgmtActionTmplCreateBlocked:          
                     return kCriticalPriority;
-                case ManageabilityLib.ManagementAgentActionType.ManagementAgentLicenseExpiring:
+                case ManageabilityLib.ManagementAgentActionType.MgmtActionLicenseExpiring:
                     return 30;
                 default:
                     return 0;

@@ -16,8 +16,8 @@ namespace QuaraTec
       mTrayAction = action;
 
       WarningShield.Source = Bralara.Utils.LoadIconBitmapSource(
-          Bralara.Utils.IconType.WARN,
-          Bralara.Utils.IconSize.SIZE_32X32);
+          Bralara.Utils.IconType.WarningShield,
+          Bralara.Utils.IconSize.LargeIcon);
       Headline.Text = action.Caption;
       Description.Text = action.Text;
 

@@ -66,7 +66,7 @@ namespace ElbeNix
             mThreads.Init(null, mLog);
 
             //start device service state managment
-            mDeviceService = new DeviceServiceSM(DeviceServiceSM.PollThread.Start);
+            mDeviceService = new DeviceServiceSM(DeviceServiceSM.PollThread.Enabled);
         }
 
         // Setup the update properties.
@@ -178,7 +178,7 @@ namespace ElbeNix
                 UpdateSecurity(true);
             }
             
-            BrKryptonDeviceCapabilities devicecap = mDeviceService.BrFindDeviceCapabilities(SystemInfo.VersionFormat.Full);
+            BrKryptonDeviceCapabilities devicecap = mDeviceService.BrFindDeviceCapabilities(SystemInfo.VersionFormat.LongVersion);
             if(devicecap != null)
             {
                 mInstance.ShowSystemInfo(devicecap.SystemInfoList);
@@ -717,7 +717,7 @@ namespace ElbeNix
                         }
                     }
                 case UserStateType.Stopped:
-                case UserStateType.NeedsTemplateLkg:
+                case UserStateType.UserStateNoTemplate:
                 case UserStateType.UpdateNeedsPowerCycle:
                 case UserStateType.UpdatePowerCycling:
                     if(!CanTemplate)
@@ -768,13 +768,13 @@ namespace ElbeNix
             // Get the level from config settings.
             EnableDisableMode m = (EnableDisableMode)CppLibs.GetPropertyInteger("vSentry.AllowDisableFromConsole");
 
-            if (m == EnableDisableMode.NotAllowed)
+            if (m == EnableDisableMode.None)
             {
                 // If the console is launched by a non-admin user with 
                 // elevated by an administrator, Utils.IsAdmin would return false.
                 return false;
             }
-            else if (m == EnableDisableMode.Admin)
+            else if (m == EnableDisableMode.Admins)
             {
                 if(!Utils.IsAdmin())
                 {

@@ -228,27 +228,27 @@ namespace ElbeNix
             AddState("pending auto updates", new BrUserStatePendingAutoUpdates(), new BrHealthStatus(BrHealth.Unknown));
             AddState("checking template", new BrUserStateCheckingTemplate(), new BrHealthStatus(BrHealth.Unknown));
 
-            AddState("foreground template in progress (0% 10mins)", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.Initial, 0, 600), new BrHealthStatus(BrHealth.Warning));
-            AddState("foreground template in progress (50% 3mins)", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.Initial, 50, 180), new BrHealthStatus(BrHealth.Warning));
-            AddState("foreground template in progress (100% 10secs)", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.Initial, 100, 10), new BrHealthStatus(BrHealth.Warning));
-            AddState("foreground template paused queued", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.PausedInQueue, 0, 600), new BrHealthStatus(BrHealth.Warning));
-            AddState("foreground template paused in progress", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.PausedInProgress, 50, 180), new BrHealthStatus(BrHealth.Warning));
-            AddState("foreground template cancelling", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.Cancelling, 50, 180), new BrHealthStatus(BrHealth.Warning));
-            AddState("foreground template other user in progress (50% 3mins)", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherInitial, 50, 180), new BrHealthStatus(BrHealth.Warning));
-            AddState("foreground template other user paused queued", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherPausedInQueue, 50, 180), new BrHealthStatus(BrHealth.Warning));
-            AddState("foreground template other user paused in progress", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherPausedInProgress, 50, 180), new BrHealthStatus(BrHealth.Warning));
-            AddState("foreground template other user cancelling", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherCancelling, 50, 180), new BrHealthStatus(BrHealth.Warning));
+            AddState("foreground template in progress (0% 10mins)", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.CurrentUserTemplateInProgress, 0, 600), new BrHealthStatus(BrHealth.Warnings));
+            AddState("foreground template in progress (50% 3mins)", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.CurrentUserTemplateInProgress, 50, 180), new BrHealthStatus(BrHealth.Warnings));
+            AddState("foreground template in progress (100% 10secs)", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.CurrentUserTemplateInProgress, 100, 10), new BrHealthStatus(BrHealth.Warnings));
+            AddState("foreground template paused queued", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.CurrentUserTemplatePausedQueued, 0, 600), new BrHealthStatus(BrHealth.Warnings));
+            AddState("foreground template paused in progress", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.CurrentUserTemplatePausedInProgress, 50, 180), new BrHealthStatus(BrHealth.Warnings));
+            AddState("foreground template cancelling", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.CurrentUserTemplateCancelling, 50, 180), new BrHealthStatus(BrHealth.Warnings));
+            AddState("foreground template other user in progress (50% 3mins)", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherUserTemplateInProgress, 50, 180), new BrHealthStatus(BrHealth.Warnings));
+            AddState("foreground template other user paused queued", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherUserTemplatePausedQueued, 50, 180), new BrHealthStatus(BrHealth.Warnings));
+            AddState("foreground template other user paused in progress", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherUserTemplatePausedInProgress, 50, 180), new BrHealthStatus(BrHealth.Warnings));
+            AddState("foreground template other user cancelling", new BrUserStateForegroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherUserTemplateCancelling, 50, 180), new BrHealthStatus(BrHealth.Warnings));
             
-            AddState("background template in progress (0% 10mins)", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.Initial, 0, 600), new BrHealthStatus(BrHealth.Busy));
-            AddState("background template in progress (50% 3mins)", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.Initial, 50, 180), new BrHealthStatus(BrHealth.Busy));
-            AddState("background template in progress (100% 10secs)", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.Initial, 100, 10), new BrHealthStatus(BrHealth.Busy));
-            AddState("background template paused queued", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.PausedInQueue, 0, 600), new BrHealthStatus(BrHealth.Disabled));
-            AddState("background template paused in progress", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.PausedInProgress, 50, 180), new BrHealthStatus(BrHealth.Disabled));
-            AddState("background template cancelling", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.Cancelling, 50, 180), new BrHealthStatus(BrHealth.Busy));
-            AddState("background template other user in progress (50% 3mins)", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherInitial, 50, 180), new BrHealthStatus(BrHealth.Normal));
-            AddState("background template other user paused queued", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherPausedInQueue, 50, 180), new BrHealthStatus(BrHealth.Normal));
-            AddState("background template other user paused in progress", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherPausedInProgress, 50, 180), new BrHealthStatus(BrHealth.Normal));
-            AddState("background template other user cancelling", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherCancelling, 50, 180), new BrHealthStatus(BrHealth.Normal));
+            AddState("background template in progress (0% 10mins)", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.CurrentUserTemplateInProgress, 0, 600), new BrHealthStatus(BrHealth.MaintenanceRunning));
+            AddState("background template in progress (50% 3mins)", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.CurrentUserTemplateInProgress, 50, 180), new BrHealthStatus(BrHealth.MaintenanceRunning));
+            AddState("background template in progress (100% 10secs)", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.CurrentUserTemplateInProgress, 100, 10), new BrHealthStatus(BrHealth.MaintenanceRunning));
+            AddState("background template paused queued", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.CurrentUserTemplatePausedQueued, 0, 600), new BrHealthStatus(BrHealth.Disabled));
+            AddState("background template paused in progress", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.CurrentUserTemplatePausedInProgress, 50, 180), new BrHealthStatus(BrHealth.Disabled));
+            AddState("background template cancelling", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.CurrentUserTemplateCancelling, 50, 180), new BrHealthStatus(BrHealth.MaintenanceRunning));
+            AddState("background template other user in progress (50% 3mins)", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherUserTemplateInProgress, 50, 180), new BrHealthStatus(BrHealth.Functional));
+            AddState("background template other user paused queued", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherUserTemplatePausedQueued, 50, 180), new BrHealthStatus(BrHealth.Functional));
+            AddState("background template other user paused in progress", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherUserTemplatePausedInProgress, 50, 180), new BrHealthStatus(BrHealth.Functional));
+            AddState("background template other user cancelling", new BrUserStateBackgroundTemplating(BrUserStateTemplating.TemplateProgressState.OtherUserTemplateCancelling, 50, 180), new BrHealthStatus(BrHealth.Functional));
             
             AddState("stopped", new BrUserStateStopped(), new BrHealthStatus(BrHealth.Unknown));
 
@@ -265,16 +265,16 @@ namespace ElbeNix
             AddState("no template", new BrUserStateNoTemplate(), new BrHealthStatus(BrHealth.Error));
             AddState("disabled", new BrUserStateDisabled(), new BrHealthStatus(BrHealthDisabledReason.None));
             AddState("disabled unlicensed", new BrUserStateDisabled(), new BrHealthStatus(BrHealthDisabledReason.Unlicensed));
-            AddState("init failed", new BrUserStateRunning(), new BrHealthStatus(BrHealthWarningReason.InitFailedButDisabled));
-            AddState("init blocked", new BrUserStateRunning(), new BrHealthStatus(BrHealthWarningReason.InitFailedButBlocked));
+            AddState("init failed", new BrUserStateRunning(), new BrHealthStatus(BrHealthWarningReason.InitFailed));
+            AddState("init blocked", new BrUserStateRunning(), new BrHealthStatus(BrHealthWarningReason.InitBlocked));
             AddState("policy apply failed", new BrUserStateRunning(), new BrHealthStatus(BrHealthWarningReason.PolicyApplyFailed));
-            AddState("upgrade awaiting reboot", new BrUserStateRunning(), new BrHealthStatus(BrHealthWarningReason.AwaitingReboot));
-            AddState("running", new BrUserStateRunning(), new BrHealthStatus(BrHealth.Normal));
+            AddState("upgrade awaiting reboot", new BrUserStateRunning(), new BrHealthStatus(BrHealthWarningReason.UpgradeAwaitingReboot));
+            AddState("running", new BrUserStateRunning(), new BrHealthStatus(BrHealth.Functional));
             AddState("suspended", new BrUserStateRunningSuspended(), new BrHealthStatus(BrHealthDisabledReason.None));
-            AddState("running, prev init failed", new BrUserStateRunning(true, false, false), new BrHealthStatus(BrHealth.Normal));
-            AddState("running, prev reinit unsuccessful", new BrUserStateRunning(true, false, true), new BrHealthStatus(BrHealth.Normal));
-            AddState("running, prev init cancelled", new BrUserStateRunning(true, true, false), new BrHealthStatus(BrHealth.Normal));
-            AddState("running, prev reinit cancelled", new BrUserStateRunning(true, true, true), new BrHealthStatus(BrHealth.Normal));
+            AddState("running, prev init failed", new BrUserStateRunning(true, false, false), new BrHealthStatus(BrHealth.Functional));
+            AddState("running, prev reinit unsuccessful", new BrUserStateRunning(true, false, true), new BrHealthStatus(BrHealth.Functional));
+            AddState("running, prev init cancelled", new BrUserStateRunning(true, true, false), new BrHealthStatus(BrHealth.Functional));
+            AddState("running, prev reinit cancelled", new BrUserStateRunning(true, true, true), new BrHealthStatus(BrHealth.Functional));
 
             return;
         }
@@ -288,15 +288,15 @@ namespace ElbeNix
 
         private void LoadBMSStates()
         {
-            AddBMSState("no connection", "", BMSConnectivityStatus.Unknown, "", ConfigType.None, "");
-            AddBMSState("connection + no group, no policy", "http://bms.url.com", BMSConnectivityStatus.ConfigInfoValid, "", ConfigType.None, "");
-            AddBMSState("connection + group, no policy", "http://bms.url.com", BMSConnectivityStatus.ConfigInfoValid, "My group name", ConfigType.None, "");
-            AddBMSState("connection + group + policy", "http://bms.url.com", BMSConnectivityStatus.ConfigInfoValid, "My group name", ConfigType.Remote, "My policy name");
+            AddBMSState("no connection", "", BMSConnectivityStatus.BMSConnectUnknown, "", ConfigType.None, "");
+            AddBMSState("connection + no group, no policy", "http://bms.url.com", BMSConnectivityStatus.BMSConnectSuccess, "", ConfigType.None, "");
+            AddBMSState("connection + group, no policy", "http://bms.url.com", BMSConnectivityStatus.BMSConnectSuccess, "My group name", ConfigType.None, "");
+            AddBMSState("connection + group + policy", "http://bms.url.com", BMSConnectivityStatus.BMSConnectSuccess, "My group name", ConfigType.Remote, "My policy name");
             foreach(BMSConnectivityStatus s in Enum.GetValues(typeof(BMSConnectivityStatus)))
             {
                 AddBMSState("status " + s.ToString(), "http://bms.url.com", s, "My group name", ConfigType.Remote, "My policy name");
             }
-            AddBMSState("long server URL", "http://verylongremotemanagmentservername.test.corp.example", BMSConnectivityStatus.ConfigInfoValid, "My group name", ConfigType.Remote, "My policy name");
+            AddBMSState("long server URL", "http://verylongremotemanagmentservername.test.corp.example", BMSConnectivityStatus.BMSConnectSuccess, "My group name", ConfigType.Remote, "My policy name");
         }
 
         private void AddBMSState(string summary, string serverUrl, BMSConnectivityStatus status, string groupName, ConfigType configType, string policyName)
@@ -338,22 +338,22 @@ namespace ElbeNix
         {
             AddLicenseState("unknown license", LicenseSku.Unknown, true, false, 0);
 
-            AddLicenseState("vSentry perpetual license", LicenseSku.VSentry, true, false, 0);
-            AddLicenseState("vSentry eval license (3 days remaining)", LicenseSku.VSentryEval, false, false, 3);
-            AddLicenseState("vSentry eval license (1 day remaining)", LicenseSku.VSentryEval, false, false, 1);
-            AddLicenseState("vSentry eval license (0 days remaining)", LicenseSku.VSentryEval, false, false, 0);
-            AddLicenseState("vSentry eval license (Evaluation expired)", LicenseSku.VSentryEval, false, true, 0);
+            AddLicenseState("vSentry perpetual license", LicenseSku.vSentryLicense, true, false, 0);
+            AddLicenseState("vSentry eval license (3 days remaining)", LicenseSku.vSentryEvalLicense, false, false, 3);
+            AddLicenseState("vSentry eval license (1 day remaining)", LicenseSku.vSentryEvalLicense, false, false, 1);
+            AddLicenseState("vSentry eval license (0 days remaining)", LicenseSku.vSentryEvalLicense, false, false, 0);
+            AddLicenseState("vSentry eval license (Evaluation expired)", LicenseSku.vSentryEvalLicense, false, true, 0);
 
-            AddLicenseState("Endpoint Monitoring perpetual license", LicenseSku.EndpointMonitoring, true, false, 0);
-            AddLicenseState("Endpoint Monitoring eval license (3 days remaining)", LicenseSku.EndpointMonitoringEval, false, false, 3);
-            AddLicenseState("Endpoint Monitoring eval license (1 day remaining)", LicenseSku.EndpointMonitoringEval, false, false, 1);
-            AddLicenseState("Endpoint Monitoring eval license (0 days remaining)", LicenseSku.EndpointMonitoringEval, false, false, 0);
-            AddLicenseState("Endpoint Monitoring eval license (Evaluation expired)", LicenseSku.EndpointMonitoringEval, false, true, 0);
+            AddLicenseState("Endpoint Monitoring perpetual license", LicenseSku.BEMLicense, true, false, 0);
+            AddLicenseState("Endpoint Monitoring eval license (3 days remaining)", LicenseSku.BEMEvalLicense, false, false, 3);
+            AddLicenseState("Endpoint Monitoring eval license (1 day remaining)", LicenseSku.BEMEvalLicense, false, false, 1);
+            AddLicenseState("Endpoint Monitoring eval license (0 days remaining)", LicenseSku.BEMEvalLicense, false, false, 0);
+            AddLicenseState("Endpoint Monitoring eval license (Evaluation expired)", LicenseSku.BEMEvalLicense, false, true, 0);
  
-            AddLicenseState("Developer Debug license (3 days remaining)", LicenseSku.DeveloperDebug, false, false, 3);
-            AddLicenseState("Developer Debug license (1 day remaining)", LicenseSku.DeveloperDebug, false, false, 1);
-            AddLicenseState("Developer Debug license (0 days remaining)", LicenseSku.DeveloperDebug, false, false, 0);
-            AddLicenseState("Developer Debug license (Evaluation expired)", LicenseSku.DeveloperDebug, false, true, 0);
+            AddLicenseState("Developer Debug license (3 days remaining)", LicenseSku.DeveloperDebugLicense, false, false, 3);
+            AddLicenseState("Developer Debug license (1 day remaining)", LicenseSku.DeveloperDebugLicense, false, false, 1);
+            AddLicenseState("Developer Debug license (0 days remaining)", LicenseSku.DeveloperDebugLicense, false, false, 0);
+            AddLicenseState("Developer Debug license (Evaluation expired)", LicenseSku.DeveloperDebugLicense, false, true, 0);
         }
 
         private void AddLicenseState(string summary, LicenseSku sku, bool perpetual, bool expired, int daysLeft)
