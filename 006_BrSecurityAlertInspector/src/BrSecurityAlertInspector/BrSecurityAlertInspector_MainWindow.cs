@@ -829,16 +829,16 @@ namespace BrSecurityAlertInspector
 
                             string md5 = "";
                             string[] md5Tokens = eventCurrent.Md5.Split(' ');
-                            if (md5Tokens.Length > 2)
+                            if (md5Tokens.Length > 1)
                             {
-                                md5 = md5Tokens[2];
+                                md5 = md5Tokens[1];
                             }
 
                             string sha1 = "";
                             string[] sha1Tokens = eventCurrent.Sha1.Split(' ');
-                            if (sha1Tokens.Length > 2)
+                            if (sha1Tokens.Length > 1)
                             {
-                                sha1 = sha1Tokens[2];
+                                sha1 = sha1Tokens[1];
                             }
 
                             s.WriteLine(path + ";" + filesize + ";" + md5 + ";" + sha1);
