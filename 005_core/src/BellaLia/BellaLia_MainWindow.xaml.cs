@@ -578,7 +578,7 @@ namespace BellaLia
         {
             Log.Level logLevel = logDetails ? 
                                     Log.Level.INFO : 
-                                    Log.Level.None;
+                                    Log.Level.VERBOSE;
 
             mThreadLog.LogAt(logLevel, "Update GUI started");
 

@@ -114,7 +114,7 @@ namespace BellaLia {
             set { this.UpdateProperty(ref this.mActiveAppName, value, "ActiveAppName"); }
         }
 
-        public AppType ActiveType
+        public ManageabilityLib.AppType ActiveType
         {
             get { return mActiveType; }
             set { this.UpdateProperty(ref this.mActiveType, value, "ActiveType"); }
@@ -423,7 +423,7 @@ namespace BellaLia {
         string mShowActiveAppId;        
         long mLastActiveAppId;
         string mActiveAppName;
-        AppType mActiveType;
+        ManageabilityLib.AppType mActiveType;
         IEnumerable<AppDetail> mApps;
         IEnumerable<long>  mAppIds; 
         string mShowAppIds;
@@ -581,10 +581,10 @@ namespace BellaLia {
 
             AppIds = Apps.Select(app => app.AppId);
             ShowAppIds = string.Join(", ", AppIds.Select(id => id.ToString()).ToArray());
-            TabCount = Apps.Count(app => app.Type == AppType.AppTypeNoFocus ||
-                                         app.Type == AppType.AppTypeNormal ||
-                                         app.Type == AppType.AppTypeProxyApp ||
-                                         app.Type == AppType.AppTypeVIP);
+            TabCount = Apps.Count(app => app.Type == ManageabilityLib.AppType.AppTypeBrowserIE ||
+                                         app.Type == ManageabilityLib.AppType.AppTypeBrowserChrome ||
+                                         app.Type == ManageabilityLib.AppType.AppTypeBrowserFirefox ||
+                                         app.Type == ManageabilityLib.AppType.AppTypeBLP);
             var app = Apps.FirstOrDefault(a => a.AppId == ActiveAppId);
             if (app == null) {
                 app = Apps.FirstOrDefault();
@@ -690,20 +690,20 @@ namespace BellaLia {
 
         void Internet(bool show, bool on)
         {
-            InternetOkVisible = (show && on).BoolToVisiblity();
-            InternetNoVisible = (show && !on).BoolToVisiblity();
+            InternetOkVisible = Helpers.BoolToVisiblity(show && on);
+            InternetNoVisible = Helpers.BoolToVisiblity(show && !on);
         }
 
         void Secure(bool show, bool on)
         {
-            SecureOkVisible = (show && on).BoolToVisiblity();
-            SecureNoVisible = (show && !on).BoolToVisiblity();
+            SecureOkVisible = Helpers.BoolToVisiblity(show && on);
+            SecureNoVisible = Helpers.BoolToVisiblity(show && !on);
         }
 
         void Intranet(bool show, bool on)
         {
-            IntranetOkVisible = (show && on).BoolToVisiblity();
-            IntranetNoVisible = (show && !on).BoolToVisiblity();
+            IntranetOkVisible = Helpers.BoolToVisiblity(show && on);
+            IntranetNoVisible = Helpers.BoolToVisiblity(show && !on);
         }
 
         static string UpTimeString(bool idle, TimeSpan age)
