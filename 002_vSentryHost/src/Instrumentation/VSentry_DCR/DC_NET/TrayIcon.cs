@@ -312,7 +312,7 @@ namespace QuaraTec
                 mStatusMenuItem.Text = mLastHealthStatus.ShortDisplayString;
 
                 bool allowDisableUnlicensed = !mLastUserState.IsDisabled || !mLastHealthStatus.IsDisabledUnlicensed;
-                bool allowDisable = (mode == EnableDisableMode.AllowWithWarnings);
+                bool allowDisable = (mode == EnableDisableMode.Admins);
 
                 // Enable/Disable
                 mDisableMenuItem.Text = mLastUserState.IsDisabled ? ValneMex.Properties.Resources.EnableVSentry : ValneMex.Properties.Resources.DisableVSentry;

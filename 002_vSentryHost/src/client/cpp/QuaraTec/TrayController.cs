@@ -105,7 +105,7 @@ namespace QuaraTec
             if (currentAction != null && mCurrentAction != null &&
                 mInstance.ShowingPopup() &&
                 currentAction.Action != mCurrentAction.Action &&
-                mCurrentActions.Contains(mCurrentAction))
+                mCurrentActions.Exists(mCurrentAction.Matches))
             {
                 mLog.Info($"Higher priority action {currentAction.Action} is queued behind {mCurrentAction.Action} as it still has a dialog open");
                 return;
