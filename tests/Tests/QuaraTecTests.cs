@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using ManageabilityLib;
@@ -8,8 +11,20 @@ using Xunit;
 
 namespace Tests
 {
-    public class QuaraTecTests
+    public class QuaraTecTests : IDisposable
     {
+        private readonly string stateFile = Path.Combine(Path.GetTempPath(), "brdeviceservice-" + Guid.NewGuid().ToString("N") + ".txt");
+
+        public QuaraTecTests()
+        {
+            Environment.SetEnvironmentVariable("BRDEVICESERVICE_STATE_FILE", stateFile);
+        }
+
+        public void Dispose()
+        {
+            File.Delete(stateFile);
+        }
+
         // How QuaraTec.exe, started elevated on Windows, splits the arguments it is given
         // (the CommandLineToArgvW rules its Main receives args by).
         private static List<string> SplitWindowsArgs(string line)
@@ -53,7 +68,7 @@ namespace Tests
         {
             public bool Popup;
             public List<BrManagementAgentAction> Handled = new List<BrManagementAgentAction>();
-            public List<BrUserState> States = new List<BrUserState>();
+            public BlockingCollection<BrUserState> States = new BlockingCollection<BrUserState>();
 
             public void OnReady() { }
             public void HandleAction(BrManagementAgentAction action) { Handled.Add(action); }
@@ -85,12 +100,28 @@ namespace Tests
         [Fact]
         public void StateFromTheStateMachineReachesTheTray()
         {
+            File.WriteAllText(stateFile, "state=UserStateDisabled\n");
             var tray = new Tray();
-            var state = new BrUserStateRunning();
+            var controller = new TrayController(tray, new Bralara.Log("Tests"));
 
-            new Controller(tray).State(state);
+            controller.StartFetchingState(new Threads());
+            BrUserState state;
+            bool reported = tray.States.TryTake(out state, 20000);
+            controller.StopFetchingState();
 
-            Assert.Same(state, tray.States.Single());
+            Assert.True(reported);
+            Assert.IsType<BrUserStateDisabled>(state);
+        }
+
+        [Fact]
+        public void DisableCommandDisablesWithTheReason()
+        {
+            File.WriteAllText(stateFile, "state=UserStateRunning\n");
+
+            TrayController.AdminDisable(new Bralara.Log("Tests"), "He said 'stop'");
+
+            Assert.Contains("state=UserStateDisabled", File.ReadAllLines(stateFile));
+            Assert.Contains("disable-reason=He said 'stop'", File.ReadAllLines(stateFile));
         }
 
         [Fact]
