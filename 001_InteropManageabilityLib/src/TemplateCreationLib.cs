@@ -305,7 +305,12 @@ namespace ManageabilityLib
         UserStateBackgroundTemplating = 10,
         UserStateCheckingMachineStatus = 11,
         UserStateRunningSuspended = 12,
-        UserStatePendingAutoUpdates = 13
+        UserStatePendingAutoUpdates = 13,
+        UserStateDeviceServiceNotInstalled = 14,
+        UserStateDeviceServiceInstalledNotRunning = 15,
+        UserStateNotRegistered = 16,
+        UserStateOperatingSystemUpgraded = 17,
+        UserStateUpdatePowerCycling = 18
     }
 
     public enum VMBasicState
@@ -340,7 +345,10 @@ namespace ManageabilityLib
         VMDetailStateDeletedPaused = 14,
         VMDetailStateDeletedSuspended = 15,
         VMDetailStatePreDestroyed = 16,
-        VMDetailStateDestroyed = 17
+        VMDetailStateDestroyed = 17,
+        VMDetailStateRecoveryFailed = 18,
+        VMDetailStateStartFailed = 19,
+        VMDetailStateTerminatedFailed = 20
     }
 
     public enum VMPOOL_STATE

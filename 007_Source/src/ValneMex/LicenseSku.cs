@@ -71,5 +71,7 @@ namespace ValneMex
         /// BEM Paid License retail version (disk image OR portal image).
         /// </summary>
         BEMLicense = 13,
+
+        UnknownLicense = 14,
     }
 }
