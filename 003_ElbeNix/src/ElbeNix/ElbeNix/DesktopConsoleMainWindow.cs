@@ -101,7 +101,7 @@ namespace ElbeNix
       IsProductActivated = mController.IsProductActivated();
       mLog.Info("IsProductActivated = " + IsProductActivated);
       String version = AppVersion;
-      VersionLabel = String.Format(Properties.Resources.VersionLabel_Fmt, version);
+      VersionLabel = String.Format(Properties.Resources.VersionLabel_Fmt, version, Utils.GetHKLMValue("System\\CurrentControlSet\\services\\BrService\\CurrentVersion", "Version"));
 
       CountDocs = "0";
       CountPreviews = "0";
@@ -747,7 +747,7 @@ namespace ElbeNix
           ProtectionStatus.Content = ValneMex.Properties.Resources.ProtectionProtected;
           ProtectionBullet.Fill = ProtectionBrushProtected;
           break;
-        case ProtectionMode.kProtectObserveOnly:
+        case ProtectionMode.DetectOnlyMode:
           ProtectionStatus.Content = ValneMex.Properties.Resources.ProtectionProtected;
           ProtectionBullet.Fill = ProtectionBrushProtected;
           break;
@@ -1098,10 +1098,9 @@ namespace ElbeNix
       switch (state.DeviceState)
       {
         case UserStateType.UserStateUnknown:
-        case UserStateType.STATE_DEVICESERVICE_NOT_INSTALLED:
-        case UserStateType.STATE_DEVICESERVICE_INSTALLED_NOT_RUNNING:
-        case UserStateType.STATE_NOT_REGISTERED:
-        case UserStateType.UserStateUnknown:
+        case UserStateType.UserStateDeviceServiceNotInstalled:
+        case UserStateType.UserStateDeviceServiceInstalledNotRunning:
+        case UserStateType.UserStateNotRegistered:
           ShowDefaultState(state, health);
           break;
         case UserStateType.UserStateBlockedPermanent:
@@ -1114,8 +1113,8 @@ namespace ElbeNix
           ShowNoTemplate(state, health);
           break;
         case UserStateType.UserStateRunning:
-        case UserStateType.STATE_TEMPLATED_NOT_RUNNING:
-        case UserStateType.STATE_OPERATING_SYSTEM_UPGRADED:
+        case UserStateType.UserStateDisabled:
+        case UserStateType.UserStateOperatingSystemUpgraded:
           ShowValidTemplateState(state, health);
           break;
         case UserStateType.UserStateStopped:

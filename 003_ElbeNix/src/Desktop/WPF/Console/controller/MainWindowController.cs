@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using Bralara;
-using Bralara.Reg;
 using ValneMex;
 using ValneMex.Controls;
 using ManageabilityLib;
@@ -63,7 +62,7 @@ namespace ElbeNix
             mInstance = c;
             mLog = new Log("MainWindowController");
             mLog.Initialize();
-            mThreads.Init(null, mLog);
+            mThreads.Init((System.Windows.Threading.Dispatcher)null, mLog);
 
             //start device service state managment
             mDeviceService = new DeviceServiceSM(DeviceServiceSM.PollThread.Enabled);
@@ -349,7 +348,7 @@ namespace ElbeNix
                 string logMgr = Utils.InstallLaunchDir() + @"servers\BrLogMgr.exe";
                 string logMgrArgs = "zip " + "--output_zip=\"" + fileName + "\"";
                 log.Info("Calling " + logMgr + " with args " + logMgrArgs);
-                int iret = Utils.CallLow(logMgr, logMgrArgs);
+                int iret = Utils.CallLow(logMgr, logMgrArgs, false);
                 if (iret != 0)
                 {
                     throw new Exception("BrLogMgr failed to save error report with exit code 0x" + iret.ToString("X"));
@@ -412,7 +411,7 @@ namespace ElbeNix
                 string logMgr = Utils.InstallLaunchDir() + @"servers\BrLogMgr.exe";
                 string logMgrArgs = "rotate " + "--files_to_keep=0 " + "--dumps_to_keep=0";
                 log.Info("Calling " + logMgr + " with args " + logMgrArgs);
-                int iret = Utils.CallLow(logMgr, logMgrArgs);
+                int iret = Utils.CallLow(logMgr, logMgrArgs, false);
                 if (iret != 0)
                 {
                     throw new Exception("BrLogMgr failed to clear logs with exit code 0x" + iret.ToString("X"));
@@ -597,25 +596,25 @@ namespace ElbeNix
                 // Only pages open in VMs that have started and have not failed are counted;
                 // system VMs are not counted.
                 if (vm.FirstActivationTimeSpan == TimeSpan.Zero) continue;
-                if (vm.DetailState == VMDetailState.RecoveryFailed) continue;
-                if (vm.DetailState == VMDetailState.StartFailed) continue;
-                if (vm.DetailState == VMDetailState.TerminatedFailed) continue;
+                if (vm.DetailState == VMDetailState.VMDetailStateRecoveryFailed) continue;
+                if (vm.DetailState == VMDetailState.VMDetailStateStartFailed) continue;
+                if (vm.DetailState == VMDetailState.VMDetailStateTerminatedFailed) continue;
                 BrAppInfo v = appstats.AppInfoList.FirstOrDefault(app => app.AppId == vm.ActiveAppId);    // Prefer AppId, otherwise fall back to VM Id
                 if (v == null) v = appstats.AppInfoList.FirstOrDefault(app => app.VMId == vm.Id);
                 if (v == null) continue;
 
                 switch(v.Type)
                 {
-                case AppType.LocalViewer:
-                case AppType.LocalViewerAndOpenExternally:
-                case AppType.DMZViewerApp:
-                case AppType.ExternalUntrustedSourceViewer:
+                case AppType.AppTypeBrowserIE:
+                case AppType.AppTypeBrowserChrome:
+                case AppType.AppTypeBrowserFirefox:
+                case AppType.AppTypeBLP:
                     ++nSentOut;
                     break;
-                case AppType.AutobahnViewerApp:
+                case AppType.AppTypeUntrustedDoc:
                     ++nLocalViewer;
                     break;
-                case AppType.NativeViewerApp:
+                case AppType.AppTypeUntrustedPreview:
                     ++nNativeViewer;
                     break;
                 default:
@@ -683,8 +682,8 @@ namespace ElbeNix
             UserStateType st = state.DeviceState;
             switch(st)
             {
-                case UserStateType.TemplateFailed:
-                case UserStateType.NeedsTemplate:
+                case UserStateType.UserStateForegroundTemplating:
+                case UserStateType.UserStateBackgroundTemplating:
                     {
                         BrUserStateTemplating templateState = state as BrUserStateTemplating;
                         if(templateState != null && templateState.IsPaused)
@@ -716,10 +715,13 @@ namespace ElbeNix
                             return false;
                         }
                     }
-                case UserStateType.Stopped:
+                case UserStateType.UserStateStopped:
                 case UserStateType.UserStateNoTemplate:
-                case UserStateType.UpdateNeedsPowerCycle:
-                case UserStateType.UpdatePowerCycling:
+                case UserStateType.UserStateBlockedTransient:
+                case UserStateType.UserStateUpdatePowerCycling:
+                case UserStateType.UserStateBlockedPermanent:
+                case UserStateType.UserStateRunning:
+                case UserStateType.UserStateDisabled:
                     if(!CanTemplate)
                     {
                         // Button should be disabled.
@@ -782,14 +784,14 @@ namespace ElbeNix
                 }
             }
             
-            if(state.DeviceState == UserStateType.Idle || state.IsDisabled)
+            if(state.DeviceState == UserStateType.UserStateDisabled || state.IsDisabled)
             {
                 Utils.DoNativeChromeCheck();
                 mThreads.SendToBackgroundThread(mDeviceService.BrEnable);
             }
             else
             {
-                DisableDialog d = new DisableDialog(isNonAdmin:!Utils.IsAdmin());
+                DisableDialog d = new DisableDialog(requireReason:!Utils.IsAdmin());
                 bool? dialogRes = d.ShowDialog();
                 if(!dialogRes.HasValue || !dialogRes.Value)
                 {
@@ -847,7 +849,7 @@ namespace ElbeNix
             mInstance.SetUpdatePolicyProgress(ProcessState.InProgress, Properties.Resources.PolicyUpdateProgressMsg);
 
             string brRemoteMgmtPath = Utils.InstallLaunchDir() + @"servers\BrRemoteManagement.exe";
-            ProcessResult p = Utils.Call(brRemoteMgmtPath, "--update-status-and-policy --jsonpipe", redirect:false, wait:false);
+            ProcessResult p = Utils.Call(brRemoteMgmtPath, "--update-status-and-policy --jsonpipe", false, false);
 
             if (p.ExitCode == 0 && p.Output.Length != 0)
             {
@@ -899,7 +901,7 @@ namespace ElbeNix
 
         public void LaunchStatusMonitor()
         {
-            bool ok = Utils.SpawnLow(Utils.InstallLaunchDir() + @"servers\BellaLia.exe");
+            bool ok = Utils.SpawnLow(Utils.InstallLaunchDir() + @"servers\BellaLia.exe", "", true);
             if (!ok)
             {
                 ShowMessageBox(mInstance, Properties.Resources.LaunchStatusMonitorFailMsg, ValneMex.Properties.Resources.GenericTitle);

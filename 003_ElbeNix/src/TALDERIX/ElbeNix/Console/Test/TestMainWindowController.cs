@@ -336,7 +336,7 @@ namespace ElbeNix
 
         private void LoadLicenseStates()
         {
-            AddLicenseState("unknown license", LicenseSku.Unknown, true, false, 0);
+            AddLicenseState("unknown license", LicenseSku.UnknownLicense, true, false, 0);
 
             AddLicenseState("vSentry perpetual license", LicenseSku.vSentryLicense, true, false, 0);
             AddLicenseState("vSentry eval license (3 days remaining)", LicenseSku.vSentryEvalLicense, false, false, 3);
