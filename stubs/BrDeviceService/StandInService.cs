@@ -193,7 +193,7 @@ namespace BrDeviceServiceStandIn
             UserState.ProtectedState.vSentryRunning = running || type == UserStateType.UserStateForegroundTemplating ? 1 : 0;
 
             // The qualifiers with string fields (running, templating) can't be marshalled under Mono: none is given.
-            var blocked = (int)ToInt(Get(lines, "blocked", "0"));
+            int blocked = ToInt(Get(lines, "blocked", "0"));
             switch (type)
             {
                 case UserStateType.UserStateDisabled:
