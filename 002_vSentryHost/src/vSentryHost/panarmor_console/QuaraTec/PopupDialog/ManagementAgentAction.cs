@@ -33,7 +33,7 @@ namespace QuaraTec
       if (action.Cancel != null)
       {
         Button2.Click += (o, i) => Cancel();
-        Closed += (o, e) => Cancel();
+        Closed += (o, e) => { if (!PopupClosing) Cancel(); };
       }
       else
       {
