@@ -103,8 +103,8 @@ namespace ElbeNix
                     if (allFiles.Contains(filePath))
                     {
                         removed = true;
-                        fileInfoList.Remove(fileInfoList.FirstOrDefault(f => f.Id.Equals(eventFile)));
-                        allFiles.RemoveAt(i);
+                        fileInfoList.Remove(fileInfoList.FirstOrDefault(f => f.Id.Equals(filePath)));
+                        allFiles.Remove(filePath);
                     }
                 }
             }
