@@ -97,6 +97,16 @@ namespace ValneMex.Native
         void SetTabActive(IntPtr hWndTab, IntPtr hWndMDI, uint tbatFlags);
 
         /// <summary>
+        /// Adds thumbnail toolbar buttons (pButtons points to cButtons THUMBBUTTON structures).
+        /// </summary>
+        void ThumbBarAddButtons(IntPtr hWnd, uint cButtons, IntPtr pButtons);
+
+        /// <summary>
+        /// Updates thumbnail toolbar buttons (pButtons points to cButtons THUMBBUTTON structures).
+        /// </summary>
+        void ThumbBarUpdateButtons(IntPtr hWnd, uint cButtons, IntPtr pButtons);
+
+        /// <summary>
         /// http://msdn.microsoft.com/en-us/library/dd391700(v=VS.85).aspx
         /// </summary>
         /// <param name="hWnd"></param>
