@@ -325,7 +325,7 @@ namespace BellaLia
                 double top = realLeftTop.Y;
 
                 // Find the right end of the work area and place the window on it
-                var right = RealPixelsFromWpf(this,
+                var right = RealPixelsToWpf(this,
                                               new System.Windows.Point(leftScreen.WorkingArea.Right, top));
                 
                 Left = right.X - Width;
@@ -345,7 +345,7 @@ namespace BellaLia
                 double top = realLeftTop.Y;
 
                 // Find the left end of the work area and place the window on it
-                var left = RealPixelsFromWpf(this,
+                var left = RealPixelsToWpf(this,
                                              new System.Windows.Point(rightScreen.WorkingArea.Left, top));
 
                 Left = left.X;
