@@ -14,7 +14,7 @@ namespace ManageabilityLib
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         public virtual extern void GetApplicationStats([In] ApplicationStatsOptions options, [Out] out ApplicationStats stats);
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
-        public virtual extern void GetCurrentActions([Out] out ManagementAgentActionsList actionsLength);
+        public virtual extern void GetCurrentActions([Out] out ManagementAgentActionsList actionsList);
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         public virtual extern void SetActionResult([In] ManagementAgentActionResult result);
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]

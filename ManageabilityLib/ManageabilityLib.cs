@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 namespace ManageabilityLib
 {
     [Guid("519397AC-BF12-48E3-A90C-1D0B427402A5")]
-    [InterfaceType(1)]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     [ComImport]
     public interface IBrDeviceServicePerUser
     {
@@ -17,7 +17,7 @@ namespace ManageabilityLib
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         void GetApplicationStats([In] ApplicationStatsOptions options, out ApplicationStats stats);
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
-        void GetCurrentActions(out ManagementAgentActionsList actionsLength);
+        void GetCurrentActions(out ManagementAgentActionsList actionsList);
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         void SetActionResult([In] ManagementAgentActionResult result);
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
@@ -135,7 +135,7 @@ namespace ManageabilityLib
     }
 
     [Guid("FA9D0260-8A68-4963-89B5-D35CC363B1E4")]
-    [InterfaceType(1)]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     [ComImport]
     public interface IBrDeviceServiceProvider
     {
@@ -145,7 +145,7 @@ namespace ManageabilityLib
         void GetUserServiceForSession([In] uint session_id, [MarshalAs(UnmanagedType.Interface)] out BrDeviceServicePerUser perUserService);
     }
 
-    [Guid("06BA30AB-9375-47ED-ADEE-799D6DFF9174"), TypeLibType(0x1000)]
+    [Guid("06BA30AB-9375-47ED-ADEE-799D6DFF9174"), TypeLibType(TypeLibTypeFlags.FDispatchable)]
     [ComImport]
     public interface IKryptonDeviceCapability
     {

@@ -8,7 +8,7 @@ namespace ManageabilityLib
     {
         public int length;
         [ComConversionLoss]
-        public IntPtr a;
+        public IntPtr states;
     }
 
     [StructLayout(LayoutKind.Sequential, Pack=8), Guid("F86DD6FC-843F-43BE-9597-246FA97B3AA6")]

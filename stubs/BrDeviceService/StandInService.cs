@@ -306,24 +306,24 @@ namespace BrDeviceServiceStandIn
             usableTemplateAvailable = type == UserStateType.UserStateNoTemplate || type == UserStateType.UserStateForegroundTemplating ? 0 : 1;
         }
 
-        public void GetCurrentActions(out ManagementAgentActionsList actionsLength)
+        public void GetCurrentActions(out ManagementAgentActionsList actionsList)
         {
             var actions = WithState(lines => lines.Where(l => l.Key == "action").Select(l => l.Value).ToList());
-            actionsLength = new ManagementAgentActionsList { length = actions.Count };
+            actionsList = new ManagementAgentActionsList { length = actions.Count };
             if (actions.Count == 0)
             {
                 return;
             }
             // Each action's type leads its element; its qualifier stays zero (it holds a string Mono can't marshal).
             int size = Marshal.SizeOf(typeof(ManagementAgentAction));
-            actionsLength.actions = Marshal.AllocCoTaskMem(size * actions.Count);
+            actionsList.actions = Marshal.AllocCoTaskMem(size * actions.Count);
             for (int i = 0; i < size * actions.Count; i++)
             {
-                Marshal.WriteByte(actionsLength.actions, i, 0);
+                Marshal.WriteByte(actionsList.actions, i, 0);
             }
             for (int i = 0; i < actions.Count; i++)
             {
-                Marshal.WriteInt32(actionsLength.actions, size * i, (int)Enum.Parse(typeof(ManagementAgentActionType), actions[i]));
+                Marshal.WriteInt32(actionsList.actions, size * i, (int)Enum.Parse(typeof(ManagementAgentActionType), actions[i]));
             }
         }
 
