@@ -11,43 +11,37 @@ namespace ManageabilityLib {
         private IConnectionPoint m_ConnectionPoint;
 
         private void Init() {
-            IConnectionPoint tmp = null;
-            Guid tmp2 = new Guid(new byte[] { 0x97, 0xc2, 0x35, 0xac, 0x70, 0x0a, 0xb6, 0x4b, 0xbb, 0x02, 0x70, 0x6e, 0xbf, 0x91, 0x71, 0xe8 });
-            this.m_ConnectionPointContainer.FindConnectionPoint(ref tmp2, out tmp);
-            this.m_ConnectionPoint = (IConnectionPoint)tmp;
+            Guid eventsInterfaceId = typeof(IBrDevicePerUserNotificationEvents).GUID;
+            this.m_ConnectionPointContainer.FindConnectionPoint(ref eventsInterfaceId, out this.m_ConnectionPoint);
             this.m_aEventSinkHelpers = new ArrayList();
-            return;
         }
 
-        public void add_StateChanged(IBrDevicePerUserNotificationEvents_StateChangedEventHandler b) {
+        public void add_StateChanged(IBrDevicePerUserNotificationEvents_StateChangedEventHandler handler) {
             Monitor.Enter(this);
             try {
                 if (this.m_ConnectionPoint == null) {
                     this.Init();
                 }
-                IBrDevicePerUserNotificationEvents_SinkHelper a = new IBrDevicePerUserNotificationEvents_SinkHelper();
-                int dwCookie = 0;
-                this.m_ConnectionPoint.Advise(a, out dwCookie);
-                a.m_dwCookie = dwCookie;
-                a.m_StateChangedDelegate = b;
-                this.m_aEventSinkHelpers.Add(a);
+                IBrDevicePerUserNotificationEvents_SinkHelper sink = new IBrDevicePerUserNotificationEvents_SinkHelper();
+                this.m_ConnectionPoint.Advise(sink, out sink.m_dwCookie);
+                sink.m_StateChangedDelegate = handler;
+                this.m_aEventSinkHelpers.Add(sink);
             } finally {
                 Monitor.Exit(this);
             }
-            return;
         }
 
-        public void remove_StateChanged(IBrDevicePerUserNotificationEvents_StateChangedEventHandler b) {
+        public void remove_StateChanged(IBrDevicePerUserNotificationEvents_StateChangedEventHandler handler) {
             Monitor.Enter(this);
             try {
                 if (this.m_aEventSinkHelpers != null) {
-                    int a = this.m_aEventSinkHelpers.Count;
-                    for (int i = 0; i < a; i += 1) {
-                        IBrDevicePerUserNotificationEvents_SinkHelper c = (IBrDevicePerUserNotificationEvents_SinkHelper)this.m_aEventSinkHelpers[i];
-                        if (c.m_StateChangedDelegate != null && c.m_StateChangedDelegate.Equals(b)) {
+                    int count = this.m_aEventSinkHelpers.Count;
+                    for (int i = 0; i < count; i += 1) {
+                        IBrDevicePerUserNotificationEvents_SinkHelper sink = (IBrDevicePerUserNotificationEvents_SinkHelper)this.m_aEventSinkHelpers[i];
+                        if (sink.m_StateChangedDelegate != null && sink.m_StateChangedDelegate.Equals(handler)) {
                             this.m_aEventSinkHelpers.RemoveAt(i);
-                            this.m_ConnectionPoint.Unadvise(c.m_dwCookie);
-                            if (a <= 1) {
+                            this.m_ConnectionPoint.Unadvise(sink.m_dwCookie);
+                            if (count <= 1) {
                                 Marshal.ReleaseComObject(this.m_ConnectionPoint);
                                 this.m_ConnectionPoint = null;
                                 this.m_aEventSinkHelpers = null;
@@ -59,38 +53,34 @@ namespace ManageabilityLib {
             } finally {
                 Monitor.Exit(this);
             }
-            return;
         }
 
-        public void add_DoActions(IBrDevicePerUserNotificationEvents_DoActionsEventHandler b) {
+        public void add_DoActions(IBrDevicePerUserNotificationEvents_DoActionsEventHandler handler) {
             Monitor.Enter(this);
             try {
                 if (this.m_ConnectionPoint == null) {
                     this.Init();
                 }
-                IBrDevicePerUserNotificationEvents_SinkHelper a = new IBrDevicePerUserNotificationEvents_SinkHelper();
-                int dwCookie = 0;
-                this.m_ConnectionPoint.Advise(a, out dwCookie);
-                a.m_dwCookie = dwCookie;
-                a.m_DoActionsDelegate = b;
-                this.m_aEventSinkHelpers.Add(a);
+                IBrDevicePerUserNotificationEvents_SinkHelper sink = new IBrDevicePerUserNotificationEvents_SinkHelper();
+                this.m_ConnectionPoint.Advise(sink, out sink.m_dwCookie);
+                sink.m_DoActionsDelegate = handler;
+                this.m_aEventSinkHelpers.Add(sink);
             } finally {
                 Monitor.Exit(this);
             }
-            return;
         }
 
-        public void remove_DoActions(IBrDevicePerUserNotificationEvents_DoActionsEventHandler b) {
+        public void remove_DoActions(IBrDevicePerUserNotificationEvents_DoActionsEventHandler handler) {
             Monitor.Enter(this);
             try {
                 if (this.m_aEventSinkHelpers != null) {
-                    int a = this.m_aEventSinkHelpers.Count;
-                    for (int i = 0; i < a; i += 1) {
-                        IBrDevicePerUserNotificationEvents_SinkHelper c = (IBrDevicePerUserNotificationEvents_SinkHelper)this.m_aEventSinkHelpers[i];
-                        if (c.m_DoActionsDelegate != null && c.m_DoActionsDelegate.Equals(b)) {
+                    int count = this.m_aEventSinkHelpers.Count;
+                    for (int i = 0; i < count; i += 1) {
+                        IBrDevicePerUserNotificationEvents_SinkHelper sink = (IBrDevicePerUserNotificationEvents_SinkHelper)this.m_aEventSinkHelpers[i];
+                        if (sink.m_DoActionsDelegate != null && sink.m_DoActionsDelegate.Equals(handler)) {
                             this.m_aEventSinkHelpers.RemoveAt(i);
-                            this.m_ConnectionPoint.Unadvise(c.m_dwCookie);
-                            if (a <= 1) {
+                            this.m_ConnectionPoint.Unadvise(sink.m_dwCookie);
+                            if (count <= 1) {
                                 Marshal.ReleaseComObject(this.m_ConnectionPoint);
                                 this.m_ConnectionPoint = null;
                                 this.m_aEventSinkHelpers = null;
@@ -102,38 +92,34 @@ namespace ManageabilityLib {
             } finally {
                 Monitor.Exit(this);
             }
-            return;
         }
 
-        public void add_Reconnected(IBrDevicePerUserNotificationEvents_ReconnectedEventHandler b) {
+        public void add_Reconnected(IBrDevicePerUserNotificationEvents_ReconnectedEventHandler handler) {
             Monitor.Enter(this);
             try {
                 if (this.m_ConnectionPoint == null) {
                     this.Init();
                 }
-                IBrDevicePerUserNotificationEvents_SinkHelper a = new IBrDevicePerUserNotificationEvents_SinkHelper();
-                int dwCookie = 0;
-                this.m_ConnectionPoint.Advise(a, out dwCookie);
-                a.m_dwCookie = dwCookie;
-                a.m_ReconnectedDelegate = b;
-                this.m_aEventSinkHelpers.Add(a);
+                IBrDevicePerUserNotificationEvents_SinkHelper sink = new IBrDevicePerUserNotificationEvents_SinkHelper();
+                this.m_ConnectionPoint.Advise(sink, out sink.m_dwCookie);
+                sink.m_ReconnectedDelegate = handler;
+                this.m_aEventSinkHelpers.Add(sink);
             } finally {
                 Monitor.Exit(this);
             }
-            return;
         }
 
-        public void remove_Reconnected(IBrDevicePerUserNotificationEvents_ReconnectedEventHandler b) {
+        public void remove_Reconnected(IBrDevicePerUserNotificationEvents_ReconnectedEventHandler handler) {
             Monitor.Enter(this);
             try {
                 if (this.m_aEventSinkHelpers != null) {
-                    int a = this.m_aEventSinkHelpers.Count;
-                    for (int i = 0; i < a; i += 1) {
-                        IBrDevicePerUserNotificationEvents_SinkHelper c = (IBrDevicePerUserNotificationEvents_SinkHelper)this.m_aEventSinkHelpers[i];
-                        if (c.m_ReconnectedDelegate != null && c.m_ReconnectedDelegate.Equals(b)) {
+                    int count = this.m_aEventSinkHelpers.Count;
+                    for (int i = 0; i < count; i += 1) {
+                        IBrDevicePerUserNotificationEvents_SinkHelper sink = (IBrDevicePerUserNotificationEvents_SinkHelper)this.m_aEventSinkHelpers[i];
+                        if (sink.m_ReconnectedDelegate != null && sink.m_ReconnectedDelegate.Equals(handler)) {
                             this.m_aEventSinkHelpers.RemoveAt(i);
-                            this.m_ConnectionPoint.Unadvise(c.m_dwCookie);
-                            if (a <= 1) {
+                            this.m_ConnectionPoint.Unadvise(sink.m_dwCookie);
+                            if (count <= 1) {
                                 Marshal.ReleaseComObject(this.m_ConnectionPoint);
                                 this.m_ConnectionPoint = null;
                                 this.m_aEventSinkHelpers = null;
@@ -145,38 +131,34 @@ namespace ManageabilityLib {
             } finally {
                 Monitor.Exit(this);
             }
-            return;
         }
 
-        public void add_Disconnected(IBrDevicePerUserNotificationEvents_DisconnectedEventHandler b) {
+        public void add_Disconnected(IBrDevicePerUserNotificationEvents_DisconnectedEventHandler handler) {
             Monitor.Enter(this);
             try {
                 if (this.m_ConnectionPoint == null) {
                     this.Init();
                 }
-                IBrDevicePerUserNotificationEvents_SinkHelper a = new IBrDevicePerUserNotificationEvents_SinkHelper();
-                int dwCookie = 0;
-                this.m_ConnectionPoint.Advise(a, out dwCookie);
-                a.m_dwCookie = dwCookie;
-                a.m_DisconnectedDelegate = b;
-                this.m_aEventSinkHelpers.Add(a);
+                IBrDevicePerUserNotificationEvents_SinkHelper sink = new IBrDevicePerUserNotificationEvents_SinkHelper();
+                this.m_ConnectionPoint.Advise(sink, out sink.m_dwCookie);
+                sink.m_DisconnectedDelegate = handler;
+                this.m_aEventSinkHelpers.Add(sink);
             } finally {
                 Monitor.Exit(this);
             }
-            return;
         }
 
-        public void remove_Disconnected(IBrDevicePerUserNotificationEvents_DisconnectedEventHandler b) {
+        public void remove_Disconnected(IBrDevicePerUserNotificationEvents_DisconnectedEventHandler handler) {
             Monitor.Enter(this);
             try {
                 if (this.m_aEventSinkHelpers != null) {
-                    int a = this.m_aEventSinkHelpers.Count;
-                    for (int i = 0; i < a; i += 1) {
-                        IBrDevicePerUserNotificationEvents_SinkHelper c = (IBrDevicePerUserNotificationEvents_SinkHelper)this.m_aEventSinkHelpers[i];
-                        if (c.m_DisconnectedDelegate != null && c.m_DisconnectedDelegate.Equals(b)) {
+                    int count = this.m_aEventSinkHelpers.Count;
+                    for (int i = 0; i < count; i += 1) {
+                        IBrDevicePerUserNotificationEvents_SinkHelper sink = (IBrDevicePerUserNotificationEvents_SinkHelper)this.m_aEventSinkHelpers[i];
+                        if (sink.m_DisconnectedDelegate != null && sink.m_DisconnectedDelegate.Equals(handler)) {
                             this.m_aEventSinkHelpers.RemoveAt(i);
-                            this.m_ConnectionPoint.Unadvise(c.m_dwCookie);
-                            if (a <= 1) {
+                            this.m_ConnectionPoint.Unadvise(sink.m_dwCookie);
+                            if (count <= 1) {
                                 Marshal.ReleaseComObject(this.m_ConnectionPoint);
                                 this.m_ConnectionPoint = null;
                                 this.m_aEventSinkHelpers = null;
@@ -188,7 +170,6 @@ namespace ManageabilityLib {
             } finally {
                 Monitor.Exit(this);
             }
-            return;
         }
 
         public IBrDevicePerUserNotificationEvents_EventProvider(Object container) {

@@ -10,36 +10,28 @@ namespace ManageabilityLib {
         public IBrDevicePerUserNotificationEvents_DisconnectedEventHandler m_DisconnectedDelegate;
         public int m_dwCookie;
 
-        public void StateChanged(UserStateType b) {
+        public void StateChanged(UserStateType state) {
             if (m_StateChangedDelegate != null) {
-                m_StateChangedDelegate(b);
-                return;
+                m_StateChangedDelegate(state);
             }
-            return;
         }
 
-        public void DoActions(ManagementAgentActionType b) {
+        public void DoActions(ManagementAgentActionType action) {
             if (m_DoActionsDelegate != null) {
-                m_DoActionsDelegate(b);
-                return;
+                m_DoActionsDelegate(action);
             }
-            return;
         }
 
         public void Reconnected() {
             if (m_ReconnectedDelegate != null) {
                 m_ReconnectedDelegate();
-                return;
             }
-            return;
         }
 
         public void Disconnected() {
             if (m_DisconnectedDelegate != null) {
                 m_DisconnectedDelegate();
-                return;
             }
-            return;
         }
 
         internal IBrDevicePerUserNotificationEvents_SinkHelper() {
