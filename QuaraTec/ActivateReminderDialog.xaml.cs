@@ -58,8 +58,7 @@ namespace QuaraTec
         {
             CheckHighContrastMode();
 
-            Point bottom_right = new Point(0, 0);
-            bottom_right = TrayIcon.GetOffscreenBottomRight();
+            Point bottom_right = TrayIcon.GetOffscreenBottomRight();
 
             this.Left = bottom_right.X;
             this.Top = bottom_right.Y;

@@ -15,7 +15,7 @@ namespace QuaraTec
     private OnReminder mShowReminder;
     private OnReminder mHideReminder;
     private object mLock = new object();
-    private int mInterval = -1;
+    private int mInterval = System.Threading.Timeout.Infinite;
 
     public DisabledReminder(OnReminder showReminder, OnReminder hideReminder)
     {

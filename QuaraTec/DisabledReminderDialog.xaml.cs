@@ -73,10 +73,10 @@ namespace QuaraTec
     {
       Closing -= Window_Closing;
       e.Cancel = true;
-      var storyboard = new DoubleAnimation(
+      var fadeOut = new DoubleAnimation(
           0.0, TimeSpan.FromSeconds(1));
-      storyboard.Completed += (s, _) => Close();
-      this.BeginAnimation(OpacityProperty, storyboard);
+      fadeOut.Completed += (s, _) => Close();
+      this.BeginAnimation(OpacityProperty, fadeOut);
     }
   }
 }

@@ -40,9 +40,9 @@ namespace QuaraTec
 
                 Bralara.Utils.CheckInstallAndVersionAndEnabled();
 
-                bool isAdmin = args.Length > 0 && (args[0] == kEnableArg || (args.Length > 1 && args[0] == kDisableArg));
+                bool isAdminCommand = args.Length > 0 && (args[0] == kEnableArg || (args.Length > 1 && args[0] == kDisableArg));
 
-                if (isAdmin)
+                if (isAdminCommand)
                 {
                     if (Bralara.Utils.IsAdmin())
                     {

@@ -80,7 +80,7 @@ namespace QuaraTec
             PrepareImages();
             PrepareContextMenu();
 
-            mIcon.BalloonTipClicked += new EventHandler(balloon_Click);
+            mIcon.BalloonTipClicked += balloon_Click;
             mIcon.Icon = mIconProtected;
             mIcon.Visible = false;  // only delegate should make visible
 

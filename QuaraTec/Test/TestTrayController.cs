@@ -28,11 +28,10 @@ namespace QuaraTec.Test
     {
       mDeviceService_OnServiceReady(null, new EventArgs());
 
-      var showDialog = new Action(() => 
+      mTestThreads.InvokeOnUIThread(() => 
       {
         mDialog.Show();
       });
-      mTestThreads.InvokeOnUIThread(showDialog);
 
       var state = new BrUserStateRunning();
       var health = new BrHealthStatus(BrHealth.Functional);
@@ -42,14 +41,12 @@ namespace QuaraTec.Test
 
     public override void DoRestart()
     {
-      Action doMessage = () => mDialog.SetResultText("User requested restart of vSentry");
-      mTestThreads.InvokeOnUIThread(doMessage);
+      mTestThreads.InvokeOnUIThread(() => mDialog.SetResultText("User requested restart of vSentry"));
     }
 
     public override void EnableDisable()
     {
-      Action doMessage = () => mDialog.SetResultText("User requested enable/disable of vSentry");
-      mTestThreads.InvokeOnUIThread(doMessage);
+      mTestThreads.InvokeOnUIThread(() => mDialog.SetResultText("User requested enable/disable of vSentry"));
     }
 
   }
