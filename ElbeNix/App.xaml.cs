@@ -164,7 +164,7 @@ namespace ElbeNix {
             }
             catch (System.ComponentModel.Win32Exception ex)
             {
-                if (ex.NativeErrorCode != 1223)
+                if (ex.NativeErrorCode != ValneMex.Constants.Win.ERROR_CANCELLED)
                 {
                     Utils.LogMsg("Unexpected exception when relaunching as admin: " + ex);
                 }

@@ -100,8 +100,7 @@ namespace ElbeNix
       IsOEMProduct = CppLibs.GetPropertyBoolean("IsOEMProduct");
       IsProductActivated = mController.IsProductActivated();
       mLog.Info("IsProductActivated = " + IsProductActivated);
-      String version = AppVersion;
-      VersionLabel = String.Format(Properties.Resources.VersionLabel_Fmt, version, Utils.GetHKLMValue("System\\CurrentControlSet\\services\\BrService\\CurrentVersion", "Version"));
+      VersionLabel = String.Format(Properties.Resources.VersionLabel_Fmt, AppVersion, Utils.GetHKLMValue("System\\CurrentControlSet\\services\\BrService\\CurrentVersion", "Version"));
 
       CountDocs = "0";
       CountPreviews = "0";
@@ -258,9 +257,8 @@ namespace ElbeNix
       }
       else
       {
-          String version = AppVersion;
           String versionExtra = "";
-          Title = string.Format("{0} {1} {2} {3}", Properties.Resources.WindowTitle, version, versionExtra, Utils.IsAdmin() ? ValneMex.Properties.Resources.AdminTitleIndicator : "");
+          Title = string.Format("{0} {1} {2} {3}", Properties.Resources.WindowTitle, AppVersion, versionExtra, Utils.IsAdmin() ? ValneMex.Properties.Resources.AdminTitleIndicator : "");
       }
 
       if (mInitialPos != null)
@@ -1177,10 +1175,10 @@ namespace ElbeNix
       mThreads.InvokeOnUIThread(() =>
       {
         bmsServer = bmsServer.Trim();
-        bool isSet = String.IsNullOrEmpty(bmsServer);
-        bool isConnected = (((int)status) & (int)ValneMex.BMSConnectivityStatus.BMSConnectSuccess) != 0;
+        bool notConfigured = String.IsNullOrEmpty(bmsServer);
+        bool isConnected = (status & ValneMex.BMSConnectivityStatus.BMSConnectSuccess) != 0;
         bool isUnknown = status == ValneMex.BMSConnectivityStatus.BMSConnectUnknown;
-        if (isSet)
+        if (notConfigured)
         {
           ManagementStatus = Properties.Resources.ManagementStatusOffline;
         }
@@ -1193,17 +1191,17 @@ namespace ElbeNix
           ManagementStatus = Properties.Resources.ManagementStatusDisconnected;
         }
 
-        PolicyErrorIcon.Visibility = Helpers.BoolToVisiblityHidden(!isSet && !isConnected && !isUnknown);
-        PolicyRunningIcon.Visibility = Helpers.BoolToVisiblityHidden(!isSet && isConnected);
-        PolicyUnknownIcon.Visibility = Helpers.BoolToVisiblityHidden(isSet || isUnknown);
-        BMSStatus = isSet ? ValneMex.Properties.Resources.BMSNotConfigured : BrConfigNames.BMSStatusToSingleUserString(status, false);
-        BMSStatusDetail = isSet ? ValneMex.Properties.Resources.BMSNotConfigured : BrConfigNames.BMSStatusToSingleUserString(status, true);
+        PolicyErrorIcon.Visibility = Helpers.BoolToVisiblityHidden(!notConfigured && !isConnected && !isUnknown);
+        PolicyRunningIcon.Visibility = Helpers.BoolToVisiblityHidden(!notConfigured && isConnected);
+        PolicyUnknownIcon.Visibility = Helpers.BoolToVisiblityHidden(notConfigured || isUnknown);
+        BMSStatus = notConfigured ? ValneMex.Properties.Resources.BMSNotConfigured : BrConfigNames.BMSStatusToSingleUserString(status, false);
+        BMSStatusDetail = notConfigured ? ValneMex.Properties.Resources.BMSNotConfigured : BrConfigNames.BMSStatusToSingleUserString(status, true);
         ProcessServerURL(bmsServer);
         BMSGroup = groupName;
 
-        mDisableManagementUpdateButton = isSet;
+        mDisableManagementUpdateButton = notConfigured;
 
-        PolicyURLRow.Height = isSet? new GridLength(0) : GridLength.Auto;
+        PolicyURLRow.Height = notConfigured? new GridLength(0) : GridLength.Auto;
 
         var d = PropertyChanged;
         if (d != null) 
@@ -1218,14 +1216,14 @@ namespace ElbeNix
       });
     }
 
-    public void ShowBMSPolicy(ConfigType type, string location, DateTime? lastUpdate, DateTime? lastCheck, DateTime? nextCheck)
+    public void ShowBMSPolicy(ConfigType type, string policyName, DateTime? lastUpdate, DateTime? lastCheck, DateTime? nextCheck)
     {
       mThreads.InvokeOnUIThread(() =>
       {
         if (type == ConfigType.Remote)
         {
           PolicyInfo.Visibility = Visibility.Visible;
-          BMSPolicy = location != "" ? location : ValneMex.Properties.Resources.None;
+          BMSPolicy = policyName != "" ? policyName : ValneMex.Properties.Resources.None;
           BMSPolicyLastUpdate = lastUpdate != null ? Helpers.DateTimeUserString(lastUpdate.Value) : ValneMex.Properties.Resources.Never;
           BMSPolicyLastCheck = lastCheck != null ? Helpers.DateTimeUserString(lastCheck.Value) : ValneMex.Properties.Resources.Never;
           BMSPolicyNextCheck = nextCheck != null ? Helpers.DateTimeUserString(nextCheck.Value) : ValneMex.Properties.Resources.Never;
@@ -1579,7 +1577,7 @@ namespace ElbeNix
     private void SettingsEditButton_Click(object sender, RoutedEventArgs e)
     {
       mLog.Debug("Settings edit button click");
-      RelaunchAsAdmin("TabSettings");
+      RelaunchAsAdmin(App.kArgTabSettings);
     }
 
     private void FeaturesUntrusted_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -1683,10 +1681,10 @@ namespace ElbeNix
     private void SetTabStyle(TabControl tabControl, string styleName)
     {
       int currentlySelectedIndex = tabControl.SelectedIndex;
-      var Style = Application.Current.FindResource(styleName) as Style;
-      if (Style != null)
+      var style = Application.Current.FindResource(styleName) as Style;
+      if (style != null)
       {
-        tabControl.Style = Style;
+        tabControl.Style = style;
       }
       tabControl.SelectedIndex = currentlySelectedIndex;
     }
@@ -1761,12 +1759,12 @@ namespace ElbeNix
           }
         }
 
-        bool mSettingsInSubTabs = IsOEMProduct;
-        SetTabStyle(ManagementSettingsTabs, mSettingsInSubTabs ? "SinglePlainTabControl" : "StretchedBorderedTabControl");
-        bool mProtectionSettingsInSubTabs = !showProtectionSettings && !showFeatures && !IsOEMProduct;
-        SetTabStyle(SettingsTabs, mProtectionSettingsInSubTabs ? "SinglePlainTabControl" : "StretchedPlainTabControl");
-        bool mSupportInSubTabs = IsOEMProduct;
-        SetTabStyle(SupportTabs, mSupportInSubTabs ? "SinglePlainTabControl" : "StretchedBorderedTabControl");
+        bool settingsInSubTabs = IsOEMProduct;
+        SetTabStyle(ManagementSettingsTabs, settingsInSubTabs ? "SinglePlainTabControl" : "StretchedBorderedTabControl");
+        bool protectionSettingsInSubTabs = !showProtectionSettings && !showFeatures && !IsOEMProduct;
+        SetTabStyle(SettingsTabs, protectionSettingsInSubTabs ? "SinglePlainTabControl" : "StretchedPlainTabControl");
+        bool supportInSubTabs = IsOEMProduct;
+        SetTabStyle(SupportTabs, supportInSubTabs ? "SinglePlainTabControl" : "StretchedBorderedTabControl");
 
         SettingsTabManagement.Visibility = Helpers.BoolToVisiblity(!IsOEMProduct);
         SettingsTabSettings.Visibility = Helpers.BoolToVisiblity(showSettingsTab);
@@ -1808,23 +1806,23 @@ namespace ElbeNix
       dataView.SortDescriptions.Clear();
       if (sortBy == Properties.Resources.SecurityTimeStamp)
       {
-        sortBy = "TimeSort";
+        sortBy = SecurityFile.kTimeSortName;
       }
       else if (sortBy == Properties.Resources.SecuritySeverity)
       {
-        sortBy = "SeveritySort";
+        sortBy = SecurityFile.kSeveritySortName;
       }
       else if (sortBy == Properties.Resources.SecurityAlert)
       {
-        sortBy = "AlertDisplay";
+        sortBy = SecurityFile.kAlertSortName;
       }
       else if (sortBy == Properties.Resources.SecurityResponse)
       {
-        sortBy = "Response";
+        sortBy = SecurityFile.kResponseSortName;
       }
       else if (sortBy == Properties.Resources.SecurityAction)
       {
-        sortBy = "ActionSet";
+        sortBy = SecurityFile.kActionSetSortName;
       }
 
       SortDescription sd = new SortDescription(sortBy, Helpers.BoolToSortOrder(ascending));

@@ -19,7 +19,7 @@ namespace ElbeNix
         void ShowSystemInfo(ReadOnlyCollection<SystemInfoEntry> infoList);
         void ShowAppPackInfo(String appPackSummary);
         void ShowBMSServer(String bmsServer, BMSConnectivityStatus status, String groupName);
-        void ShowBMSPolicy(ConfigType type, String location, DateTime? lastUpdate, DateTime? lastCheck, DateTime? nextCheck);
+        void ShowBMSPolicy(ConfigType type, String policyName, DateTime? lastUpdate, DateTime? lastCheck, DateTime? nextCheck);
         void UpdateSettingsRestrictions(bool policyOnSystem);
 
         MessageBoxResult ShowMessageBox(String text, String caption, MessageBoxButton buttons, MessageBoxImage image);

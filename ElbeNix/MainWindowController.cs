@@ -31,7 +31,7 @@ namespace ElbeNix
         }
 
         // Exit code of the reporter when the report is too large to send.
-        private const int ReporterTooLargeExitCode = 223;
+        private const int ReporterTooLargeExitCode = ValneMex.Constants.Win.ERROR_FILE_TOO_LARGE;
 
         // Constructors ------------------------------------------------------------
         private readonly IDesktopConsole mInstance;	//the console window
@@ -587,9 +587,9 @@ namespace ElbeNix
             BrApplicationStats appstats = mDeviceService.BrGetApplicationStats(false, false, false);
             if (appstats == null) return;
 
-            long nSentOut = 0;
-            long nLocalViewer = 0;
-            long nNativeViewer = 0;
+            long webPages = 0;
+            long docs = 0;
+            long previews = 0;
             
             foreach(IxvoVel vm in appstats.VMInfoList)
             {
@@ -609,13 +609,13 @@ namespace ElbeNix
                 case AppType.AppTypeBrowserChrome:
                 case AppType.AppTypeBrowserFirefox:
                 case AppType.AppTypeBLP:
-                    ++nSentOut;
+                    ++webPages;
                     break;
                 case AppType.AppTypeUntrustedDoc:
-                    ++nLocalViewer;
+                    ++docs;
                     break;
                 case AppType.AppTypeUntrustedPreview:
-                    ++nNativeViewer;
+                    ++previews;
                     break;
                 default:
                     break;
@@ -623,11 +623,11 @@ namespace ElbeNix
             }
 
             // TotalPagesEmulated includes page count of all docs opened. 
-            long totalPagesEmulated = nSentOut + nLocalViewer + nNativeViewer;
-            long pagesOpenedCount = appstats.MicroVMStatistics.DocsOpened; // This value is the number of docs which have been opened. It can be smaller than the number of pages.
-            long containerPages = appstats.MicroVMStatistics.PagesOpened; // Container pages requires its own counter
+            long totalPagesEmulated = webPages + docs + previews;
+            long cumulativeDocs = appstats.MicroVMStatistics.DocsOpened; // This value is the number of docs which have been opened. It can be smaller than the number of pages.
+            long cumulativeWebPages = appstats.MicroVMStatistics.PagesOpened; // Container pages requires its own counter
 
-            mInstance.SetDocumentCounters(nLocalViewer, nNativeViewer, nSentOut, totalPagesEmulated, pagesOpenedCount, containerPages);
+            mInstance.SetDocumentCounters(docs, previews, webPages, totalPagesEmulated, cumulativeDocs, cumulativeWebPages);
         }
 
         // Updated in the one poll action
@@ -780,7 +780,7 @@ namespace ElbeNix
             {
                 if(!Utils.IsAdmin())
                 {
-                    return mInstance.RelaunchAsAdmin("enable");
+                    return mInstance.RelaunchAsAdmin(App.kArgEnable);
                 }
             }
             
@@ -971,19 +971,19 @@ namespace ElbeNix
             int highCount = 0; // Red
             foreach (SecurityFile tu in this.SecurityTableList)
             {
-                if (tu.SeverityDisplay == "Info")
+                if (tu.SeverityDisplay == SecurityFile.kSeverityInfo)
                 {
                     infoCount++;
                 }
-                else if (tu.SeverityDisplay == "Low")
+                else if (tu.SeverityDisplay == SecurityFile.kSeverityLow)
                 {
                     lowCount++;
                 }
-                else if (tu.SeverityDisplay == "Medium")
+                else if (tu.SeverityDisplay == SecurityFile.kSeverityMedium)
                 {
                     mediumCount++;
                 }
-                else if (tu.SeverityDisplay == "High")
+                else if (tu.SeverityDisplay == SecurityFile.kSeverityHigh)
                 {
                     highCount++;
                 }

@@ -91,7 +91,7 @@ namespace ElbeNix
                 allFiles.AddRange(Directory.GetFiles(path, "*.xevts", SearchOption.AllDirectories));
             }
 
-            bool removed = false;
+            bool changed = false;
 
             //remove xevts files that have corresponding remove-info.xevts
             for (int i = allFiles.Count - 1; i >= 0; --i)
@@ -102,7 +102,7 @@ namespace ElbeNix
                     string filePath = eventFile.Replace("-info.xevts", ".xevts");
                     if (allFiles.Contains(filePath))
                     {
-                        removed = true;
+                        changed = true;
                         fileInfoList.Remove(fileInfoList.FirstOrDefault(f => f.Id.Equals(filePath)));
                         allFiles.Remove(filePath);
                     }
@@ -114,7 +114,7 @@ namespace ElbeNix
             {
                 if (!allFiles.Contains(fileInfoList[f].Id))
                 {
-                    removed = true;
+                    changed = true;
                     fileInfoList.RemoveAt(f);
                 }
             }
@@ -133,7 +133,7 @@ namespace ElbeNix
                         if (f.FileTime != fileTime)
                         {
                             fileInfoList.Remove(f);
-                            removed = true;
+                            changed = true;
                         }
                         else
                         {
@@ -149,7 +149,7 @@ namespace ElbeNix
                     try
                     {
                         fileInfoList.Add(Load(filePath));
-                        removed = true;
+                        changed = true;
                     }
                     catch (Exception ex)
                     {
@@ -162,7 +162,7 @@ namespace ElbeNix
                 }
             }
 
-            return removed;
+            return changed;
         }
 
         private static string GetRequiredAttribute(XmlDocument doc, string elementName, string attributeName)
