@@ -48,8 +48,7 @@ namespace BellaLia
             // this is used to ensure that we have a single instance of the status monitor running
             try {
                 mMutex = new Mutex(false, kMutexName);
-                bool b = mMutex.WaitOne(0, false);
-                if (!b) {
+                if (!mMutex.WaitOne(0, false)) {
                     Utils.SendBringToFront();
                     Environment.Exit(0);
                 }

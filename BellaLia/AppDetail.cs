@@ -137,9 +137,9 @@ namespace BellaLia
                 Changed(propertyName);
         }
 
-        bool IEqualityComparer<AppDetail>.Equals(AppDetail xx, AppDetail yy)
+        bool IEqualityComparer<AppDetail>.Equals(AppDetail x, AppDetail y)
         {
-            return xx.Matches(yy);
+            return x.Matches(y);
         }
 
         int IEqualityComparer<AppDetail>.GetHashCode(AppDetail obj)
@@ -223,9 +223,9 @@ namespace BellaLia
                     {
                         Location = ".zip";
                         suffix = ".zip";
-                        var t1 = AppType.GetAppType(suffix);
-                        AppIcon = t1.Icon;
-                        Application = t1.Name;
+                        var zipType = AppType.GetAppType(suffix);
+                        AppIcon = zipType.Icon;
+                        Application = zipType.Name;
                         return;
                     }
                     Application = info.AppExePrettyName;
@@ -237,8 +237,7 @@ namespace BellaLia
                         Location = Path.GetFileName(simplifiedName);
                         LocationLabel = Properties.Resources.LabelFileName;
                         Application = Properties.Resources.ApplicationPreview;
-                        var t = AppType.GetAppType(suffix);
-                        AppIcon = t.Icon;
+                        AppIcon = AppType.GetAppType(suffix).Icon;
                     }
                     return;
 

@@ -126,7 +126,7 @@ namespace BellaLia
             StringBuilder pszOut = new StringBuilder((int)pcchOut);
             AssocQueryString(AssocF.Verify, AssocStr.DefaultIcon, extension, null, pszOut, ref pcchOut);
             
-            string extIconPath = Convert.ToString(pszOut.ToString());
+            string extIconPath = pszOut.ToString();
             int iconIndex = 0;
             using (Bitmap bitmap = Bralara.Utils.GetIconBitmapFromFile(GetFilePathFromIconPath(extIconPath, out iconIndex), iconIndex, Bralara.Utils.IconSize.SmallIcon))
             {
@@ -162,7 +162,7 @@ namespace BellaLia
                     {
                         Color c = bitmap32.GetPixel(x, y);
                         //replace with 60% transparency
-                        bitmap32.SetPixel(x, y, Color.FromArgb((int)(c.A * .6), (int)c.R, (int)c.G, (int)c.B));
+                        bitmap32.SetPixel(x, y, Color.FromArgb((int)(c.A * .6), c.R, c.G, c.B));
                     }
 
                 return Bralara.Utils.ConvertBitmapToBitmapSource(bitmap32);

@@ -170,17 +170,17 @@ namespace BellaLia
                 return;
 
             DetailPanes.RowDefinitions.Clear();
-            int colIt = 0;
+            int rowIndex = 0;
             foreach(var elem in visibleList)
             {
                 DetailPanes.RowDefinitions.Add(StarRow());
                 // Use a splitter only if we are not dealing with the last element
-                if (colIt < (paneCount * 2 - 1))
+                if (rowIndex < (paneCount * 2 - 1))
                 {
                     DetailPanes.RowDefinitions.Add(PixelRow(5));
                 }
-                elem.SetValue(Grid.RowProperty, colIt);
-                colIt += 2;
+                elem.SetValue(Grid.RowProperty, rowIndex);
+                rowIndex += 2;
             }
         }
 

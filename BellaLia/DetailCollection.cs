@@ -12,17 +12,17 @@ namespace BellaLia
         public void UpdateAll(IEnumerable<TT> nextSet)
         {
             DropObsoleteItems(nextSet);
-            foreach (TT v2 in nextSet)
+            foreach (TT next in nextSet)
             {
-                AddOrUpdate(v2);
+                AddOrUpdate(next);
             }
             OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
 
         void DropObsoleteItems(IEnumerable<TT> nextSet)
         {
-            TT search = new TT();
-            foreach (TT old in this.Except(nextSet, search).ToArray() )
+            TT comparer = new TT();
+            foreach (TT old in this.Except(nextSet, comparer).ToArray() )
             {
                 Remove(old);
             }

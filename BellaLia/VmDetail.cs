@@ -479,9 +479,9 @@ namespace BellaLia {
 
         ImageSource mThumbnailBitmap;
 
-        bool IEqualityComparer<VmDetail>.Equals(VmDetail xx, VmDetail yy)
+        bool IEqualityComparer<VmDetail>.Equals(VmDetail x, VmDetail y)
         {
-            return xx.Matches(yy);
+            return x.Matches(y);
         }
 
         int IEqualityComparer<VmDetail>.GetHashCode(VmDetail obj)
