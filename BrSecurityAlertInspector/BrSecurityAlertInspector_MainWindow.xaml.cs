@@ -47,7 +47,7 @@ namespace BrSecurityAlertInspector
         double mTimeTotal = 0;                  // Total time in the timeframe
         double mTimeBegin = 0;                  // Time corresponding to canvas left edge
         double mTimeEnd = 0;                    // Time corresponding to canvas right edge
-        double mTimePerDivider = 10000000;      // Time between divider lines. Can change when zooming.
+        double mTimePerDivider = TimeSpan.TicksPerSecond;      // Time between divider lines. Can change when zooming.
 
         Dictionary<int, double> mOccupiedMap;   // Occupied vertical space along horizontal line. The value is X beyond which it's free.
         Dictionary<string, int> mIdToNodeMap;   // From node id to node index
@@ -244,16 +244,16 @@ namespace BrSecurityAlertInspector
                     // n.X is intended to go into xmin, not n.X+kNodeWidth which would put it into xmax
                     // xmin is the earliest this node could possibly be, and xmax represents a range that can be overlapped.
                     // It just so happens that for the purpose of avoiding overlaps, these are equivalent.
-                    double yy = Occupy(n.X, (n.OutEdges > 0));
-                    if (yy > maxIllegalYValue)
+                    double y = Occupy(n.X, (n.OutEdges > 0));
+                    if (y > maxIllegalYValue)
                     {
-                        maxIllegalYValue = yy;
+                        maxIllegalYValue = y;
                     }
-                    if (yy < minIllegalYValue)
+                    if (y < minIllegalYValue)
                     {
-                        minIllegalYValue = yy;
+                        minIllegalYValue = y;
                     }
-                    n.Y = yy;
+                    n.Y = y;
                 }
 
                 // Calculate canvas height
@@ -388,7 +388,7 @@ namespace BrSecurityAlertInspector
             TextBlock tb = new TextBlock()
             {
                 Margin = new Thickness(x + 2, 0, 0, 0),
-                Text = (t > 0 ? "+" : "") + (t / 10000000.0) + "s",
+                Text = (t > 0 ? "+" : "") + (t / TimeSpan.TicksPerSecond) + "s",
                 Foreground = mTimelineColor,
             };
             mCanvas.Children.Add(tb);
@@ -396,7 +396,7 @@ namespace BrSecurityAlertInspector
             tb = new TextBlock()
             {
                 Margin = new Thickness(x + 2, mCanvasHeight - 16, 0, 0),
-                Text = (t > 0 ? "+" : "") + (t / 10000000.0) + "s",
+                Text = (t > 0 ? "+" : "") + (t / TimeSpan.TicksPerSecond) + "s",
                 Foreground = mTimelineColor,
             };
             mCanvas.Children.Add(tb);
@@ -442,7 +442,7 @@ namespace BrSecurityAlertInspector
         }
 
         // Edge arrows
-        private void PlotEdge(Event n1, Event n2, bool directed, bool indirect)
+        private void PlotEdge(Event n1, Event n2, bool directed, bool dashed)
         {
             double x1 = n1.X + kNodeWidthActual / 2;
             double y1 = n1.Y + kNodeHeightActual / 2;
@@ -474,7 +474,7 @@ namespace BrSecurityAlertInspector
                 y2 = n2.Y + kNodeHeightActual / 2;
             }
 
-            PlotLine(x1, y1, x2, y2, indirect);
+            PlotLine(x1, y1, x2, y2, dashed);
 
             if (directed)
             {
@@ -517,10 +517,10 @@ namespace BrSecurityAlertInspector
             {
                 if (node.Title == "Invoked" || node.Title == "Dropped and Executed")
                 {
-                    int fsCount = path.IndexOf("    \"");
-                    if (fsCount != -1)
+                    int argumentsIndex = path.IndexOf("    \"");
+                    if (argumentsIndex != -1)
                     {
-                        path = path.Substring(0, fsCount);
+                        path = path.Substring(0, argumentsIndex);
                     }
                 }
                 string str;
@@ -703,21 +703,13 @@ namespace BrSecurityAlertInspector
 
         private void SetStatusBar(Event node)
         {
-            var textIcon = StatusIcon;
-            var textName = StatusTitle;
-            var textTime = StatusTime;
-            var textFilesize = StatusFileSize;
-            var textDetail = StatusDetail;
-            var textMd5 = StatusMD5;
-            var textSha1 = StatusSHA1;
-
-            textIcon.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(node.Icon, UriKind.Relative));
-            textName.Text = node.Title;
-            textTime.Text = node.TimeFull;
-            textDetail.Text = node.Path;
-            textFilesize.Text = node.Filesize;
-            textMd5.Text = node.Md5;
-            textSha1.Text = node.Sha1;
+            StatusIcon.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(node.Icon, UriKind.Relative));
+            StatusTitle.Text = node.Title;
+            StatusTime.Text = node.TimeFull;
+            StatusDetail.Text = node.Path;
+            StatusFileSize.Text = node.Filesize;
+            StatusMD5.Text = node.Md5;
+            StatusSHA1.Text = node.Sha1;
         }
 
         // Takes a string with the hex of the node id from a node and changes act as if it was selected
@@ -734,12 +726,12 @@ namespace BrSecurityAlertInspector
                         if (mIdToNodeMap.ContainsKey(boxId))
                         {
                             int index = mIdToNodeMap[boxId];
-                            Event em = mEvents[index];
-                            box.Background = NodeGradient(em, boxId == id);
+                            Event boxEvent = mEvents[index];
+                            box.Background = NodeGradient(boxEvent, boxId == id);
                             if (boxId == id)
                             {
                                 box.BringIntoView();
-                                SetStatusBar(em);
+                                SetStatusBar(boxEvent);
                                 mIgnoreSelect = true;
                                 EventList.SelectedIndex = index;
                                 mIgnoreSelect = false;
@@ -805,7 +797,7 @@ namespace BrSecurityAlertInspector
             {
                 try
                 {
-                    var fs = (FileStream)sfd.OpenFile();
+                    var fs = sfd.OpenFile();
                     var s = new StreamWriter(fs, Encoding.ASCII);
 
                     foreach(String url in mSecurityFile.Urls)
