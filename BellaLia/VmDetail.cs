@@ -489,10 +489,10 @@ namespace BellaLia {
             return obj.VmId.GetHashCode();
         }
 
-        public static IEnumerable<VmDetail> ProcessVmDetails(System.Collections.ObjectModel.ReadOnlyCollection<IxvoVel> vms, IEnumerable<AppDetail> apps, bool withStats)
+        public static IEnumerable<VmDetail> ProcessVmDetails(System.Collections.ObjectModel.ReadOnlyCollection<BrMicroVMInfo> vms, IEnumerable<AppDetail> apps, bool withStats)
         {
             var result = new List<VmDetail>();
-            foreach (IxvoVel vmi in vms)
+            foreach (BrMicroVMInfo vmi in vms)
             {
                 result.Add(new VmDetail(vmi, apps, withStats));
             }
@@ -503,7 +503,7 @@ namespace BellaLia {
         {
         }
 
-        public VmDetail(IxvoVel info, IEnumerable<AppDetail> apps, bool withStats)
+        public VmDetail(BrMicroVMInfo info, IEnumerable<AppDetail> apps, bool withStats)
         {
             // Set up the VM detail info
             VmId = info.Id;

@@ -591,7 +591,7 @@ namespace ElbeNix
             long docs = 0;
             long previews = 0;
             
-            foreach(IxvoVel vm in appstats.VMInfoList)
+            foreach(BrMicroVMInfo vm in appstats.VMInfoList)
             {
                 // Only pages open in VMs that have started and have not failed are counted;
                 // system VMs are not counted.

@@ -18,14 +18,14 @@ namespace ValneMex {
       }
     }
 
-    readonly List<IxvoVel> mVmInfoList = new List<IxvoVel>();
-    System.Collections.ObjectModel.ReadOnlyCollection<IxvoVel> mRoVmInfoList;
-    public System.Collections.ObjectModel.ReadOnlyCollection<IxvoVel> VMInfoList
+    readonly List<BrMicroVMInfo> mVmInfoList = new List<BrMicroVMInfo>();
+    System.Collections.ObjectModel.ReadOnlyCollection<BrMicroVMInfo> mRoVmInfoList;
+    public System.Collections.ObjectModel.ReadOnlyCollection<BrMicroVMInfo> VMInfoList
     {
       get
       {
         if(mRoVmInfoList == null)
-          mRoVmInfoList = new System.Collections.ObjectModel.ReadOnlyCollection<IxvoVel>(mVmInfoList);
+          mRoVmInfoList = new System.Collections.ObjectModel.ReadOnlyCollection<BrMicroVMInfo>(mVmInfoList);
         return mRoVmInfoList;
       }
     }
@@ -47,7 +47,7 @@ namespace ValneMex {
 
         for(int i = 0; i < stats.vmInfoListLength; ++i) {
           MicroVMInfo rawMicroVMInfo = (MicroVMInfo)System.Runtime.InteropServices.Marshal.PtrToStructure(new IntPtr(stats.vmInfoList.ToInt64() + szMicroVMInfo * i), typeof(MicroVMInfo));
-          mVmInfoList.Add(new IxvoVel(rawMicroVMInfo));
+          mVmInfoList.Add(new BrMicroVMInfo(rawMicroVMInfo));
         }
       }
     }

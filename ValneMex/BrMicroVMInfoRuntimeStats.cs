@@ -4,27 +4,27 @@ using Bralara;
 
 namespace ValneMex
 {
-    public class IxvoVelRuntimeStat
+    public class BrMicroVMInfoRuntimeStat
     {
         public String Name { get; private set; }
         public object Value { get; private set; }
 
-        public IxvoVelRuntimeStat(ManageabilityLib.MicroVMInfoRuntimeStat stat)
+        public BrMicroVMInfoRuntimeStat(ManageabilityLib.MicroVMInfoRuntimeStat stat)
         {
             Name = stat.name;
             Value = stat.value;
         }
-    } // class IxvoVelRuntimeStat
+    } // class BrMicroVMInfoRuntimeStat
 
-    public class IxvoVelRuntimeStats
+    public class BrMicroVMInfoRuntimeStats
     {
         public int Count { get; private set; }
-        public List<IxvoVelRuntimeStat> Stats { get; private set; }
+        public List<BrMicroVMInfoRuntimeStat> Stats { get; private set; }
 
-        public IxvoVelRuntimeStats(ManageabilityLib.MicroVMInfoRuntimeStats runtimeStats)
+        public BrMicroVMInfoRuntimeStats(ManageabilityLib.MicroVMInfoRuntimeStats runtimeStats)
         {
             Count = runtimeStats.count;
-            Stats = new List<IxvoVelRuntimeStat>();
+            Stats = new List<BrMicroVMInfoRuntimeStat>();
 
             int structSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(ManageabilityLib.MicroVMInfoRuntimeStat));
             if (runtimeStats.stats != IntPtr.Zero)
@@ -35,15 +35,15 @@ namespace ValneMex
                         (ManageabilityLib.MicroVMInfoRuntimeStat)System.Runtime.InteropServices.Marshal.PtrToStructure(
                             new IntPtr(runtimeStats.stats.ToInt64() + (structSize * i)), 
                             typeof(ManageabilityLib.MicroVMInfoRuntimeStat));
-                    Stats.Add(new IxvoVelRuntimeStat(unmanagedStat));
+                    Stats.Add(new BrMicroVMInfoRuntimeStat(unmanagedStat));
                 }
             }
         }
 
         private object Find(string name)
         {
-            IxvoVelRuntimeStat result = Stats.Find(
-                delegate(IxvoVelRuntimeStat elem)
+            BrMicroVMInfoRuntimeStat result = Stats.Find(
+                delegate(BrMicroVMInfoRuntimeStat elem)
                 {
                     return elem.Name == name;
                 }
@@ -96,5 +96,5 @@ namespace ValneMex
             }
             return string.Empty;
         }
-    } // class IxvoVelRuntimeStats
+    } // class BrMicroVMInfoRuntimeStats
 }

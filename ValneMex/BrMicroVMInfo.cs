@@ -2,10 +2,10 @@ using System;
 
 namespace ValneMex
 {
-    public class IxvoVel
+    public class BrMicroVMInfo
     {
         public Int64 ActiveAppId { get; private set; }
-        public IxvoVelRuntimeStats RuntimeStats { get; private set; }
+        public BrMicroVMInfoRuntimeStats RuntimeStats { get; private set; }
         public String Stage1TemplateName { get; private set; }
         public String Stage2TemplateName { get; private set; }
         public ManageabilityLib.VMBasicState BasicState { get; private set; }
@@ -17,10 +17,10 @@ namespace ValneMex
         public String Name { get; private set; }
         public ManageabilityLib.BralaraNetworkContainmentType NetworkStatus { get; private set; }
 
-        public IxvoVel(ManageabilityLib.MicroVMInfo info)
+        public BrMicroVMInfo(ManageabilityLib.MicroVMInfo info)
         {
             ActiveAppId = info.activeAppId;
-            RuntimeStats = new IxvoVelRuntimeStats(info.runtimeStats);
+            RuntimeStats = new BrMicroVMInfoRuntimeStats(info.runtimeStats);
             Stage1TemplateName = info.stage1TemplateName;
             Stage2TemplateName = info.stage2TemplateName;
             BasicState = info.VMBasicState;
@@ -45,5 +45,5 @@ namespace ValneMex
             str += ", NetworkStatus: " + NetworkStatus;
             return base.ToString() + str + "]";
         }
-    } // class IxvoVel
+    } // class BrMicroVMInfo
 }
