@@ -63,8 +63,8 @@ namespace ValneMex {
         string_value += appInfo.ToString() + ", ";
       }
       string_value += "), VMInfoList( ";
-      foreach(var appInfo in VMInfoList) {
-        string_value += appInfo.ToString() + ", ";
+      foreach(var vmInfo in VMInfoList) {
+        string_value += vmInfo.ToString() + ", ";
       }
       string_value += ")";
 

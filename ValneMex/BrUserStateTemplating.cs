@@ -192,7 +192,7 @@ namespace ValneMex
 
         protected void UpdateProgressDescription()
         {
-            Boolean isBVMProduct = CppLibs.GetPropertyBoolean("IsOEMProduct");
+            Boolean isOEMProduct = CppLibs.GetPropertyBoolean("IsOEMProduct");
             
             switch (ProgressState)
             {
@@ -220,22 +220,22 @@ namespace ValneMex
                 case TemplateProgressState.CurrentUserTemplatePausedQueued:
                     if (CurrentUserInitialized)
                     {
-                        ProgressDescription = isBVMProduct ? ValneMex.Properties.Resources.InitLabel_ReInitPausedQueued_Wait : ValneMex.Properties.Resources.InitLabel_ReInitPausedQueued;
+                        ProgressDescription = isOEMProduct ? ValneMex.Properties.Resources.InitLabel_ReInitPausedQueued_Wait : ValneMex.Properties.Resources.InitLabel_ReInitPausedQueued;
                     }
                     else
                     {
-                        ProgressDescription = isBVMProduct ? ValneMex.Properties.Resources.InitLabel_InitPausedQueued_Wait : ValneMex.Properties.Resources.InitLabel_InitPausedQueued;
+                        ProgressDescription = isOEMProduct ? ValneMex.Properties.Resources.InitLabel_InitPausedQueued_Wait : ValneMex.Properties.Resources.InitLabel_InitPausedQueued;
                     }
                     break;
 
                 case TemplateProgressState.CurrentUserTemplatePausedInProgress:
                     if (CurrentUserInitialized)
                     {
-                        ProgressDescription = isBVMProduct ? ValneMex.Properties.Resources.InitLabel_ReInitPausedInProgress_Wait : ValneMex.Properties.Resources.InitLabel_ReInitPausedInProgress;
+                        ProgressDescription = isOEMProduct ? ValneMex.Properties.Resources.InitLabel_ReInitPausedInProgress_Wait : ValneMex.Properties.Resources.InitLabel_ReInitPausedInProgress;
                     }
                     else
                     {
-                        ProgressDescription = isBVMProduct ? ValneMex.Properties.Resources.InitLabel_InitPausedInProgress_Wait : ValneMex.Properties.Resources.InitLabel_InitPausedInProgress;
+                        ProgressDescription = isOEMProduct ? ValneMex.Properties.Resources.InitLabel_InitPausedInProgress_Wait : ValneMex.Properties.Resources.InitLabel_InitPausedInProgress;
                     }
                     break;
 
@@ -268,7 +268,7 @@ namespace ValneMex
                     }
                     else
                     {
-                        ProgressDescription = isBVMProduct ? ValneMex.Properties.Resources.InitLabel_NotInitialized_OtherUserInitPausedQueued_Wait : ValneMex.Properties.Resources.InitLabel_NotInitialized_OtherUserInitPausedQueued;
+                        ProgressDescription = isOEMProduct ? ValneMex.Properties.Resources.InitLabel_NotInitialized_OtherUserInitPausedQueued_Wait : ValneMex.Properties.Resources.InitLabel_NotInitialized_OtherUserInitPausedQueued;
                     }
                     break;
 
@@ -279,7 +279,7 @@ namespace ValneMex
                     }
                     else
                     {
-                        ProgressDescription = isBVMProduct ? ValneMex.Properties.Resources.InitLabel_NotInitialized_OtherUserInitPausedInProgress_Wait : ValneMex.Properties.Resources.InitLabel_NotInitialized_OtherUserInitPausedInProgress;
+                        ProgressDescription = isOEMProduct ? ValneMex.Properties.Resources.InitLabel_NotInitialized_OtherUserInitPausedInProgress_Wait : ValneMex.Properties.Resources.InitLabel_NotInitialized_OtherUserInitPausedInProgress;
                     }
                     break;
             }

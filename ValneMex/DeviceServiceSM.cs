@@ -1036,7 +1036,7 @@ namespace ValneMex
                 return null;
             }
 
-            BrKryptonDeviceCapabilities ofrd = null;
+            BrKryptonDeviceCapabilities brCapabilities = null;
             KryptonDeviceCapabilities capabilities = new KryptonDeviceCapabilities();
             try
             {
@@ -1044,7 +1044,7 @@ namespace ValneMex
                 {
                     mUserDeviceService.FindDeviceCapabilities(KryptonDeviceCapabilitiesType.KryptonDeviceCapabilitiesTypeAll, out capabilities);
                 }
-                ofrd = new BrKryptonDeviceCapabilities(capabilities, format);
+                brCapabilities = new BrKryptonDeviceCapabilities(capabilities, format);
                 OnDeviceCallSucceeded();
             }
             catch (Exception e)
@@ -1055,7 +1055,7 @@ namespace ValneMex
                 }
             }
 
-            return ofrd;
+            return brCapabilities;
         }
 
         public void BrCreateLavaTrace(int vmId)

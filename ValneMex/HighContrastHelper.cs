@@ -44,8 +44,8 @@ namespace ValneMex {
             resources["ButtonBorderThickness"] = new Thickness(1);
             resources["ComboPopupBorderThickness"] = new Thickness(1);
 
-            LinearGradientBrush gradientClone = resources["HeaderGradient"] as LinearGradientBrush;
-            resources["HeaderGradient"] = gradientClone.Clone();
+            LinearGradientBrush headerGradient = resources["HeaderGradient"] as LinearGradientBrush;
+            resources["HeaderGradient"] = headerGradient.Clone();
         }
     }
 }
