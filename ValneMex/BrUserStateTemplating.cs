@@ -143,23 +143,23 @@ namespace ValneMex
             }
 
             if (userSid == null ||
-                ((requestState != null) && (((TemplateCreateRequestState)requestState == TemplateCreateRequestState.TemplateQueued) ||
-                                            ((TemplateCreateRequestState)requestState == TemplateCreateRequestState.TemplateInProgress))))
+                ((requestState != null) && ((requestState == TemplateCreateRequestState.TemplateQueued) ||
+                                            (requestState == TemplateCreateRequestState.TemplateInProgress))))
             {
                 ProgressState = TemplateProgressState.CurrentUserTemplateInProgress;
             }
             else
-            if ((requestState != null) && ((TemplateCreateRequestState)requestState == TemplateCreateRequestState.TemplateCanceling))
+            if ((requestState != null) && (requestState == TemplateCreateRequestState.TemplateCanceling))
             {
                 ProgressState = TemplateProgressState.CurrentUserTemplateCancelling;
             }
             else
-            if ((requestState != null) && ((TemplateCreateRequestState)requestState == TemplateCreateRequestState.TemplatePausedQueued))
+            if ((requestState != null) && (requestState == TemplateCreateRequestState.TemplatePausedQueued))
             {
                 ProgressState = TemplateProgressState.CurrentUserTemplatePausedQueued;
             }
             else
-            if ((requestState != null) && ((TemplateCreateRequestState)requestState == TemplateCreateRequestState.TemplatePausedInProgress))
+            if ((requestState != null) && (requestState == TemplateCreateRequestState.TemplatePausedInProgress))
             {
                 ProgressState = TemplateProgressState.CurrentUserTemplatePausedInProgress;
             }

@@ -23,7 +23,7 @@ namespace ValneMex
 
             int status = GetCurrentUserService( out mLocalDS );
 
-            if ( status != 0 )
+            if ( status != Constants.Win.S_OK )
             {
                 Utils.LogMsg( "GetCurrentUserService returned error result: " + status );
                 throw new System.Runtime.InteropServices.COMException( "GetCurrentUserService failed", status );
@@ -206,7 +206,7 @@ namespace ValneMex
         {
             EnsureDS();
 
-            string prop = "";
+            string prop;
             mLocalDS.GetBRMProperty( name, out prop );
 
             return prop != null ? prop : "";

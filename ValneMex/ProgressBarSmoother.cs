@@ -273,13 +273,13 @@ namespace ValneMex
 		{
 			Start(Math.Max(state.Progress.Percent, 0), 
 				state.Progress.SecondsRemaining, 
-				(int)state.Progress.Percent);
+				state.Progress.Percent);
 		}
 
 		public void Update(BrUserStateTemplating state)
 		{
 			Update(state.Progress.SecondsRemaining, 
-				(int)state.Progress.Percent);
+				state.Progress.Percent);
 		}
 	}
 }

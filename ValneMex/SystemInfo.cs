@@ -72,8 +72,8 @@ namespace ValneMex {
         #endregion
 
         private static IKryptonDeviceCapability GetCapByName(KryptonDeviceCapabilities caps, string capName) {
-            string name = null;
-            foreach (IKryptonDeviceCapability cap in (object[])caps.caps) {
+            string name;
+            foreach (IKryptonDeviceCapability cap in caps.caps) {
                 cap.GetName(out name);
                 if (name == capName) {
                     return cap;
@@ -83,8 +83,8 @@ namespace ValneMex {
         }
 
         private static bool HasCapability(KryptonDeviceCapabilities caps, string capName) {
-            string name = null;
-            foreach (IKryptonDeviceCapability cap in (object[])caps.caps) {
+            string name;
+            foreach (IKryptonDeviceCapability cap in caps.caps) {
                 cap.GetName(out name);
                 if (name == capName) {
                     return true;
@@ -193,7 +193,7 @@ namespace ValneMex {
                     entry.DisplayValue = Properties.Resources.NotSupported;
                 }
             } else {
-                string officeVer = GetStringCapByName(caps, "OFFICE_VERSION_FULL"); ;
+                string officeVer = GetStringCapByName(caps, "OFFICE_VERSION_FULL");
                 entry = new SystemInfoEntry(Properties.Resources.VersionMicrosoftOffice, DisplayVersion(officeVer), true, false);
             }
 

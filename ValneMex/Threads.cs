@@ -84,7 +84,7 @@ namespace ValneMex
             }
             if (this.mUIDispatcher != null)
             {
-                return (T)this.mUIDispatcher.Invoke(action);
+                return this.mUIDispatcher.Invoke(action);
             }
             return (T)this.mControl.Invoke(action);
         }

@@ -29,10 +29,8 @@ namespace Bralara
 		// ie: the number of seconds since 1970-01-01 UTC
 		public static long DateTimeToUnixTime(DateTime dateTime)
 		{
-			DateTime epochTime = kUnixEpoch;
-			TimeSpan timeSpan = dateTime - epochTime;
-			long UnixTime = (long)timeSpan.TotalSeconds;
-			return UnixTime;
+			TimeSpan timeSpan = dateTime - kUnixEpoch;
+			return (long)timeSpan.TotalSeconds;
 		}
 
 		public static DateTime ParseUnixTime(long secondsSince1970)
