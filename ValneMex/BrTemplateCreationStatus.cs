@@ -28,7 +28,7 @@ namespace ValneMex
                     cancelled)
         {
             // Dummy data
-            State = (OverallTemplateCreateStateFlags)0;
+            State = OverallTemplateCreateStateFlags.OverallTemplateCreateStateNone;
             BlockedPermanentReasons = BlockedFlags.GetOrderedBlockedPermanentReasons(0);
             BlockedTransientReasons = BlockedFlags.GetOrderedBlockedTransientReasons(0);
         }
@@ -69,7 +69,7 @@ namespace ValneMex
                 return false;
             }
 
-            return (((int)state & 4) == 4) || (((int)state & 64) == 64);
+            return ((state & OverallTemplateCreateStateFlags.OverallTemplateCreateStateErrored) == OverallTemplateCreateStateFlags.OverallTemplateCreateStateErrored) || ((state & OverallTemplateCreateStateFlags.OverallTemplateCreateStateBlocked) == OverallTemplateCreateStateFlags.OverallTemplateCreateStateBlocked);
         }
 
         private static bool HasCancelled(OverallTemplateCreateStateFlags state)
@@ -80,7 +80,7 @@ namespace ValneMex
                 return false;
             }
 
-            return (((int)state & 16) == 16);
+            return ((state & OverallTemplateCreateStateFlags.OverallTemplateCreateStateCanceled) == OverallTemplateCreateStateFlags.OverallTemplateCreateStateCanceled);
         }
 
         public override string ToString()

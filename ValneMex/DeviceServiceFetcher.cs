@@ -28,7 +28,7 @@ namespace ValneMex
 
             int status = GetCurrentUserService( out service );
 
-            if (status != 0)
+            if (status != Constants.Win.S_OK)
             {
                 mLog.Debug("GetCurrentUserService returned error result: " + status);
                 return null;

@@ -457,10 +457,10 @@ namespace Bralara {
       if(!mService.IsReady())
         mService.Fetch();
       mService.BrSetLogLevelConfig(
-          value == 0 ? 0 :
-          value == 1 ? 1 :
-          value == 2 ? 3 :
-          5);
+          value == 0 ? (int)Log.Level.DEBUG :
+          value == 1 ? (int)Log.Level.TRACE :
+          value == 2 ? (int)Log.Level.EVENT :
+          (int)Log.Level.WARN);
     }
     
     protected override bool IsEnabled() {

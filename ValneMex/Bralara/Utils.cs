@@ -841,7 +841,7 @@ namespace Bralara
       try
       {
         UInt32 status = RegOpenKeyEx(hive, key, 0, KEY_QUERY_VALUE | KEY_WOW64_64KEY, out hKey);
-        if (status == 0x2)
+        if (status == ValneMex.Constants.Win.ERROR_FILE_NOT_FOUND)
         {
           return false;
         }
