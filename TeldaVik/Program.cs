@@ -120,7 +120,7 @@ namespace TeldaVik
                             && lStamp >= DateTime.MinValue.Ticks)
                         {
                             DateTime createdTime = new DateTime(lStamp);
-                            if (((DateTime.UtcNow) - createdTime).TotalMilliseconds < 3000)
+                            if ((DateTime.UtcNow - createdTime).TotalMilliseconds < 3000)
                             {
                                 // ie is a candidate
                                 return ie;
