@@ -632,7 +632,7 @@ namespace ValneMex
         public override String ToString()
         {
             System.Text.StringBuilder reasonsString = new System.Text.StringBuilder();
-            foreach (BlockedPermanentFlags flag in Reasons)
+            foreach (BlockedPermanentFlags flag in Reasons ?? new List<BlockedPermanentFlags>())
             {
                 reasonsString.AppendFormat("{0}, ", flag);
             }
@@ -715,7 +715,7 @@ namespace ValneMex
         public override String ToString()
         {
             System.Text.StringBuilder reasonsString = new System.Text.StringBuilder();
-            foreach (BlockedTransientFlags flag in Reasons)
+            foreach (BlockedTransientFlags flag in Reasons ?? new List<BlockedTransientFlags>())
             {
                 reasonsString.AppendFormat("{0}, ", flag);
             }

@@ -112,7 +112,9 @@ namespace ValneMex
                 byte[] data = new byte[size];
                 source.Read(data, (int)size, sizePtr);
 
-                memoryStream = new MemoryStream(data, true);
+                memoryStream = new MemoryStream();
+                memoryStream.Write(data, 0, data.Length);
+                memoryStream.Position = 0;
             }
             finally
             {

@@ -614,7 +614,7 @@ namespace ValneMex
                     // Continue the delay if we are still transitioning to the same state, otherwise note a new transition to start the delay
                     if (newState.DeviceState == mDelayedState.DeviceState)
                     {
-                        int delaySeconds = DateTime.UtcNow.Subtract(mDelayStartTime).Seconds;
+                        int delaySeconds = (int)DateTime.UtcNow.Subtract(mDelayStartTime).TotalSeconds;
 
                         if (3 > delaySeconds)
                         {
@@ -638,7 +638,7 @@ namespace ValneMex
                     // Continue the delay if we are still transitioning to the same state, otherwise note a new transition to start the delay
                     if (newState.DeviceState == mDelayedState.DeviceState)
                     {
-                        int delaySeconds = DateTime.UtcNow.Subtract(mDelayStartTime).Seconds;
+                        int delaySeconds = (int)DateTime.UtcNow.Subtract(mDelayStartTime).TotalSeconds;
 
                         if (8 > delaySeconds)
                         {

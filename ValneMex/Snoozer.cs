@@ -35,7 +35,19 @@ namespace ValneMex
 				}
 				else
 				{
-					Timer t = new Timer(InternalSnoozeFinished, c, snooze, Timeout.Infinite);
+					Timer t = null;
+					t = new Timer(o =>
+					{
+						// A timer cleared (and perhaps replaced) while its callback waited for the lock finishes nothing.
+						lock (mTimerLock)
+						{
+							Timer current;
+							if (mSnoozeMap.TryGetValue(c, out current) && current == t)
+							{
+								InternalSnoozeFinished(o);
+							}
+						}
+					}, c, snooze, Timeout.Infinite);
 					mSnoozeMap.Add(c, t);
 				}
 			}

@@ -8,7 +8,7 @@ namespace ValneMex
         volatile System.Windows.Threading.Dispatcher mUIDispatcher;
         volatile System.Windows.Forms.Control mControl;
 
-        private Log mLog;
+        private Log mLog = Log.DefaultLog();
 
         public void Init(System.Windows.Threading.Dispatcher mainDispatcher, Log log = null)
         {

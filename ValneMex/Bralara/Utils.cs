@@ -1023,10 +1023,15 @@ namespace Bralara
           {
             exes.Add(chromeProc);
           }
+          else
+          {
+            chromeProc.Dispose();
+          }
         }
         catch (Exception e)
         {
           Utils.LogMsg("Error - exception accessing chrome process: " + e);
+          chromeProc.Dispose();
         }
       }
       return exes;
@@ -1055,6 +1060,8 @@ namespace Bralara
             Utils.LogMsg("Error - exception closing chrome window: " + e);
           }
         }
+        // the next pass lists the processes anew
+        exes.ForEach(p => p.Dispose());
       }
       // Next then Kill each remaining process without warning
       foreach (Process chromeProc in exes)
@@ -1071,6 +1078,7 @@ namespace Bralara
           Utils.LogMsg("Error - exception killing chrome process: " + e);
         }
       }
+      exes.ForEach(p => p.Dispose());
     }
 
     public static void DoNativeChromeCheck()

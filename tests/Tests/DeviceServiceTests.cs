@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using ValneMex;
 using Xunit;
 
@@ -88,6 +90,31 @@ namespace Tests
             Assert.Equal(ValneMex.Properties.Resources.ShortLabel_VTxDisabled, state.ShortString);
             Assert.Equal(BlockedFlags.GetBlockedPermanentHelpTopic(ManageabilityLib.BlockedPermanentFlags.VTxDisabled), state.HelpTopic);
             Assert.True(state.NeedsReboot);
+        }
+
+        // Rewrites the state file under the polling service, then waits out the first poll that delays the new state
+        // and moves the delay's start two minutes back: the next poll shows the new state.
+        private BrUserState ShownAfterLongDelay(string state)
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                try { File.WriteAllText(stateFile, state + "property.UIBackend.UseEvents=0\n"); break; }
+                catch (IOException) when (attempt < 100) { Thread.Sleep(25); }
+            }
+            while (!NextState().State.IsHidingTemporaryState) { }
+            typeof(DeviceServiceSM).GetField("mDelayStartTime", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(service, DateTime.UtcNow.AddMinutes(-2));
+            return NextState().State;
+        }
+
+        [Fact]
+        public void DelayedStatesAreShownOnceTheirDelayIsOver()
+        {
+            Start("state=UserStateRunning\nproperty.UIBackend.UseEvents=0\n");
+            Assert.IsType<BrUserStateRunning>(NextState().State);
+
+            Assert.IsType<BrUserStateStopped>(ShownAfterLongDelay("state=UserStateStopped\n"));
+            Assert.IsType<BrUserStateCheckingRequirement>(ShownAfterLongDelay("state=UserStateCheckingRequirement\n"));
         }
 
         [Fact]

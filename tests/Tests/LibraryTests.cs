@@ -67,9 +67,21 @@ namespace Tests
             Assert.True(new BrUserStateBlockedPermanent(BlockedPermanentFlags.VTxDisabled)
                 .LogStateChange(new BrUserStateBlockedPermanent(BlockedPermanentFlags.VTxDisabled | BlockedPermanentFlags.EPTDisabled)));
 
+            // a blocked state whose reasons could not be read is still logged
+            Assert.EndsWith("[Reasons: ]", new BrUserStateBlockedPermanent(new UserState()).ToString());
+            Assert.EndsWith("[Reasons: ]", new BrUserStateBlockedTransient(new UserState()).ToString());
+
             Assert.True(new BrHealthStatus(BrHealthDisabledReason.None).Matches(new BrHealthStatus(BrHealthDisabledReason.None)));
             Assert.False(new BrHealthStatus(BrHealthDisabledReason.None).Matches(new BrHealthStatus(BrHealthDisabledReason.Unlicensed)));
             Assert.False(new BrHealthStatus(BrHealthWarningReason.InitFailed).Matches(new BrHealthStatus(BrHealthWarningReason.InitBlocked)));
+        }
+
+        [Fact]
+        public void UiThreadCallsBeforeInitAreDropped()
+        {
+            bool ran = false;
+            new Threads().InvokeOnUIThread(() => ran = true);
+            Assert.False(ran);
         }
 
         [Fact]
