@@ -221,7 +221,7 @@ namespace BrSecurityAlertInspector
                     }
                     if (mIdToNodeMap.ContainsKey(e.To))
                     {
-                        mEvents[mIdToNodeMap[e.To]].OutEdges++;
+                        mEvents[mIdToNodeMap[e.To]].InEdges++;
                     }
                 }
 
@@ -797,8 +797,8 @@ namespace BrSecurityAlertInspector
             {
                 try
                 {
-                    var fs = sfd.OpenFile();
-                    var s = new StreamWriter(fs, Encoding.ASCII);
+                    using var fs = sfd.OpenFile();
+                    using var s = new StreamWriter(fs, new UTF8Encoding(false));
 
                     foreach(String url in mSecurityFile.Urls)
                     {
