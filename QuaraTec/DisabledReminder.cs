@@ -16,6 +16,7 @@ namespace QuaraTec
     private OnReminder mHideReminder;
     private object mLock = new object();
     private int mInterval = System.Threading.Timeout.Infinite;
+    private bool mStarted;
 
     public DisabledReminder(OnReminder showReminder, OnReminder hideReminder)
     {
@@ -34,6 +35,7 @@ namespace QuaraTec
     {
       lock (mLock)
       {
+        mStarted = true;
         mReminderTimer.Change(mInterval, mInterval);
         HideReminder(null); // make sure the dialog is closed
       }
@@ -43,6 +45,7 @@ namespace QuaraTec
     {
       lock (mLock)
       {
+        mStarted = false;
         mReminderTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
         HideReminder(null);
       }
@@ -50,8 +53,16 @@ namespace QuaraTec
 
     public void ShowReminder(object o)
     {
-      mShowReminder();
-      mDialogTimer.Change(kReminderLifetimeMs, System.Threading.Timeout.Infinite);
+      lock (mLock)
+      {
+        // a reminder that fired while Stop ran stays hidden
+        if (!mStarted)
+        {
+          return;
+        }
+        mShowReminder();
+        mDialogTimer.Change(kReminderLifetimeMs, System.Threading.Timeout.Infinite);
+      }
     }
 
     public void HideReminder(object o)

@@ -62,6 +62,7 @@ namespace QuaraTec
 
         // Intranet
         private bool mReceivedIntranetInfo;
+        private System.Threading.Timer mIntranetBalloonTimer;
 
         // Activation
         private System.Threading.Timer mActivationCheckTimer;
@@ -745,7 +746,7 @@ namespace QuaraTec
                 mIcon.BalloonTipTitle = balloonInfo.Title;
                 mIcon.BalloonTipText = balloonInfo.Text;
                 mIcon.BalloonTipIcon = balloonInfo.Icon;
-                mIcon.ShowBalloonTip(balloonInfo.DurationSeconds);
+                mIcon.ShowBalloonTip(balloonInfo.DurationSeconds * 1000);
             }
             else
             {
@@ -780,17 +781,17 @@ namespace QuaraTec
                 };
 
                 int kShowSafebrowserIndicatorDelayMilliseconds = 5000;
-                new System.Threading.Timer(ShowBalloon, balloonInfo, kShowSafebrowserIndicatorDelayMilliseconds, Timeout.Infinite);
+                mIntranetBalloonTimer = new System.Threading.Timer(o => mThreads.InvokeOnUIThread(() => ShowBalloon(o)), balloonInfo, kShowSafebrowserIndicatorDelayMilliseconds, Timeout.Infinite);
             }
             else
             {
                 if (allowIndicator)
                 {
-                    ShowBalloon(
+                    mThreads.InvokeOnUIThread(() => ShowBalloon(
                         ValneMex.Properties.Resources.GenericTitle,
                         onIntranet ? Resources.EnteringIntranet : Resources.ExitingIntranet,
                         kBalloonDuration,
-                        ToolTipIcon.None);
+                        ToolTipIcon.None));
                 }
             }
         }
