@@ -175,7 +175,7 @@ namespace BellaLia
             {
                 DetailPanes.RowDefinitions.Add(StarRow());
                 // Use a splitter only if we are not dealing with the last element
-                if (rowIndex < (paneCount * 2 - 1))
+                if (rowIndex < (paneCount * 2 - 2))
                 {
                     DetailPanes.RowDefinitions.Add(PixelRow(5));
                 }

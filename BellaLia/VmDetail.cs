@@ -399,7 +399,13 @@ namespace BellaLia {
         public ImageSource ThumbnailBitmap
         {
             get { return mThumbnailBitmap; }
-            set { this.UpdateProperty(ref this.mThumbnailBitmap, value, "ThumbnailBitmap"); }
+            set
+            {
+                this.UpdateProperty(ref this.mThumbnailBitmap, value, "ThumbnailBitmap");
+                // the border's size follows the thumbnail
+                Changed("ThumbnailBorderWidth");
+                Changed("ThumbnailBorderHeight");
+            }
         }
 
         public double ThumbnailGridWidth { get { return 126; } }
